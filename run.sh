@@ -1,0 +1,25 @@
+#!/usr/bin/env bash
+# Builds everything, starts MariaDB and the server stand-in, and runs the tests or one program.
+#   ./run.sh test              build, start the stand-ins, run all tests
+#   ./run.sh build             build only
+#   ./run.sh ctc               start Chistach (ctc.exe) in the install folder bin/
+set -e
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+
+build() {
+  if [ -f stubs/native/Makefile ]; then make -s -C stubs/native; fi
+  dotnet build Clients.slnx -v q -nologo
+}
+
+servers() {
+  if [ -x stubs/server/start.sh ]; then stubs/server/start.sh; fi
+}
+
+cmd="${1:-test}"; shift || true
+case "$cmd" in
+  build) build ;;
+  test) build; servers; xvfb-run -a dotnet test Clients.slnx --no-build "$@" ;;
+  ctc) build; cd bin; exec mono ctc.exe "$@" ;;
+  *) echo "unknown command: $cmd" >&2; exit 2 ;;
+esac
