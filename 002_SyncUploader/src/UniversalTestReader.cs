@@ -22,6 +22,8 @@ namespace SyncUploader
         public string test_description;
         public int attempt_count;
         public string start_task_name;
+        public bool use_web_emoviewer;
+        public bool send_screen_video;
     }
 
     public class UniversalTestReader

@@ -24,6 +24,8 @@ namespace TaskUploader
         public string test_description;
         public int attempt_count;
         public string start_task_name;
+        public bool use_web_emoviewer;
+        public bool send_screen_video;
     }
     public class UniversalTestReader
     {

@@ -12,9 +12,11 @@ namespace PromoTester
         private string urlLaravel;
         private HttpClient client;
         
-        public DatabaseConnector()
+        public DatabaseConnector() : this(Properties.Settings.Default.server_addr) { }
+
+        public DatabaseConnector(string serverAddr)
         {
-            urlLaravel = Properties.Settings.Default.server_addr + "calnelia_db_connector/";
+            urlLaravel = serverAddr + "calnelia_db_connector/";
             client = new HttpClient();
         }
 
@@ -258,6 +260,16 @@ namespace PromoTester
             }
 
             return dataRecords.ToArray();
+        }
+
+        public int getStatusForUser(string usr, int test_id)
+        {
+            foreach (DataRecord dataRecord in this.getDataForUser(usr))
+            {
+                if (dataRecord.test_id == test_id)
+                    return dataRecord.status;
+            }
+            return -1;
         }
 
         public string getType(int type_id)
