@@ -25,6 +25,12 @@ namespace PromoTester
         public const int STATUS_READY_TO_UPLOAD = 2;
         public const int STATUS_DONE = 3;
 
+        public enum USER_TYPES
+        {
+            TYPE_WEB_AND_REC = BASIC_USER,
+            TYPE_REC_ONLY = LIVE_USER
+        }
+
         string m_user;
         int m_user_type;
         string m_password;
