@@ -6,6 +6,8 @@
 set -e
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
+# the native stand-ins are in bin/; libwinpaths.so turns the code's `\` paths into `/` (see README)
+export LD_LIBRARY_PATH="$PWD/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 
 build() {
   if [ -f stubs/native/Makefile ]; then make -s -C stubs/native; fi
@@ -19,7 +21,7 @@ servers() {
 cmd="${1:-test}"; shift || true
 case "$cmd" in
   build) build ;;
-  test) build; servers; xvfb-run -a dotnet test Clients.slnx --no-build "$@" ;;
-  ctc) build; cd bin; exec mono ctc.exe "$@" ;;
+  test) build; servers; LD_PRELOAD="$PWD/bin/libwinpaths.so" xvfb-run -a dotnet test Clients.slnx --no-build "$@" ;;
+  ctc) build; cd bin; LD_PRELOAD="$PWD/libwinpaths.so" exec mono ctc.exe "$@" ;;
   *) echo "unknown command: $cmd" >&2; exit 2 ;;
 esac
