@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+#if TESTDB
+using MySqlConnector;
+#endif
 
 namespace Tests
 {
@@ -10,6 +13,8 @@ namespace Tests
         public static readonly string RepoRoot = FindRoot();
         public static readonly string BinDir = Path.Combine(RepoRoot, "bin");
         public static readonly string ServerAddr = Environment.GetEnvironmentVariable("SERVER_ADDR") ?? "http://127.0.0.1:8765/";
+        /// <summary>Where the server stand-in stores uploads (results/&lt;destFolder&gt;&lt;fileName&gt;).</summary>
+        public static readonly string ServerResults = Path.Combine(RepoRoot, ".run", "server", "results");
 
         static string FindRoot()
         {
@@ -38,6 +43,8 @@ namespace Tests
                 RedirectStandardError = true,
             };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (File.Exists(Path.Combine(BinDir, "libwinpaths.so")))
+                psi.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(BinDir, "libwinpaths.so");
             return Process.Start(psi);
         }
 
@@ -56,5 +63,35 @@ namespace Tests
                 return output + err.Result;
             }
         }
+#if TESTDB
+        /// <summary>The stand-in server's MariaDB (a project defines TESTDB and references MySqlConnector to use it).</summary>
+        public static readonly string DbConn = "Server=127.0.0.1;Port=3307;User ID=server;Password=server;Database=clients;TreatTinyAsBoolean=false";
+
+        /// <summary>Runs SQL with the values as parameters @0, @1, ... and returns the first column of the first row.</summary>
+        public static object Sql(string sql, params object[] values)
+        {
+            using (var conn = new MySqlConnection(DbConn))
+            {
+                conn.Open();
+                using (var cmd = new MySqlCommand(sql, conn))
+                {
+                    for (int i = 0; i < values.Length; i++)
+                        cmd.Parameters.AddWithValue("@" + i, values[i]);
+                    return cmd.ExecuteScalar();
+                }
+            }
+        }
+
+        /// <summary>A new tester of its own (password "pass") with one new test assigned (package of the
+        /// seed, deadline a year ahead, both flags 1) in the given status. Returns the user and the test.</summary>
+        public static (string User, int TestId, string TestName) NewTester(string prefix, int status)
+        {
+            string user = prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Sql("INSERT INTO tester (username, password, salt) VALUES (@0, UPPER(SHA2(CONCAT('pass', @1), 512)), @1)", user, "salt");
+            int testId = Convert.ToInt32(Sql("INSERT INTO test (name, test_path, use_web_emoviewer, send_screen_video) VALUES (@0, 'packages/test_package.zip', 1, 1); SELECT LAST_INSERT_ID()", user + "Test"));
+            Sql("INSERT INTO tester_has_test (tester_username, test_id, aux_test_status_id, deadline) VALUES (@0, @1, @2, DATE_ADD(NOW(), INTERVAL 1 YEAR))", user, testId, status);
+            return (user, testId, user + "Test");
+        }
+#endif
     }
 }
