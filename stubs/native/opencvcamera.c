@@ -23,7 +23,7 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static int opened, width, height, writing;
 static unsigned char *frame;
 static struct timespec last;
-static writer rec, face, screen;
+static writer rec, face;
 
 static void unixPath(char *dst, const char *src)
 {
@@ -140,7 +140,6 @@ unsigned char *queryFrame(int *rc, int zoom)
     writeTo(&rec, frame);
     if (writing) {
         writeTo(&face, frame);
-        writeTo(&screen, screen.frame);
     }
     pthread_mutex_unlock(&lock);
     *rc = 0;
@@ -169,7 +168,6 @@ void StopVideoRecording(void)
     writing = 0;
     closeWriter(&rec);
     closeWriter(&face);
-    closeWriter(&screen);
     pthread_mutex_unlock(&lock);
 }
 
@@ -191,17 +189,12 @@ int InitializeFaceVideoWriter(int w, int h, const char *path, int fourcc)
     return face.pipe ? 0 : 1;
 }
 
-/* The screen video is videoW wide with the screen's aspect ratio (even sizes for the encoder). */
+/* The screen itself is recorded by the program's Recorder.ScreenRecord into the same file, so the
+ * stand-in writes nothing here. */
 int InitializeScreenVideoWriter(int screenW, int screenH, int videoW, const char *path, int fourcc)
 {
-    int h = screenW > 0 ? (int)((long)videoW * screenH / screenW) : 0;
-    (void)fourcc;
-    pthread_mutex_lock(&lock);
-    writing = 0;
-    closeWriter(&screen);
-    openWriter(&screen, videoW & ~1, h & ~1, path);
-    pthread_mutex_unlock(&lock);
-    return screen.pipe ? 0 : 1;
+    (void)screenW; (void)screenH; (void)videoW; (void)path; (void)fourcc;
+    return 0;
 }
 
 void StartWritingFramesToVideoWriters(void)
