@@ -33,12 +33,18 @@ mariadb --socket="$sock" -uroot clients < "$here/schema.sql"
 mariadb --socket="$sock" -uroot clients < "$here/seed.sql"
 
 # The test package the seed's test points at (test.test_path = packages/test_package.zip).
-# Images named by a src in definition.xml and not kept in package/ are made blank (ImageMagick).
+# Images and videos named by a src in definition.xml and not kept in package/ are made here: blank
+# images (ImageMagick) and a short test-pattern video (ffmpeg).
 pkg="$srv/package"
 rm -rf "$pkg" "$srv/packages/test_package.zip"
 cp -r "$here/package" "$pkg"
-for img in $(grep -o 'src="[^"]*\.\(jpg\|png\)"' "$pkg/definition.xml" | sed 's/src="//;s/"$//'); do
-  [ -f "$pkg/$img" ] || { mkdir -p "$(dirname "$pkg/$img")"; convert -size 1280x720 xc:white "$pkg/$img"; }
+for f in $(grep -o 'src="[^"]*\.\(jpg\|png\|mp4\)"' "$pkg/definition.xml" | sed 's/src="//;s/"$//' | sort -u); do
+  [ -f "$pkg/$f" ] && continue
+  mkdir -p "$(dirname "$pkg/$f")"
+  case "$f" in
+    *.mp4) ffmpeg -loglevel error -y -f lavfi -i testsrc=duration=3:size=640x360:rate=25 -pix_fmt yuv420p "$pkg/$f" ;;
+    *) convert -size 1280x720 xc:white "$pkg/$f" ;;
+  esac
 done
 (cd "$pkg" && zip -qr -X "$srv/packages/test_package.zip" .)
 
