@@ -25,8 +25,8 @@ namespace TaskUploader
         [DllImport("opencvCamera\\OpenCVCameradll.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern int repackVideo(string fileName, string fileNameCorrected, int fourcc, int realDuration);
                
-        private static string emovUrl = "https://api.emo-service.example/emo/pt/new";
-        private static string screenUrl = "https://api.emo-service.example/scr/pt/new";
+        private static string emovUrl = Properties.Settings.Default.emovUrl;
+        private static string screenUrl = Properties.Settings.Default.screenUrl;
         /// <summary>
         /// Named system-wide mutex so that only one process at a time uploads to the server. Every
         /// upload in this class is wrapped in WaitOne/ReleaseMutex.
