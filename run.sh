@@ -3,6 +3,8 @@
 #   ./run.sh test              build, start the stand-ins, run all tests
 #   ./run.sh build             build only
 #   ./run.sh ctc               start Chistach (ctc.exe) in the install folder bin/
+#   ./run.sh sync ARGS...      start SyncUploader.exe in bin/ with its 5 arguments
+#   ./run.sh task ARGS...      start TaskUploader.exe in bin/ with its 7 arguments
 set -e
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
@@ -12,6 +14,8 @@ export LD_LIBRARY_PATH="$PWD/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 build() {
   if [ -f stubs/native/Makefile ]; then make -s -C stubs/native; fi
   dotnet build Clients.slnx -v q -nologo
+  # TaskUploader's emotion service (settings emovUrl, screenUrl) -> the server stand-in's endpoints
+  sed -i 's#https://api.emo-service.example/#http://127.0.0.1:8765/#' bin/TaskUploader.exe.config
 }
 
 servers() {
@@ -23,5 +27,7 @@ case "$cmd" in
   build) build ;;
   test) build; servers; LD_PRELOAD="$PWD/bin/libwinpaths.so" xvfb-run -a dotnet test Clients.slnx --no-build "$@" ;;
   ctc) build; cd bin; LD_PRELOAD="$PWD/libwinpaths.so" exec mono ctc.exe "$@" ;;
+  sync) build; servers; cd bin; LD_PRELOAD="$PWD/libwinpaths.so" exec mono SyncUploader.exe "$@" ;;
+  task) build; servers; cd bin; LD_PRELOAD="$PWD/libwinpaths.so" exec mono TaskUploader.exe "$@" ;;
   *) echo "unknown command: $cmd" >&2; exit 2 ;;
 esac

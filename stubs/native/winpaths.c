@@ -15,6 +15,7 @@
 #include <sys/stat.h>
 #include <sys/statfs.h>
 #include <sys/statvfs.h>
+#include <sys/inotify.h>
 #include <sys/time.h>
 #include <unistd.h>
 #include <utime.h>
@@ -122,3 +123,4 @@ WRAP2(int, symlink, (const char *target, const char *path), (target, path), targ
 WRAP2(int, symlinkat, (const char *target, int dir, const char *path), (target, dir, path), target, path)
 WRAP1(ssize_t, readlink, (const char *path, char *buf, size_t n), (path, buf, n), path)
 WRAP1(ssize_t, readlinkat, (int dir, const char *path, char *buf, size_t n), (dir, path, buf, n), path)
+WRAP1(int, inotify_add_watch, (int fd, const char *path, uint32_t mask), (fd, path, mask), path)

@@ -15,6 +15,7 @@ static class Server
     static readonly string DbConn = Environment.GetEnvironmentVariable("DB_CONN");
     static readonly string DataDir = Path.GetFullPath(Environment.GetEnvironmentVariable("DATA_DIR") ?? ".");
     static readonly string ResultsDir = Path.Combine(DataDir, "results");
+    static readonly string WwwDir = Path.Combine(DataDir, "www");
 
     // Uploads in progress: stored file -> (lastModified|pkgTotal, next expected package).
     static readonly Dictionary<string, (string Id, int Next)> uploads = new();
@@ -51,6 +52,8 @@ static class Server
                 reply = Utf8(Emotion(path, HttpUtility.ParseQueryString(Encoding.UTF8.GetString(body))));
             else if (ctx.Request.HttpMethod == "GET" && path.StartsWith("/packages/") && File.Exists(Path.Combine(DataDir, "packages", Path.GetFileName(path))))
                 reply = File.ReadAllBytes(Path.Combine(DataDir, "packages", Path.GetFileName(path)));
+            else if (ctx.Request.HttpMethod == "GET" && path.StartsWith("/www/") && File.Exists(Path.Combine(WwwDir, Path.GetFileName(path))))
+                reply = File.ReadAllBytes(Path.Combine(WwwDir, Path.GetFileName(path)));
             else
             {
                 status = 404;

@@ -47,6 +47,8 @@ for f in $(grep -o 'src="[^"]*\.\(jpg\|png\|mp4\)"' "$pkg/definition.xml" | sed 
   esac
 done
 (cd "$pkg" && zip -qr -X "$srv/packages/test_package.zip" .)
+# The pages a web task opens, served under /www/.
+rm -rf "$srv/www"; if [ -d "$here/www" ]; then cp -r "$here/www" "$srv/www"; fi
 
 if ! curl -s -o /dev/null http://127.0.0.1:8765/; then
   dotnet build "$here/Server.csproj" -v q -nologo -o "$srv/bin" >"$srv/build.log" 2>&1 || { cat "$srv/build.log"; exit 1; }
