@@ -637,6 +637,7 @@ namespace BelriBex
                 }
 
                 currentElementWithAttributes = new XmlAttributes(dataManager, currentMainXmlElement, currentChildXmlElement);
+                currentTaskOutput = currentElementWithAttributes.GetTaskOutput();
             }
         }
 
