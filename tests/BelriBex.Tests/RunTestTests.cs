@@ -16,8 +16,9 @@ namespace Tests
     public class RunTestTests
     {
         /// <summary>B3: the pages of the downloaded seeded package, written as XmlNavigator has HtmlGenerator
-        /// write them (its own constructor reads MainWindow). The click task is left out through the group's
-        /// task list (DataManager.GetGroupTasks): its target areas are scaled to WPF's screen size.</summary>
+        /// write them (its own constructor reads MainWindow). The click task is left out through a group's
+        /// task list (DataManager.GetGroupTasks): its target areas are scaled to WPF's screen size. Info,
+        /// calibration, test calibration and survey stay without being listed.</summary>
         [Fact]
         public void PagesForEveryScreen()
         {
@@ -32,7 +33,8 @@ namespace Tests
             var doc = new XmlDocument();
             doc.Load(localPath + "definition.xml");
             var elements = Helper.ReadAllXmlElements(doc.DocumentElement, true);
-            var groupTasks = elements.Where(e => e.Name != "clicktask").Select(e => e.GetAttribute("id")).ToList();
+            var groupTasks = elements.Where(e => e.Name.EndsWith("task") && e.Name != "clicktask" && e.Name != "surveytask").Select(e => e.GetAttribute("id")).ToList();
+            int count = elements.Count;
             string cwd = Environment.CurrentDirectory;
             Environment.CurrentDirectory = TestEnv.BinDir; // the program runs in its install folder (HtmlTemplates\)
             elements = new HtmlGenerator(elements, pages, localPath + "results\\", dm.DbData.testerSurveyArgs, dm.User)
@@ -40,6 +42,7 @@ namespace Tests
             Environment.CurrentDirectory = cwd;
 
             // The names XmlNavigator and MainWindow load: a page per main element (info, task intro), one per screen.
+            Assert.Equal(count - 1, elements.Count);
             Assert.Equal("info", elements[2].Name);
             for (int i = 0; i < elements.Count; i++)
             {

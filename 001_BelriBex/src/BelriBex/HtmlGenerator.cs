@@ -89,7 +89,7 @@ namespace BelriBex
                             {
                                 id = elements[j].HasAttribute("id") ? elements[j].GetAttribute("id") : "";
                                 if (!groupTasksList.Contains(id) && (elements[j].Name != "info") && (elements[j].Name != "calibration")
-                                    && (elements[j].Name != "testcalibration") && (elements[j].Name != "survey"))
+                                    && (elements[j].Name != "testcalibration") && (elements[j].Name != "surveytask"))
                                 {
                                     elements.RemoveAt(j);
                                     // Steps back after RemoveAt so the element that moved into
@@ -102,7 +102,7 @@ namespace BelriBex
                     }
                     id = newList[i].HasAttribute("id") ? newList[i].GetAttribute("id") : "";
                     if (!groupTasksList.Contains(id) && (newList[i].Name != "info") && (newList[i].Name != "calibration")
-                        && (newList[i].Name != "testcalibration") && (newList[i].Name != "survey") && (newList[i].Name != "taskgroup"))
+                        && (newList[i].Name != "testcalibration") && (newList[i].Name != "surveytask") && (newList[i].Name != "taskgroup"))
                     {
                         newList.RemoveAt(i);
                         // Same step back as above, for the top-level list.
