@@ -331,6 +331,10 @@ namespace PromoTester
       {
         OpenCVCamera.RecordVideo(this.webCamId, Settings.Default.rec_image_width,
             Settings.Default.rec_image_height, recPath, codecFourccCode);
+        lock (this)
+        {
+          this.recStarted = true;
+        }
       }
       else
       {
@@ -343,6 +347,10 @@ namespace PromoTester
       if (this.isDummyWebCam)
         return;
       OpenCVCamera.StopVideoRecording();
+      lock (this)
+      {
+        this.recStarted = false;
+      }
     }
 
     /// <summary>

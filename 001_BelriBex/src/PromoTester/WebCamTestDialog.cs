@@ -105,7 +105,7 @@ namespace PromoTester
         this.Invoke((Delegate) new WebCamTestDialog.DisposeDialogDelegate(
             this.disposeDialog));
       else
-        this.Dispose();
+        this.Close();
     }
 
     /// <summary>
@@ -166,7 +166,7 @@ namespace PromoTester
       finally
       {
         // When the loop ends without Stop, e.g. on close or error, the stream is closed and the
-        // dialog disposed here. After Stop the dialog stays open.
+        // dialog closed here. After Stop the dialog stays open.
         if (!this.stopClickedSync)
         {
           if (webCamReader != null)
@@ -287,7 +287,7 @@ namespace PromoTester
         if (this.isWebCameraStreamingSync)
         {
           // Closing is cancelled while streaming. stopClicked false lets the worker's finally
-          // close the stream and dispose the form.
+          // close the stream and the form.
           e.Cancel = true;
 
           lock (this)
@@ -295,12 +295,6 @@ namespace PromoTester
             this.isWebCameraStreaming = false;
             this.stopClicked = false;
           }
-        }
-        else
-        {
-          // Nothing is streaming, so the form is disposed directly instead of closed.
-          e.Cancel = true;
-          this.Dispose();
         }
       }
     }
