@@ -3,6 +3,7 @@
 #   ./run.sh test              build, start the stand-ins, run all tests
 #   ./run.sh build             build only
 #   ./run.sh ctc               start Chistach (ctc.exe) in the install folder bin/
+#   ./run.sh promotester       start PromoTester.exe in bin/ (needs a display)
 #   ./run.sh sync ARGS...      start SyncUploader.exe in bin/ with its 5 arguments
 #   ./run.sh task ARGS...      start TaskUploader.exe in bin/ with its 7 arguments
 set -e
@@ -27,6 +28,7 @@ case "$cmd" in
   build) build ;;
   test) build; servers; LD_PRELOAD="$PWD/bin/libwinpaths.so" xvfb-run -a dotnet test Clients.slnx --no-build "$@" ;;
   ctc) build; cd bin; LD_PRELOAD="$PWD/libwinpaths.so" exec mono ctc.exe "$@" ;;
+  promotester) build; servers; cd bin; LD_PRELOAD="$PWD/libwinpaths.so" exec mono PromoTester.exe "$@" ;;
   sync) build; servers; cd bin; LD_PRELOAD="$PWD/libwinpaths.so" exec mono SyncUploader.exe "$@" ;;
   task) build; servers; cd bin; LD_PRELOAD="$PWD/libwinpaths.so" exec mono TaskUploader.exe "$@" ;;
   *) echo "unknown command: $cmd" >&2; exit 2 ;;
