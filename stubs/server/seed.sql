@@ -5,8 +5,9 @@
 INSERT IGNORE INTO aux_test_type (id, type) VALUES (0, 'mixed'), (1, 'watch'), (2, 'click');
 INSERT IGNORE INTO aux_test_status (id, name) VALUES (0, 'new'), (1, 'downloaded'), (2, 'ready to upload'), (3, 'done');
 
-REPLACE INTO tester (username, password, salt, insight_code, aux_user_type_id, panel_link)
-VALUES ('tester1', UPPER(SHA2(CONCAT('tester1pass', 'x7Qp2'), 512)), 'x7Qp2', 'INS-0001', 0, 'http://127.0.0.1:8765/www/panel.html');
+REPLACE INTO tester (username, password, salt, insight_code, aux_user_type_id, panel_link, speedster_link)
+VALUES ('tester1', UPPER(SHA2(CONCAT('tester1pass', 'x7Qp2'), 512)), 'x7Qp2', 'INS-0001', 0, 'http://127.0.0.1:8765/www/panel.html',
+        'http://127.0.0.1:8765/www/panel.html?speedster=1');
 
 REPLACE INTO test (id, name, aux_test_type_id, duration, test_path, version, description, use_web_emoviewer, send_screen_video)
 VALUES (1, 'demo', 0, '5 min', 'packages/test_package.zip', '1.0', 'Demo test of the stand-in', 1, 1);

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class PromoTesterTests
+    public partial class PromoTesterTests
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
@@ -20,11 +20,23 @@ namespace Tests
         static object Settings => typeof(Form1).Assembly.GetType("PromoTester.Properties.Settings").GetProperty("Default").GetValue(null);
         static int FailedLogins(string user) => Convert.ToInt32(TestEnv.Sql("SELECT pt_login_failed_count FROM tester WHERE username = @0", user));
 
-        /// <summary>Runs the dialogs of a test on a thread of their own (Form1 ends its thread's message loops when it closes).</summary>
+        /// <summary>Runs the dialogs of a test on a thread of their own (Form1 ends its thread's message loops when it closes).
+        /// Mono's WindowsFormsSynchronizationContext sends to one static control made on the process's first UI thread:
+        /// the test's thread takes it over.</summary>
         static void OnOwnThread(Action body)
         {
             Exception error = null;
-            var thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    var invokeControl = new Control();
+                    invokeControl.CreateControl();
+                    typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, invokeControl);
+                    body();
+                }
+                catch (Exception e) { error = e; }
+            });
             thread.Start();
             thread.Join();
             if (error != null)

@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using PromoTester;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Downloading, running and finishing a test from Form1's list (jobs R1-R3), run from the install folder.</summary>
+    public partial class PromoTesterTests
+    {
+        /// <summary>Logs the tester in through Form1, answering what comes up while it runs: the welcome and message
+        /// boxes are closed (their texts go to messages), each info screen goes on unless closeAt says to close it.</summary>
+        static Form1 LogInToMainWindow(string user, List<string> messages, Func<InfoMediaDialog, bool> closeAt)
+        {
+            Directory.SetCurrentDirectory(TestEnv.BinDir);
+            var seen = new HashSet<Form>();
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList())
+                {
+                    var next = f is InfoMediaDialog ? (Button)Get(f, "nextButton") : null;
+                    if (next != null && next.Enabled)
+                    {
+                        if (closeAt((InfoMediaDialog)f)) f.Close(); else next.PerformClick();
+                    }
+                    else if (!seen.Add(f)) { }
+                    else if (f is LoginDialog)
+                    {
+                        ((TextBox)Get(f, "userNameTextBox")).Text = user;
+                        ((TextBox)Get(f, "passwordTextBox")).Text = "pass";
+                        Click(f, "loginButton_Click");
+                    }
+                    else if (f is StartupDialog) f.Close();
+                    else if (f.GetType().Name == "MessageBoxForm") { messages.Add((string)Get(f, "msgbox_text")); f.Close(); }
+                }
+            };
+            timer.Start();
+            var form1 = new Form1();
+            form1.Disposed += (s, e) => timer.Dispose();
+            form1.Show();
+            while (seen.All(f => !(f is StartupDialog)))
+                Application.DoEvents();
+            return form1;
+        }
+
+        static void OpenTest(Form1 form1)
+        {
+            ((ListView)Get(form1, "testListView")).Items[0].Selected = true;
+            Click(form1, "testListView_DoubleClick");
+        }
+
+        /// <summary>The tester's test folder holding the seeded package, its definition cut to info, calibration,
+        /// test-calibration and video elements.</summary>
+        static string Unpacked(Form1 form1, (string User, int TestId, string TestName) t)
+        {
+            string zip = Path.Combine(TestEnv.BinDir, "repository", t.User, t.TestName + "_" + t.TestId + ".zip");
+            File.Copy(Path.Combine(TestEnv.RepoRoot, ".run", "server", "packages", "test_package.zip"), zip);
+            form1.UniversalTestReadr.UnzipFile(zip);
+            string definition = Path.Combine(Path.ChangeExtension(zip, null), "definition.xml");
+            XDocument doc = XDocument.Load(definition);
+            doc.Root.Elements().Where(e => e.Name.LocalName.EndsWith("task") && e.Name.LocalName != "videotask").Remove();
+            doc.Save(definition);
+            return Path.GetDirectoryName(definition);
+        }
+
+        static string Cmdline(string proc)
+        {
+            try { return File.ReadAllText(proc + "/cmdline"); } catch { return ""; }
+        }
+
+        static object Row(string column, string user) => TestEnv.Sql("SELECT " + column + " FROM tester_has_test WHERE tester_username = @0", user);
+
+        [Fact]
+        public void R1DownloadsANewTestIntoTheRepository() => OnOwnThread(() =>
+        {
+            var t = TestEnv.NewTester("ptr1", 0);
+            var messages = new List<string>();
+            var form1 = LogInToMainWindow(t.User, messages, d => true);
+            OpenTest(form1);
+            var row = ((ListView)Get(form1, "testListView")).Items[0];
+            form1.Close();
+
+            Assert.Empty(messages);
+            Assert.True(File.Exists(Path.Combine(TestEnv.BinDir, "repository", t.User, t.TestName + "_" + t.TestId, "stimuli", "video1.mp4")));
+            Assert.Equal(1, Row("aux_test_status_id", t.User));
+            Assert.IsType<DateTime>(Row("start_date", t.User));
+            Assert.Equal("downloaded", row.SubItems[1].Text);
+        });
+
+        [Fact]
+        public void R2RunsTheTasksIntoTheRecordingFolder() => OnOwnThread(() =>
+        {
+            var t = TestEnv.NewTester("ptr2", 1);
+            var messages = new List<string>();
+            bool uploaderRan = false;
+            // Left at the last info screen, after the tasks: the run is unfinished and resumes at the video task.
+            var form1 = LogInToMainWindow(t.User, messages, d =>
+            {
+                uploaderRan |= Directory.GetDirectories("/proc").Any(p => Cmdline(p).Contains("SyncUploader.exe") && Cmdline(p).Contains(t.User));
+                return (int)Get(d, "elementIndex") == ((List<System.Xml.XmlElement>)Get(d, "mainElements")).Count - 1;
+            });
+            string results = Path.Combine(Unpacked(form1, t), "recordings", "results");
+            OpenTest(form1);
+            form1.Close();
+
+            Assert.Equal(new[] { "The test was not finished. You can continue it later." }, messages);
+            Assert.True(uploaderRan);
+            foreach (string file in new[] { "img_0.csv", "img_1.jpg", "testcalibration.avi", "video1.csv", "video1_emotions.csv", "video1_out.avi" })
+                Assert.True(new FileInfo(Path.Combine(results, file)).Length > 0, file);
+            Assert.Contains("VIDEOTASK: video", File.ReadAllText(Path.Combine(results, "sequence.log")));
+            Assert.Equal(1, Row("attempt_count", t.User));
+            Assert.Equal("video", Row("current_task", t.User));
+        });
+
+        [Fact]
+        public void R3FinishesTheTestOnceAllTasksRan() => OnOwnThread(() =>
+        {
+            var t = TestEnv.NewTester("ptr3", 1);
+            TestEnv.Sql("UPDATE tester_has_test SET current_task = 'video' WHERE tester_username = @0", t.User);
+            TestEnv.Sql("UPDATE tester SET panel_link = 'http://127.0.0.1:8765/www/panel.html' WHERE username = @0", t.User);
+            TestEnv.Sql("INSERT INTO tester_has_stimuli (tester_username, stimuli_id, ordinal_no) VALUES (@0, 31, 5)", t.User);
+            // The browser the panel link goes to: a stand-in that writes down what it was given.
+            string browserDir = TestEnv.NewDir("ptbrowser");
+            File.WriteAllText(Path.Combine(browserDir, "chrome"), "#!/bin/sh\necho \"$@\" > \"" + browserDir + "/opened\"\n");
+            Process.Start("chmod", "+x \"" + Path.Combine(browserDir, "chrome") + "\"").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", browserDir + ":" + Environment.GetEnvironmentVariable("PATH"));
+            string stimuliIdsFile = Path.Combine(TestEnv.BinDir, "stimuliIds_" + t.TestId + ".bin");
+            var messages = new List<string>();
+            bool closeRun = true;
+            var form1 = LogInToMainWindow(t.User, messages, d => closeRun);
+            Unpacked(form1, t);
+
+            // Closed at the info screen after the video task: partial results, status unchanged.
+            OpenTest(form1);
+            Assert.True(File.Exists(stimuliIdsFile));
+            Assert.Equal(1, Row("aux_test_status_id", t.User));
+            Assert.Equal("results/" + DateTime.Now.ToString("yyyy/MM") + "/" + t.User + "/" + t.TestName + "_" + t.TestId + "/", Row("results_path", t.User));
+
+            closeRun = false;
+            OpenTest(form1);
+            Assert.False(File.Exists(stimuliIdsFile));
+            Assert.Equal(3, Row("aux_test_status_id", t.User));
+            Assert.IsType<DateTime>(Row("end_date", t.User));
+            Assert.Equal(1, TestEnv.Sql("SELECT total_tests_done FROM tester WHERE username = @0", t.User));
+            Assert.Equal(0, TestEnv.Sql("SELECT ordinal_no FROM tester_has_stimuli WHERE tester_username = @0", t.User));
+            Assert.EndsWith(t.TestName + "_" + t.TestId + "/video1.csv", (string)TestEnv.Sql("SELECT stimuli_results_path FROM tester_has_stimuli WHERE tester_username = @0", t.User));
+            Assert.Equal(1L, TestEnv.Sql("SELECT COUNT(*) FROM completed_testers WHERE tester_id = @0 AND test_id = @1", t.User, t.TestId));
+            Assert.Equal("http://127.0.0.1:8765/www/panel.html?pt_user=" + t.User, File.ReadAllText(Path.Combine(browserDir, "opened")).Trim());
+
+            OpenTest(form1);
+            TestEnv.Sql("UPDATE tester_has_test SET deadline = DATE_SUB(NOW(), INTERVAL 1 DAY) WHERE tester_username = @0", t.User);
+            OpenTest(form1);
+            form1.Close();
+            Assert.Equal(new[] { "The test was not finished. You can continue it later.", "Thank you! You have completed this test.",
+                "Thank you! You have completed this test.", "The deadline of this test has passed." }, messages);
+        });
+    }
+}
