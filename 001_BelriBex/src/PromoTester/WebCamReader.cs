@@ -298,9 +298,17 @@ namespace PromoTester
         Bitmap shot;
         lock (this)
         {
-          // The lock covers only reading the pointer. The bitmap shares the frame buffer and is
-          // not a copy.
-          shot = new Bitmap(width, heigh, width * 3, PixelFormat.Format24bppRgb, this.currentImagePtr);
+          // The frame is copied into a bitmap of its own: libgdiplus (Mono) draws nothing of a
+          // 24 bpp bitmap that wraps an outside buffer.
+          shot = new Bitmap(width, heigh, PixelFormat.Format24bppRgb);
+          BitmapData data = shot.LockBits(new Rectangle(0, 0, width, heigh), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+          byte[] row = new byte[width * 3];
+          for (int y = 0; y < heigh; y++)
+          {
+            Marshal.Copy(this.currentImagePtr + y * width * 3, row, 0, row.Length);
+            Marshal.Copy(row, 0, data.Scan0 + y * data.Stride, row.Length);
+          }
+          shot.UnlockBits(data);
         }
         return shot;
       }
