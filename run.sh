@@ -26,7 +26,9 @@ servers() {
 cmd="${1:-test}"; shift || true
 case "$cmd" in
   build) build ;;
-  test) build; servers; LD_PRELOAD="$PWD/bin/libwinpaths.so" xvfb-run -a dotnet test Clients.slnx --no-build "$@" ;;
+  # -m:1: one test project at a time; under Mono a process that ends while Chistach or
+  # SyncUploader reads the process list stops their wait with an error
+  test) build; servers; LD_PRELOAD="$PWD/bin/libwinpaths.so" xvfb-run -a dotnet test Clients.slnx --no-build -m:1 "$@" ;;
   ctc) build; cd bin; LD_PRELOAD="$PWD/libwinpaths.so" exec mono ctc.exe "$@" ;;
   promotester) build; servers; cd bin; LD_PRELOAD="$PWD/libwinpaths.so" exec mono PromoTester.exe "$@" ;;
   sync) build; servers; cd bin; LD_PRELOAD="$PWD/libwinpaths.so" exec mono SyncUploader.exe "$@" ;;

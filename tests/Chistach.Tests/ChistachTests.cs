@@ -1,5 +1,4 @@
 using System.IO;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
@@ -20,21 +19,17 @@ namespace Tests
         [Fact]
         public void CleansUpAfterSession()
         {
-            var uninstall = Task.Run(() => Session(" true\n", true));
-            var keep = Task.Run(() => Session("false", true));
-            var noUninstaller = Task.Run(() => Session("true", false));
-
-            string dir = uninstall.Result;
+            string dir = Session(" true\n", true);
             Assert.False(File.Exists(Path.Combine(dir, "inSightSettings.ini")));
             for (int i = 0; i < 50 && !File.Exists(Path.Combine(dir, "unins000.log")); i++)
                 System.Threading.Thread.Sleep(100);
             Assert.Contains("/VERYSILENT /NORESTART", File.ReadAllText(Path.Combine(dir, "unins000.log")));
 
-            dir = keep.Result;
+            dir = Session("false", true);
             Assert.False(File.Exists(Path.Combine(dir, "inSightSettings.ini")));
             Assert.False(File.Exists(Path.Combine(dir, "unins000.log")));
 
-            dir = noUninstaller.Result;
+            dir = Session("true", false);
             Assert.False(File.Exists(Path.Combine(dir, "inSightSettings.ini")));
             Assert.Contains("Can't uninstall", File.ReadAllText(Path.Combine(dir, "AppErrorLog.log")));
         }
