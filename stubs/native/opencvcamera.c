@@ -17,7 +17,7 @@
 
 extern char **environ;
 
-typedef struct { FILE *pipe; pid_t pid; int w, h; unsigned char *frame; } writer;
+typedef struct { FILE *pipe; pid_t pid; int w, h; } writer;
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static int opened, width, height, writing;
@@ -68,8 +68,6 @@ static void openWriter(writer *wr, int w, int h, const char *path)
                      "-s", size, "-r", "25", "-i", "-", "-c:v", "mpeg4", "-q:v", "5", file, NULL };
     wr->w = w;
     wr->h = h;
-    wr->frame = malloc((size_t)w * h * 3);
-    memset(wr->frame, GREY, (size_t)w * h * 3);
     wr->pid = runFfmpeg(args, &wr->pipe);
 }
 
@@ -84,7 +82,6 @@ static void closeWriter(writer *wr)
         fclose(wr->pipe);
         waitFfmpeg(wr->pid);
     }
-    free(wr->frame);
     memset(wr, 0, sizeof *wr);
 }
 

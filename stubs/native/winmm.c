@@ -92,8 +92,3 @@ int mciSendString(const char *command, char *ret, int retLen, void *hwnd)
     }
     return MCIERR_UNRECOGNIZED_COMMAND;
 }
-
-int mciSendStringA(const char *command, char *ret, int retLen, void *hwnd)
-{
-    return mciSendString(command, ret, retLen, hwnd);
-}

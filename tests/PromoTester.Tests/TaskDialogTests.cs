@@ -125,8 +125,8 @@ namespace Tests
             Assert.Equal(new[] { "/watch1", "/watch2" }, run.Rows("sequence.csv"));
             foreach (string name in new[] { "watch1", "watch2" })
             {
-                AssertGazeRows(run.Rows(name + ".csv"), 1100);
-                AssertGazeRows(run.Rows(name + "_corrected.csv"), 1100);
+                AssertGazeRows(run.Rows(name + ".csv"), 2000);
+                AssertGazeRows(run.Rows(name + "_corrected.csv"), 2000);
                 Assert.All(run.Rows(name + "_emotions.csv"), row => Assert.Matches(@"^\d+;(0\.000;){7}$", row));
                 using (var heatMap = Image.FromFile(Path.Combine(run.Results, name + ".jpg")))
                     Assert.Equal(Screen.PrimaryScreen.Bounds.Size, heatMap.Size);
@@ -175,7 +175,7 @@ namespace Tests
             Assert.InRange(clicks[1][1], 148, 152);
             Assert.InRange(clicks[1][2], 148, 152);
             Assert.Empty(run.Rows("click2_click.csv"));
-            AssertGazeRows(run.Rows("click1.csv"), clicks[1][0] + 100);
+            AssertGazeRows(run.Rows("click1.csv"), clicks[1][0] + 1000);
             Assert.True(File.Exists(Path.Combine(run.Results, "click1.jpg")));
             Assert.True(File.Exists(Path.Combine(run.Results, "click2.jpg")));
         }

@@ -105,7 +105,7 @@ namespace PromoTester
                 {
                     return;
                 }
-                Point clickPoint = scaleGaze(e.Location, this.currentImage.Width, this.currentImage.Height, this.pictureBox1.Width, this.pictureBox1.Height);
+                Point clickPoint = VideoMediaDialog.scaleGaze(e.Location, this.currentImage.Width, this.currentImage.Height, this.pictureBox1.Width, this.pictureBox1.Height);
                 File.AppendAllText(this.csvClickFilePath, ((int)DateTime.Now.Subtract(this.stimuliStartTime).TotalMilliseconds).ToString() + ";" + clickPoint.X.ToString() + ";" + clickPoint.Y.ToString() + Environment.NewLine);
                 foreach (XmlElement target in this.targetElements)
                 {

@@ -124,32 +124,6 @@ namespace PromoTester
         }
 
         /// <summary>
-        /// Maps gaze (screen) coordinates to the displayed image, letterboxed as the picture box zooms it
-        /// </summary>
-        protected Point scaleGaze(Point inPoint, int imageW, int imageH, int picBoxW, int picBoxH)
-        {
-            Point ret_point = Point.Empty;
-
-            double viewRatio = (double)picBoxH / imageH;
-            double viewRatio2 = (double)picBoxW / imageW;
-
-            int space_height = (int)((picBoxH - imageH * (viewRatio2)) / 2);
-            int space_width = (int)((picBoxW - imageW * (viewRatio)) / 2);
-
-            if (viewRatio2 < viewRatio)
-            {
-                ret_point.X = (int)(inPoint.X / (viewRatio2));
-                ret_point.Y = (int)((inPoint.Y - space_height) / (viewRatio2));
-            }
-            else
-            {
-                ret_point.X = (int)((inPoint.X - space_width) / (viewRatio));
-                ret_point.Y = (int)(inPoint.Y / (viewRatio));
-            }
-            return ret_point;
-        }
-
-        /// <summary>
         /// The screen element this task shows
         /// </summary>
         protected virtual string screenElementName
@@ -313,8 +287,8 @@ namespace PromoTester
                                 if (this._eyeGaze == 1)
                                 {
                                     TesterAlgo.addPointToHeatMap(gaze_x, gaze_y);
-                                    Point pointForCsv = scaleGaze(new Point(gaze_x, gaze_y), image.Width, image.Height, this.screenWidth, this.screenHeight);
-                                    Point pointCorrectedForCsv = scaleGaze(new Point(corrected_x, corrected_y), image.Width, image.Height, this.screenWidth, this.screenHeight);
+                                    Point pointForCsv = VideoMediaDialog.scaleGaze(new Point(gaze_x, gaze_y), image.Width, image.Height, this.screenWidth, this.screenHeight);
+                                    Point pointCorrectedForCsv = VideoMediaDialog.scaleGaze(new Point(corrected_x, corrected_y), image.Width, image.Height, this.screenWidth, this.screenHeight);
                                     File.AppendAllText(this.csvFilePath, timestamp.ToString() + ";" + pointForCsv.X.ToString() + ";" + pointForCsv.Y.ToString() + Environment.NewLine);
                                     File.AppendAllText(this.csvCorrectedFilePath, timestamp.ToString() + ";" + pointCorrectedForCsv.X.ToString() + ";" + pointCorrectedForCsv.Y.ToString() + Environment.NewLine);
                                 }

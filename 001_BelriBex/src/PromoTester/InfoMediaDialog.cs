@@ -67,7 +67,7 @@ namespace PromoTester
             {
                 definition.Load(definitionStream);
             }
-            this.mainElements = this.readXmlElements(definition.DocumentElement);
+            this.mainElements = VideoMediaDialog.readXmlElements(definition.DocumentElement);
             this.elementIndex = this.mainElements.FindIndex(element => (startTaskName != null) && (startTaskName.Length > 0) && (element.GetAttribute("output") == startTaskName));
             if (this.elementIndex < 0)
             {
@@ -78,19 +78,6 @@ namespace PromoTester
         public void addStimuliId(int stimuliId)
         {
             this.allStimuliIds.Add(stimuliId);
-        }
-
-        private List<XmlElement> readXmlElements(XmlNode root)
-        {
-            List<XmlElement> xes = new List<XmlElement>();
-            foreach (XmlNode node in root.ChildNodes)
-            {
-                if (node.NodeType == XmlNodeType.Element)
-                {
-                    xes.Add((XmlElement)node);
-                }
-            }
-            return xes;
         }
 
         /// <summary>
@@ -156,7 +143,7 @@ namespace PromoTester
         private bool runTask(XmlElement taskElement)
         {
             string output = taskElement.GetAttribute("output");
-            List<XmlElement> screens = this.readXmlElements(taskElement);
+            List<XmlElement> screens = VideoMediaDialog.readXmlElements(taskElement);
             Rectangle screen = Screen.PrimaryScreen.Bounds;
             bool recordVideo = this.isSet(taskElement, "record_video");
             bool recordAudio = this.isSet(taskElement, "record_audio");

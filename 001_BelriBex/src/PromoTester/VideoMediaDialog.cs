@@ -404,7 +404,7 @@ namespace PromoTester
         /// <param name="picBoxW">Displayed image width</param>
         /// <param name="picBoxH">Displayed image height</param>
         /// <returns>Gaze coordinates mapped to displayed image</returns>
-        Point scaleGaze(Point inPoint, int imageW, int imageH, int picBoxW, int picBoxH)
+        internal static Point scaleGaze(Point inPoint, int imageW, int imageH, int picBoxW, int picBoxH)
         {
             // Gaze arrives in screen coordinates, with the video letterboxed to fit the screen,
             // and is mapped back to video pixels. For a 1280x720 video on a 1920x1200 screen,
@@ -439,7 +439,7 @@ namespace PromoTester
         /// </summary>
         /// <param name="root">XmlNode</param>
         /// <returns>List of XmlElement from XmlNode childrens</returns>
-        List<XmlElement> readXmlElements(XmlNode root)
+        internal static List<XmlElement> readXmlElements(XmlNode root)
         {
             List<XmlElement> xes = new List<XmlElement>();
 
