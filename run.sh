@@ -9,8 +9,10 @@
 set -e
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-# the native stand-ins are in bin/; libwinpaths.so turns the code's `\` paths into `/` (see README)
+# the native stand-ins are in bin/, mapped by bin/mono.config (stubs/native/Makefile); libwinpaths.so
+# turns the code's `\` paths into `/` (see README)
 export LD_LIBRARY_PATH="$PWD/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export MONO_CONFIG="$PWD/bin/mono.config"
 
 build() {
   if [ -f stubs/native/Makefile ]; then make -s -C stubs/native; fi

@@ -1,6 +1,6 @@
 /* Stand-in for the camera library opencvCamera\OpenCVCameradll.dll (a device): one stand-in camera
- * giving plain grey frames at 25 fps; recordings and repackVideo hand the frames on to Debian's
- * ffmpeg, which writes real video files. */
+ * giving plain grey frames at 25 fps; recordings, the screen writer and repackVideo hand on to
+ * Debian's ffmpeg, which writes real video files. */
 #define _GNU_SOURCE
 #include <fcntl.h>
 #include <pthread.h>
@@ -23,7 +23,9 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static int opened, width, height, writing;
 static unsigned char *frame;
 static struct timespec last;
-static writer rec, face;
+static writer rec, face, screen;
+static int screenW, screenH, screenVideoW;
+static char screenPath[4096];
 
 static void unixPath(char *dst, const char *src)
 {
@@ -83,6 +85,28 @@ static void closeWriter(writer *wr)
         waitFfmpeg(wr->pid);
     }
     memset(wr, 0, sizeof *wr);
+}
+
+/* The screen writer: ffmpeg records the X display ($DISPLAY; plain grey without one), scaled to the
+ * video width, into the path InitializeScreenVideoWriter was given. Started once per writer. */
+static void startScreen(void)
+{
+    char size[32], grey[64], scale[64], *display = getenv("DISPLAY");
+    if (!screenPath[0] || screen.pipe) return;
+    snprintf(size, sizeof size, "%dx%d", screenW, screenH);
+    snprintf(grey, sizeof grey, "color=c=gray:s=%s:r=25", size);
+    snprintf(scale, sizeof scale, "scale=%d:-2", screenVideoW);
+    char *args[] = { "ffmpeg", "-loglevel", "error", "-y", "-f", display ? "x11grab" : "lavfi", "-framerate", "25",
+                     "-i", display ? display : grey, "-vf", scale, "-c:v", "mpeg4", "-q:v", "5", screenPath, NULL };
+    screen.pid = runFfmpeg(args, &screen.pipe);
+}
+
+/* "q" on its input ends ffmpeg, which then finishes the file. */
+static void stopScreen(void)
+{
+    if (screen.pipe) fputs("q", screen.pipe);
+    closeWriter(&screen);
+    screenPath[0] = 0;
 }
 
 int FindVideoInputandList(char *names)
@@ -165,6 +189,7 @@ void StopVideoRecording(void)
     writing = 0;
     closeWriter(&rec);
     closeWriter(&face);
+    stopScreen();
     pthread_mutex_unlock(&lock);
 }
 
@@ -186,11 +211,16 @@ int InitializeFaceVideoWriter(int w, int h, const char *path, int fourcc)
     return face.pipe ? 0 : 1;
 }
 
-/* The screen itself is recorded by the program's Recorder.ScreenRecord into the same file, so the
- * stand-in writes nothing here. */
-int InitializeScreenVideoWriter(int screenW, int screenH, int videoW, const char *path, int fourcc)
+int InitializeScreenVideoWriter(int screenWidth, int screenHeight, int videoW, const char *path, int fourcc)
 {
-    (void)screenW; (void)screenH; (void)videoW; (void)path; (void)fourcc;
+    (void)fourcc;
+    pthread_mutex_lock(&lock);
+    stopScreen();
+    screenW = screenWidth;
+    screenH = screenHeight;
+    screenVideoW = videoW;
+    unixPath(screenPath, path);
+    pthread_mutex_unlock(&lock);
     return 0;
 }
 
@@ -198,6 +228,7 @@ void StartWritingFramesToVideoWriters(void)
 {
     pthread_mutex_lock(&lock);
     writing = 1;
+    startScreen();
     pthread_mutex_unlock(&lock);
 }
 

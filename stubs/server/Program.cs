@@ -1,5 +1,5 @@
-// Stand-in for the product's backend (not in this repository), written from the clients' calls
-// (gaps/Backend.md): SQL gateway, up/download protocol, completed list, emotion endpoints.
+// Stand-in for the product's backend (not in this repository), written from the clients' calls:
+// SQL gateway, up/download protocol, completed list, emotion endpoints.
 // HTTP on SERVER_PREFIX, MariaDB through DB_CONN, files under DATA_DIR (see start.sh).
 using System.Collections.Specialized;
 using System.Net;

@@ -1,5 +1,5 @@
 -- Stand-in for the product's backend (not in this repository): the database schema the
--- clients' SQL implies (gaps/Backend.md section 2), plus two tables of the stand-in's own
+-- clients' SQL implies (the tables and columns their queries name), plus two tables of the stand-in's own
 -- (completed_testers, emotion_posts) that record what the clients post to it.
 CREATE TABLE IF NOT EXISTS tester (
   username VARCHAR(100) NOT NULL PRIMARY KEY,

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml;
 using BelriBex;
 using Xunit;
@@ -65,6 +67,27 @@ namespace Tests
                     Assert.True(File.Exists(m.Groups[1].Value), m.Value);
                 foreach (Match m in Regex.Matches(html, "src=\"\\.\\./([^\"]+)\""))
                     Assert.True(File.Exists(localPath + m.Groups[1].Value), m.Value);
+            }
+        }
+
+        /// <summary>B3: a watch task's screen recording, its writer initialised in the camera library as
+        /// XmlAttributes.StartRecordings does, then started and stopped through Recorder, leaves a playable video.</summary>
+        [Fact]
+        public void ScreenRecordedThroughTheCameraLibrary()
+        {
+            string dir = TestEnv.NewDir("bxscreen");
+            Assert.Equal(0, OpenCVCamera.InitializeScreenVideoWriter(1280, 720, XmlAttributes.videoWidth, dir + "\\watch.mp4", Helper.GetCodecFourccCode()));
+            var recorder = new Recorder(0);
+            recorder.ScreenRecord(dir + "\\watch.mp4");
+            Thread.Sleep(2000);
+            recorder.StopScreenRecord();
+
+            var psi = new ProcessStartInfo("ffprobe", "-v error -show_entries format=duration -of csv=p=0 \"" + dir + "/watch.mp4\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process ffprobe = Process.Start(psi))
+            {
+                string duration = ffprobe.StandardOutput.ReadToEnd().Trim();
+                ffprobe.WaitForExit();
+                Assert.True(double.Parse(duration, System.Globalization.CultureInfo.InvariantCulture) > 1, duration);
             }
         }
 

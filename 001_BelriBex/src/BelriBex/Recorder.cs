@@ -1,6 +1,5 @@
 using Accord.Video.FFMPEG;
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -9,10 +8,9 @@ using System.Threading;
 namespace BelriBex
 {
     /// <summary>
-    /// Recordings of one screen: the face video through the camera library (its writer is
-    /// initialised by XmlAttributes), the face video from a WebCam through ffmpeg, the sound to a
-    /// WAV file (winmm) and the screen to an MP4 file (ffmpeg). The no-camera recorder records
-    /// nothing.
+    /// Recordings of one screen: the face and the screen video through the camera library (its
+    /// writers are initialised by XmlAttributes), the face video from a WebCam through ffmpeg and
+    /// the sound to a WAV file (winmm). The no-camera recorder records nothing.
     /// </summary>
     public class Recorder
     {
@@ -27,7 +25,7 @@ namespace BelriBex
         private bool audioRecStarted;
         private string audioFilePath = "";
 
-        private Process screenRecProcess;
+        private bool screenRecStarted;
 
         [DllImport("winmm.dll")]
         private static extern int mciSendString(string command, StringBuilder returnValue, int returnLength, IntPtr winHandle);
@@ -138,45 +136,35 @@ namespace BelriBex
         }
 
         /// <summary>
-        /// Records the screen (the X display) with ffmpeg until StopScreenRecord.
+        /// Starts the camera library's screen writer that XmlAttributes initialised for mp4FilePath.
         /// </summary>
         public void ScreenRecord(string mp4FilePath)
         {
-            if (isDummyRecorder || screenRecProcess != null)
+            if (isDummyRecorder)
             {
                 return;
             }
-            string display = Environment.GetEnvironmentVariable("DISPLAY") ?? ":0";
-            screenRecProcess = new Process();
-            screenRecProcess.StartInfo.FileName = "ffmpeg";
-            screenRecProcess.StartInfo.Arguments = "-loglevel error -y -f x11grab -framerate 15 -i " + display + " -pix_fmt yuv420p \"" + mp4FilePath.Replace('\\', '/') + "\"";
-            screenRecProcess.StartInfo.UseShellExecute = false;
-            screenRecProcess.StartInfo.RedirectStandardInput = true;
-            screenRecProcess.StartInfo.CreateNoWindow = true;
-            screenRecProcess.Start();
+            lock (this)
+            {
+                OpenCVCamera.StartWritingFramesToVideoWriters();
+                screenRecStarted = true;
+            }
         }
 
         public void StopScreenRecord()
         {
-            if (isDummyRecorder || screenRecProcess == null)
+            if (isDummyRecorder)
             {
                 return;
             }
-            try
+            lock (this)
             {
-                // "q" ends ffmpeg cleanly, so the MP4 is finished.
-                screenRecProcess.StandardInput.Write("q");
-                screenRecProcess.StandardInput.Close();
-                if (!screenRecProcess.WaitForExit(10000))
+                if (screenRecStarted)
                 {
-                    screenRecProcess.Kill();
+                    OpenCVCamera.StopVideoRecording();
+                    screenRecStarted = false;
                 }
             }
-            catch (InvalidOperationException)
-            {
-            }
-            screenRecProcess.Dispose();
-            screenRecProcess = null;
         }
     }
 }
