@@ -26,3 +26,15 @@ VALUES (1, 11, 'watch'), (1, 12, 'watch'), (1, 21, 'click'), (1, 22, 'click'), (
 DELETE FROM tester_has_stimuli WHERE tester_username = 'tester1';
 INSERT INTO tester_has_stimuli (tester_username, stimuli_id)
 VALUES ('tester1', 11), ('tester1', 12), ('tester1', 21), ('tester1', 22), ('tester1', 31), ('tester1', 41);
+
+-- A second tester (tester2 / "tester2pass") with the same test, in group 1: only the watch task
+-- (id 10) and its second screen (stimulus 12) run for them; info and calibration always do.
+REPLACE INTO tester (username, password, salt, insight_code, aux_user_type_id)
+VALUES ('tester2', UPPER(SHA2(CONCAT('tester2pass', 'k3Vb9'), 512)), 'k3Vb9', 'INS-0002', 0);
+REPLACE INTO `group` (id) VALUES (1);
+DELETE FROM group_has_task WHERE group_id = 1;
+INSERT INTO group_has_task (group_id, task_name) VALUES (1, '10');
+DELETE FROM group_has_stimuli WHERE group_id = 1;
+INSERT INTO group_has_stimuli (group_id, stimuli_id) VALUES (1, 12);
+REPLACE INTO tester_has_test (tester_username, test_id, aux_test_status_id, deadline, attempt_count, current_task, group_id)
+VALUES ('tester2', 1, 0, DATE_ADD(NOW(), INTERVAL 1 YEAR), 0, '', 1);

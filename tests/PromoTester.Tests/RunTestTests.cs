@@ -56,7 +56,7 @@ namespace Tests
         }
 
         /// <summary>The tester's test folder holding the seeded package, its definition cut to info, calibration,
-        /// test-calibration and video elements.</summary>
+        /// test-calibration, watch and video elements.</summary>
         static string Unpacked(Form1 form1, (string User, int TestId, string TestName) t)
         {
             string zip = Path.Combine(TestEnv.BinDir, "repository", t.User, t.TestName + "_" + t.TestId + ".zip");
@@ -64,7 +64,7 @@ namespace Tests
             form1.UniversalTestReadr.UnzipFile(zip);
             string definition = Path.Combine(Path.ChangeExtension(zip, null), "definition.xml");
             XDocument doc = XDocument.Load(definition);
-            doc.Root.Elements().Where(e => e.Name.LocalName.EndsWith("task") && e.Name.LocalName != "videotask").Remove();
+            doc.Root.Elements().Where(e => e.Name.LocalName.EndsWith("task") && e.Name.LocalName != "videotask" && e.Name.LocalName != "watchtask").Remove();
             doc.Save(definition);
             return Path.GetDirectoryName(definition);
         }
@@ -73,6 +73,8 @@ namespace Tests
         {
             try { return File.ReadAllText(proc + "/cmdline"); } catch { return ""; }
         }
+
+        static bool AtLastScreen(InfoMediaDialog d) => (int)Get(d, "elementIndex") == ((List<System.Xml.XmlElement>)Get(d, "mainElements")).Count - 1;
 
         static object Row(string column, string user) => TestEnv.Sql("SELECT " + column + " FROM tester_has_test WHERE tester_username = @0", user);
 
@@ -94,7 +96,7 @@ namespace Tests
         });
 
         [Fact]
-        public void R2RunsTheTasksIntoTheRecordingFolder() => OnOwnThread(() =>
+        public void R2RunsEachTaskIntoAFolderOfItsOwn() => OnOwnThread(() =>
         {
             var t = TestEnv.NewTester("ptr2", 1);
             var messages = new List<string>();
@@ -103,26 +105,50 @@ namespace Tests
             var form1 = LogInToMainWindow(t.User, messages, d =>
             {
                 uploaderRan |= Directory.GetDirectories("/proc").Any(p => Cmdline(p).Contains("SyncUploader.exe") && Cmdline(p).Contains(t.User));
-                return (int)Get(d, "elementIndex") == ((List<System.Xml.XmlElement>)Get(d, "mainElements")).Count - 1;
+                return AtLastScreen(d);
             });
-            string results = Path.Combine(Unpacked(form1, t), "recordings", "results");
+            string recordings = Path.Combine(Unpacked(form1, t), "recordings");
             OpenTest(form1);
             form1.Close();
 
             Assert.Equal(new[] { "The test was not finished. You can continue it later." }, messages);
             Assert.True(uploaderRan);
-            foreach (string file in new[] { "img_0.csv", "img_1.jpg", "testcalibration.avi", "video1.csv", "video1_emotions.csv", "video1_out.avi" })
-                Assert.True(new FileInfo(Path.Combine(results, file)).Length > 0, file);
-            Assert.Contains("VIDEOTASK: video", File.ReadAllText(Path.Combine(results, "sequence.log")));
+            foreach (string file in new[] { "testcalibration/img_0.csv", "testcalibration/testcalibration.avi", "watch/watch1.csv", "watch/watch2.jpg",
+                "video/video1.csv", "video/video1_emotions.csv", "video/video1_out.avi" })
+                Assert.True(new FileInfo(Path.Combine(recordings, file)).Length > 0, file);
+            // The video task empties its repackVideo.info when it starts: the watch task's lines stay in their folder.
+            Assert.Equal(new[] { "watch1", "watch2" }, File.ReadAllLines(Path.Combine(recordings, "watch", "repackVideo.info")).Select(l => l.Split(';')[0]));
+            Assert.Equal(new[] { "video1" }, File.ReadAllLines(Path.Combine(recordings, "video", "repackVideo.info")).Select(l => l.Split(';')[0]));
+            Assert.Contains("VIDEOTASK: video", File.ReadAllText(Path.Combine(recordings, "sequence.log")));
             Assert.Equal(1, Row("attempt_count", t.User));
             Assert.Equal("video", Row("current_task", t.User));
+        });
+
+        /// <summary>A tester whose group holds the watch task and one of its screens runs only that screen; the video task,
+        /// outside the group, is left out; info, calibration and test calibration stay.</summary>
+        [Fact]
+        public void GroupRunsOnlyItsTasksAndScreens() => OnOwnThread(() =>
+        {
+            var t = TestEnv.NewTester("ptgrp", 1);
+            int group = Convert.ToInt32(TestEnv.Sql("INSERT INTO `group` (id) SELECT COALESCE(MAX(id), 0) + 1 FROM `group`; SELECT MAX(id) FROM `group`"));
+            TestEnv.Sql("INSERT INTO group_has_task (group_id, task_name) VALUES (@0, '10'); INSERT INTO group_has_stimuli (group_id, stimuli_id) VALUES (@0, 12); " +
+                "UPDATE tester_has_test SET group_id = @0 WHERE tester_username = @1", group, t.User);
+            var messages = new List<string>();
+            var form1 = LogInToMainWindow(t.User, messages, d => false);
+            string recordings = Path.Combine(Unpacked(form1, t), "recordings");
+            OpenTest(form1);
+            form1.Close();
+
+            Assert.Equal(new[] { "Thank you! You have completed this test." }, messages);
+            Assert.Equal(new[] { "/watch2" }, File.ReadAllLines(Path.Combine(recordings, "sequence.csv")));
+            Assert.Equal(new[] { "calibration", "testcalibration", "watch" }, Directory.GetDirectories(recordings).Select(Path.GetFileName).OrderBy(n => n));
         });
 
         [Fact]
         public void R3FinishesTheTestOnceAllTasksRan() => OnOwnThread(() =>
         {
             var t = TestEnv.NewTester("ptr3", 1);
-            TestEnv.Sql("UPDATE tester_has_test SET current_task = 'video' WHERE tester_username = @0", t.User);
+            TestEnv.Sql("UPDATE test SET send_screen_video = 0 WHERE id = @0", t.TestId);
             TestEnv.Sql("UPDATE tester SET panel_link = 'http://127.0.0.1:8765/www/panel.html' WHERE username = @0", t.User);
             TestEnv.Sql("INSERT INTO tester_has_stimuli (tester_username, stimuli_id, ordinal_no) VALUES (@0, 31, 5)", t.User);
             // The browser the panel link goes to: a stand-in that writes down what it was given.
@@ -133,10 +159,10 @@ namespace Tests
             string stimuliIdsFile = Path.Combine(TestEnv.BinDir, "stimuliIds_" + t.TestId + ".bin");
             var messages = new List<string>();
             bool closeRun = true;
-            var form1 = LogInToMainWindow(t.User, messages, d => closeRun);
+            var form1 = LogInToMainWindow(t.User, messages, d => closeRun && AtLastScreen(d));
             Unpacked(form1, t);
 
-            // Closed at the info screen after the video task: partial results, status unchanged.
+            // Closed at the last info screen: partial results, status unchanged; the finishing run resumes at the video task.
             OpenTest(form1);
             Assert.True(File.Exists(stimuliIdsFile));
             Assert.Equal(1, Row("aux_test_status_id", t.User));
@@ -152,6 +178,18 @@ namespace Tests
             Assert.EndsWith(t.TestName + "_" + t.TestId + "/video1.csv", (string)TestEnv.Sql("SELECT stimuli_results_path FROM tester_has_stimuli WHERE tester_username = @0", t.User));
             Assert.Equal(1L, TestEnv.Sql("SELECT COUNT(*) FROM completed_testers WHERE tester_id = @0 AND test_id = @1", t.User, t.TestId));
             Assert.Equal("http://127.0.0.1:8765/www/panel.html?pt_user=" + t.User, File.ReadAllText(Path.Combine(browserDir, "opened")).Trim());
+
+            // Each task's files reach the server through a TaskUploader of its own, given the test's face and screen flags;
+            // the test calibration goes as a zip, the watch task's sound as MP3.
+            string server = Path.Combine(TestEnv.ServerResults, DateTime.Now.ToString("yyyy"), DateTime.Now.ToString("MM"), t.User, t.TestName + "_" + t.TestId);
+            string[] uploaded = { "testcalibration.zip", "watch1.csv", "watch2.jpg", "watch1_audio.mp3", "video1.csv", "video1_emotions.csv", "video1_out.avi" };
+            for (int i = 0; i < 120 && !uploaded.All(f => File.Exists(Path.Combine(server, f))); i++)
+                System.Threading.Thread.Sleep(500);
+            Assert.All(uploaded, f => Assert.True(File.Exists(Path.Combine(server, f)), f));
+            var started = File.ReadAllLines(Path.Combine(TestEnv.BinDir, "taskUploader_info.log"))
+                .Where(l => l.StartsWith("FOLDER: ") && l.Contains(t.TestName + "_" + t.TestId)).Select(l => l.Substring(l.LastIndexOf('\\') + 1));
+            Assert.Contains("testcalibration ZIP AND UPLOAD: 1 Send face video: 1 Send screen video: 0", started);
+            Assert.Contains("watch ZIP AND UPLOAD: 0 Send face video: 1 Send screen video: 0", started);
 
             OpenTest(form1);
             TestEnv.Sql("UPDATE tester_has_test SET deadline = DATE_SUB(NOW(), INTERVAL 1 DAY) WHERE tester_username = @0", t.User);

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using PromoTester;
 using Xunit;
 
@@ -39,7 +40,8 @@ namespace Tests
             var t = TestEnv.NewTester(prefix, 1);
             run.User = t.User;
             run.TestId = t.TestId;
-            run.Results = Path.Combine(run.Dir, "results");
+            run.Results = Path.Combine(run.Dir, XElement.Parse(taskXml).Attribute("output").Value);
+            Directory.SetCurrentDirectory(TestEnv.BinDir); // the program's folder, where TaskUploader.exe is
             File.WriteAllText(Path.Combine(run.Dir, "definition.xml"), "<test>" + taskXml + "</test>");
             foreach (string image in new[] { "a.jpg", "b.jpg" })
                 using (var bmp = new Bitmap(400, 300))
@@ -122,7 +124,7 @@ namespace Tests
             Assert.Empty(run.Messages);
             Assert.Equal(2, shown.Count);
             Assert.Equal(new[] { 11, 12 }, run.Info.AllStimuliIds);
-            Assert.Equal(new[] { "/watch1", "/watch2" }, run.Rows("sequence.csv"));
+            Assert.Equal(new[] { "/watch1", "/watch2" }, File.ReadAllLines(Path.Combine(run.Dir, "sequence.csv")));
             foreach (string name in new[] { "watch1", "watch2" })
             {
                 AssertGazeRows(run.Rows(name + ".csv"), 2000);
@@ -166,7 +168,7 @@ namespace Tests
             Assert.Empty(run.Messages);
             Assert.Equal(0, namesAfterMiss);
             Assert.Equal(new[] { 21, 22 }, run.Info.AllStimuliIds);
-            Assert.Equal(new[] { "/click1", "/click2" }, run.Rows("sequence.csv"));
+            Assert.Equal(new[] { "/click1", "/click2" }, File.ReadAllLines(Path.Combine(run.Dir, "sequence.csv")));
             var clicks = run.Rows("click1_click.csv").Select(r => r.Split(';').Select(int.Parse).ToArray()).ToArray();
             Assert.Equal(2, clicks.Length);
             Assert.InRange(clicks[0][1], 298, 302);

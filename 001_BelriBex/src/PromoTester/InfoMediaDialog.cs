@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -12,7 +13,9 @@ namespace PromoTester
     /// startTaskName on (empty or unknown: from the first), each task in its dialog with this one as
     /// owner. An info element shows its image until the tester goes on. DialogResult is OK once every
     /// element ran, Cancel when a task ended with an error or the tester closed the dialog;
-    /// StartTaskName is then the task to resume at.
+    /// StartTaskName is then the task to resume at. Each task writes into a folder of its own, named
+    /// by its output, under the recording folder; TaskUploader.exe uploads it once the task ended
+    /// well. Only the tester's group of tasks and screens runs (empty lists: all of them).
     /// </summary>
     public partial class InfoMediaDialog : Form
     {
@@ -30,6 +33,10 @@ namespace PromoTester
         private List<XmlElement> mainElements;
         private int elementIndex;
         private WebCamReader webCamReader;
+        private string testFolderName;
+        private int[] groupStimuli;
+        private bool useWebEmoviewer;
+        private bool sendScreenVideo;
 
         public int AttemptCount { get { return this.attemptCount; } }
         public string StartTaskName { get { return this.startTaskName; } }
@@ -54,10 +61,13 @@ namespace PromoTester
             this.allStimuliIds = new List<int>();
             this.TesterType = (TesterType)userType;
             this.BasicUserAttemptCount = attemptCount;
+            this.testFolderName = name + "_" + testId;
+            this.groupStimuli = groupStimuli;
+            this.useWebEmoviewer = useWebEmoviewer;
+            this.sendScreenVideo = sendScreenVideo;
 
-            // One results folder in the recording folder; Form1 hands its subfolders to the finishing upload.
-            this.LocalResultsPath = webVideoPath + "\\results";
-            Directory.CreateDirectory(this.LocalResultsPath);
+            // The task folders are made in the recording folder; Form1 hands them to the finishing upload.
+            this.LocalResultsPath = webVideoPath;
             this.SequenceFilePath = this.LocalResultsPath + "\\sequence.csv";
             this.SequenceLogFilePath = this.LocalResultsPath + "\\sequence.log";
             this.HLog = this.LocalResultsPath + "\\homography.log";
@@ -68,6 +78,12 @@ namespace PromoTester
                 definition.Load(definitionStream);
             }
             this.mainElements = VideoMediaDialog.readXmlElements(definition.DocumentElement);
+            // As BelriBex's HtmlGenerator.GroupTaskCheck: tasks by their id; info, calibration and survey always stay.
+            if (groupTasks.Length > 0)
+            {
+                this.mainElements.RemoveAll(element => Array.IndexOf(groupTasks, element.GetAttribute("id")) < 0 && element.Name != "info"
+                    && element.Name != "calibration" && element.Name != "testcalibration" && element.Name != "surveytask");
+            }
             this.elementIndex = this.mainElements.FindIndex(element => (startTaskName != null) && (startTaskName.Length > 0) && (element.GetAttribute("output") == startTaskName));
             if (this.elementIndex < 0)
             {
@@ -143,7 +159,20 @@ namespace PromoTester
         private bool runTask(XmlElement taskElement)
         {
             string output = taskElement.GetAttribute("output");
+            string taskResultsPath = this.LocalResultsPath + "\\" + output;
+            Directory.CreateDirectory(taskResultsPath);
             List<XmlElement> screens = VideoMediaDialog.readXmlElements(taskElement);
+            // As BelriBex's HtmlGenerator.GroupStimuliCheck: a task with screens of the group shows only those.
+            List<XmlElement> groupScreens = screens.FindAll(screenElement =>
+            {
+                int id;
+                Int32.TryParse(screenElement.GetAttribute("id"), out id);
+                return Array.IndexOf(this.groupStimuli, id) >= 0;
+            });
+            if (groupScreens.Count > 0)
+            {
+                screens = groupScreens;
+            }
             Rectangle screen = Screen.PrimaryScreen.Bounds;
             bool recordVideo = this.isSet(taskElement, "record_video");
             bool recordAudio = this.isSet(taskElement, "record_audio");
@@ -169,10 +198,10 @@ namespace PromoTester
             else if (taskElement.Name == "testcalibration")
             {
                 Point grid = new Point(Int32.Parse(taskElement.GetAttribute("gridW")), Int32.Parse(taskElement.GetAttribute("gridH")));
-                TestCalibrationMediaDialog testCalibrationDialog = new TestCalibrationMediaDialog(screens, this.localPath, this.LocalResultsPath, output, grid, this.webCamReader, (int)this.TesterType,
+                TestCalibrationMediaDialog testCalibrationDialog = new TestCalibrationMediaDialog(screens, this.localPath, taskResultsPath, output, grid, this.webCamReader, (int)this.TesterType,
                     recordVideo, recordAudio, eyeGaze, emotionDetection, screen.Width, screen.Height);
                 testCalibrationDialog.ShowDialog(this);
-                ProgressBarDialog heatMapDialog = new ProgressBarDialog(testCalibrationDialog, this.LocalResultsPath);
+                ProgressBarDialog heatMapDialog = new ProgressBarDialog(testCalibrationDialog, taskResultsPath);
                 heatMapDialog.ShowDialog(this);
                 heatMapDialog.Dispose();
                 errorMessage = testCalibrationDialog.errorMessage;
@@ -187,7 +216,7 @@ namespace PromoTester
             }
             else if (taskElement.Name == "videotask")
             {
-                VideoMediaDialog videoDialog = new VideoMediaDialog(screens, this.localPath, this.LocalResultsPath, 0, output, this.webCamReader,
+                VideoMediaDialog videoDialog = new VideoMediaDialog(screens, this.localPath, taskResultsPath, 0, output, this.webCamReader,
                     recordVideo, recordAudio, eyeGaze, emotionDetection, faceLandmarks, screen.Width, screen.Height, showCursor);
                 videoDialog.ShowDialog(this);
                 errorMessage = videoDialog.errorMessage;
@@ -200,10 +229,10 @@ namespace PromoTester
             }
             else if (taskElement.Name == "watchtask")
             {
-                ImageMediaDialog imageDialog = new ImageMediaDialog(screens, this.localPath, this.LocalResultsPath, 0, output, this.webCamReader,
+                ImageMediaDialog imageDialog = new ImageMediaDialog(screens, this.localPath, taskResultsPath, 0, output, this.webCamReader,
                     recordVideo, recordAudio, eyeGaze, emotionDetection, faceLandmarks, screen.Width, screen.Height, showCursor);
                 imageDialog.ShowDialog(this);
-                ProgressBarDialog heatMapDialog = new ProgressBarDialog(imageDialog, this.LocalResultsPath, 0);
+                ProgressBarDialog heatMapDialog = new ProgressBarDialog(imageDialog, taskResultsPath, 0);
                 heatMapDialog.ShowDialog(this);
                 heatMapDialog.Dispose();
                 errorMessage = imageDialog.errorMessage;
@@ -212,10 +241,10 @@ namespace PromoTester
             }
             else if (taskElement.Name == "clicktask")
             {
-                ClickableImageMediaDialog clickDialog = new ClickableImageMediaDialog(screens, this.localPath, this.LocalResultsPath, 0, output, this.webCamReader,
+                ClickableImageMediaDialog clickDialog = new ClickableImageMediaDialog(screens, this.localPath, taskResultsPath, 0, output, this.webCamReader,
                     recordVideo, recordAudio, eyeGaze, emotionDetection, faceLandmarks, screen.Width, screen.Height, showCursor);
                 clickDialog.ShowDialog(this);
-                ProgressBarDialog heatMapDialog = new ProgressBarDialog(clickDialog, this.LocalResultsPath, 0);
+                ProgressBarDialog heatMapDialog = new ProgressBarDialog(clickDialog, taskResultsPath, 0);
                 heatMapDialog.ShowDialog(this);
                 heatMapDialog.Dispose();
                 errorMessage = clickDialog.errorMessage;
@@ -226,13 +255,13 @@ namespace PromoTester
             {
                 int speedsterTimeout = 0;
                 Int32.TryParse(taskElement.GetAttribute("speedsterTimeout"), out speedsterTimeout);
-                WebTaskMediaDialog webDialog = new WebTaskMediaDialog(screens[0], this.LocalResultsPath, screens[0].GetAttribute("src"), speedsterTimeout, output, this.webCamReader,
+                WebTaskMediaDialog webDialog = new WebTaskMediaDialog(screens[0], taskResultsPath, screens[0].GetAttribute("src"), speedsterTimeout, output, this.webCamReader,
                     recordVideo, recordAudio, eyeGaze, emotionDetection, faceLandmarks, screen.Width, screen.Height, showCursor);
                 webDialog.ShowDialog(this);
                 ProgressBarDialog closingDialog = new ProgressBarDialog(webDialog, false);
                 closingDialog.ShowDialog(this);
                 closingDialog.Dispose();
-                ProgressBarDialog freeBrowsingDialog = new ProgressBarDialog(this.UniversalTestRdr, webDialog, output, this.LocalResultsPath, Properties.Settings.Default.errorsLogFileName);
+                ProgressBarDialog freeBrowsingDialog = new ProgressBarDialog(this.UniversalTestRdr, webDialog, output, taskResultsPath, Properties.Settings.Default.errorsLogFileName);
                 freeBrowsingDialog.ShowDialog(this);
                 freeBrowsingDialog.Dispose();
                 errorMessage = webDialog.errorMessage;
@@ -251,7 +280,25 @@ namespace PromoTester
                 MessageBox.Show(this, warningMessage.Trim(), Properties.Resources.warning_caption, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }
+            this.startTaskUploader(taskResultsPath, taskElement.Name == "testcalibration");
             return true;
+        }
+
+        /// <summary>
+        /// Starts TaskUploader.exe for a task's folder as BelriBex's MainWindow.StartTaskUploaderProcess
+        /// does: server, folder, user, remote folder, zip (the test calibration), face and screen flags.
+        /// </summary>
+        private void startTaskUploader(string taskResultsPath, bool zipBeforeUpload)
+        {
+            UniversalTestReader reader = this.UniversalTestRdr;
+            string targetPath = reader.YearFolder + "/" + reader.MonthFolder + "/" + reader.User + "/" + this.testFolderName + "/";
+            Process uploaderProcess = new Process();
+            uploaderProcess.StartInfo.FileName = "TaskUploader.exe";
+            uploaderProcess.StartInfo.Arguments = "\"" + Properties.Settings.Default.server_addr + "\" \"" + taskResultsPath + "\" \"" + reader.User + "\" \"" + targetPath + "\" \""
+                + (zipBeforeUpload ? 1 : 0) + "\" \"" + (this.useWebEmoviewer ? 1 : 0) + "\" \"" + (this.sendScreenVideo ? 1 : 0) + "\"";
+            uploaderProcess.StartInfo.CreateNoWindow = true;
+            uploaderProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            uploaderProcess.Start();
         }
 
         private void InfoMediaDialog_FormClosed(object sender, FormClosedEventArgs e)
