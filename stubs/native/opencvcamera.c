@@ -96,8 +96,8 @@ static void startScreen(void)
     snprintf(size, sizeof size, "%dx%d", screenW, screenH);
     snprintf(grey, sizeof grey, "color=c=gray:s=%s:r=25", size);
     snprintf(scale, sizeof scale, "scale=%d:-2", screenVideoW);
-    char *args[] = { "ffmpeg", "-loglevel", "error", "-y", "-f", display ? "x11grab" : "lavfi", "-framerate", "25",
-                     "-i", display ? display : grey, "-vf", scale, "-c:v", "mpeg4", "-q:v", "5", screenPath, NULL };
+    char *args[] = { "ffmpeg", "-loglevel", "error", "-y", "-f", display ? "x11grab" : "lavfi", display ? "-framerate" : "-readrate",
+                     display ? "25" : "1", "-i", display ? display : grey, "-vf", scale, "-c:v", "mpeg4", "-q:v", "5", screenPath, NULL };
     screen.pid = runFfmpeg(args, &screen.pipe);
 }
 
