@@ -177,7 +177,11 @@ namespace Tests
             Assert.Equal(0, TestEnv.Sql("SELECT ordinal_no FROM tester_has_stimuli WHERE tester_username = @0", t.User));
             Assert.EndsWith(t.TestName + "_" + t.TestId + "/video1.csv", (string)TestEnv.Sql("SELECT stimuli_results_path FROM tester_has_stimuli WHERE tester_username = @0", t.User));
             Assert.Equal(1L, TestEnv.Sql("SELECT COUNT(*) FROM completed_testers WHERE tester_id = @0 AND test_id = @1", t.User, t.TestId));
-            Assert.Equal("http://127.0.0.1:8765/www/panel.html?pt_user=" + t.User, File.ReadAllText(Path.Combine(browserDir, "opened")).Trim());
+            // The browser is started, not waited for: give it time to write.
+            string opened = Path.Combine(browserDir, "opened");
+            for (int i = 0; i < 40 && !(File.Exists(opened) && new FileInfo(opened).Length > 0); i++)
+                System.Threading.Thread.Sleep(250);
+            Assert.Equal("http://127.0.0.1:8765/www/panel.html?pt_user=" + t.User, File.ReadAllText(opened).Trim());
 
             // Each task's files reach the server through a TaskUploader of its own, given the test's face and screen flags;
             // the test calibration goes as a zip, the watch task's sound as MP3.
