@@ -38,6 +38,7 @@ namespace Tests
                     }
                     else if (f is StartupDialog) f.Close();
                     else if (f.GetType().Name == "MessageBoxForm") { messages.Add((string)Get(f, "msgbox_text")); f.Close(); }
+                    else if (f is BrowserDialog) { messages.Add(f.Text); f.Close(); }
                 }
             };
             timer.Start();
@@ -51,6 +52,7 @@ namespace Tests
 
         static void OpenTest(Form1 form1)
         {
+            WaitForUploaders();
             ((ListView)Get(form1, "testListView")).Items[0].Selected = true;
             Click(form1, "testListView_DoubleClick");
         }
@@ -72,6 +74,14 @@ namespace Tests
         static string Cmdline(string proc)
         {
             try { return File.ReadAllText(proc + "/cmdline"); } catch { return ""; }
+        }
+
+        /// <summary>Lets the uploaders of earlier runs end first: Form1 reads the name of every process, which
+        /// throws when one ends meanwhile.</summary>
+        static void WaitForUploaders()
+        {
+            for (int i = 0; i < 240 && Directory.GetDirectories("/proc").Any(p => Cmdline(p).Contains("Uploader.exe")); i++)
+                System.Threading.Thread.Sleep(500);
         }
 
         static bool AtLastScreen(InfoMediaDialog d) => (int)Get(d, "elementIndex") == ((List<System.Xml.XmlElement>)Get(d, "mainElements")).Count - 1;
@@ -177,11 +187,13 @@ namespace Tests
             Assert.Equal(0, TestEnv.Sql("SELECT ordinal_no FROM tester_has_stimuli WHERE tester_username = @0", t.User));
             Assert.EndsWith(t.TestName + "_" + t.TestId + "/video1.csv", (string)TestEnv.Sql("SELECT stimuli_results_path FROM tester_has_stimuli WHERE tester_username = @0", t.User));
             Assert.Equal(1L, TestEnv.Sql("SELECT COUNT(*) FROM completed_testers WHERE tester_id = @0 AND test_id = @1", t.User, t.TestId));
-            // The browser is started, not waited for: give it time to write.
-            string opened = Path.Combine(browserDir, "opened");
-            for (int i = 0; i < 40 && !(File.Exists(opened) && new FileInfo(opened).Length > 0); i++)
+            // The browser is started, not waited for; Form1 shows the link in its own BrowserDialog instead
+            // when reading the process names throws (the last task's uploader may end meanwhile).
+            string link = "http://127.0.0.1:8765/www/panel.html?pt_user=" + t.User, opened = Path.Combine(browserDir, "opened");
+            for (int i = 0; i < 40 && !messages.Contains(link) && !(File.Exists(opened) && new FileInfo(opened).Length > 0); i++)
                 System.Threading.Thread.Sleep(250);
-            Assert.Equal("http://127.0.0.1:8765/www/panel.html?pt_user=" + t.User, File.ReadAllText(opened).Trim());
+            if (!messages.Remove(link))
+                Assert.Equal(link, File.ReadAllText(opened).Trim());
 
             // Each task's files reach the server through a TaskUploader of its own, given the test's face and screen flags;
             // the test calibration goes as a zip, the watch task's sound as MP3.
