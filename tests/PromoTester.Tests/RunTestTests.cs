@@ -52,7 +52,7 @@ namespace Tests
 
         static void OpenTest(Form1 form1)
         {
-            WaitForUploaders();
+            TestEnv.WaitForUploaders();
             ((ListView)Get(form1, "testListView")).Items[0].Selected = true;
             Click(form1, "testListView_DoubleClick");
         }
@@ -69,19 +69,6 @@ namespace Tests
             doc.Root.Elements().Where(e => e.Name.LocalName.EndsWith("task") && e.Name.LocalName != "videotask" && e.Name.LocalName != "watchtask").Remove();
             doc.Save(definition);
             return Path.GetDirectoryName(definition);
-        }
-
-        static string Cmdline(string proc)
-        {
-            try { return File.ReadAllText(proc + "/cmdline"); } catch { return ""; }
-        }
-
-        /// <summary>Lets the uploaders of earlier runs end first: Form1 reads the name of every process, which
-        /// throws when one ends meanwhile.</summary>
-        static void WaitForUploaders()
-        {
-            for (int i = 0; i < 240 && Directory.GetDirectories("/proc").Any(p => Cmdline(p).Contains("Uploader.exe")); i++)
-                System.Threading.Thread.Sleep(500);
         }
 
         static bool AtLastScreen(InfoMediaDialog d) => (int)Get(d, "elementIndex") == ((List<System.Xml.XmlElement>)Get(d, "mainElements")).Count - 1;
@@ -114,7 +101,7 @@ namespace Tests
             // Left at the last info screen, after the tasks: the run is unfinished and resumes at the video task.
             var form1 = LogInToMainWindow(t.User, messages, d =>
             {
-                uploaderRan |= Directory.GetDirectories("/proc").Any(p => Cmdline(p).Contains("SyncUploader.exe") && Cmdline(p).Contains(t.User));
+                uploaderRan |= Directory.GetDirectories("/proc").Any(p => TestEnv.Cmdline(p).Contains("SyncUploader.exe") && TestEnv.Cmdline(p).Contains(t.User));
                 return AtLastScreen(d);
             });
             string recordings = Path.Combine(Unpacked(form1, t), "recordings");
@@ -144,14 +131,25 @@ namespace Tests
             TestEnv.Sql("INSERT INTO group_has_task (group_id, task_name) VALUES (@0, '10'); INSERT INTO group_has_stimuli (group_id, stimuli_id) VALUES (@0, 12); " +
                 "UPDATE tester_has_test SET group_id = @0 WHERE tester_username = @1", group, t.User);
             var messages = new List<string>();
-            var form1 = LogInToMainWindow(t.User, messages, d => false);
-            string recordings = Path.Combine(Unpacked(form1, t), "recordings");
+            string recordings = null;
+            string[] sequence = null, folders = null;
+            // Read at the last screen: once the test is done, SyncUploader may delete the folder.
+            var form1 = LogInToMainWindow(t.User, messages, d =>
+            {
+                if (AtLastScreen(d))
+                {
+                    sequence = File.ReadAllLines(Path.Combine(recordings, "sequence.csv"));
+                    folders = Directory.GetDirectories(recordings).Select(Path.GetFileName).OrderBy(n => n).ToArray();
+                }
+                return false;
+            });
+            recordings = Path.Combine(Unpacked(form1, t), "recordings");
             OpenTest(form1);
             form1.Close();
 
             Assert.Equal(new[] { "Thank you! You have completed this test." }, messages);
-            Assert.Equal(new[] { "/watch2" }, File.ReadAllLines(Path.Combine(recordings, "sequence.csv")));
-            Assert.Equal(new[] { "calibration", "testcalibration", "watch" }, Directory.GetDirectories(recordings).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { "/watch2" }, sequence);
+            Assert.Equal(new[] { "calibration", "testcalibration", "watch" }, folders);
         });
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 #if TESTDB
 using MySqlConnector;
 #endif
@@ -62,6 +63,19 @@ namespace Tests
                 }
                 return output + err.Result;
             }
+        }
+
+        public static string Cmdline(string proc)
+        {
+            try { return File.ReadAllText(proc + "/cmdline"); } catch { return ""; }
+        }
+
+        /// <summary>Lets the uploaders that earlier tests started end first: the programs read the name of every
+        /// process, which throws when one ends meanwhile.</summary>
+        public static void WaitForUploaders()
+        {
+            for (int i = 0; i < 240 && Directory.GetDirectories("/proc").Any(p => Cmdline(p).Contains("Uploader.exe")); i++)
+                System.Threading.Thread.Sleep(500);
         }
 #if TESTDB
         /// <summary>The stand-in server's MariaDB (a project defines TESTDB and references MySqlConnector to use it).</summary>

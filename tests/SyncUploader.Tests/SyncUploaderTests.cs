@@ -27,6 +27,7 @@ namespace Tests
         [Fact]
         public void UploadsFilesCreatedWhileAClientRuns()
         {
+            TestEnv.WaitForUploaders();
             var done = TestEnv.NewTester("syncdone", 3);
             var open = TestEnv.NewTester("syncopen", 1);
             // A process Mono names BelriBex stands for the running client.
