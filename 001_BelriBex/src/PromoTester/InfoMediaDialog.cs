@@ -198,34 +198,28 @@ namespace PromoTester
             else if (taskElement.Name == "testcalibration")
             {
                 Point grid = new Point(Int32.Parse(taskElement.GetAttribute("gridW")), Int32.Parse(taskElement.GetAttribute("gridH")));
-                TestCalibrationMediaDialog testCalibrationDialog = new TestCalibrationMediaDialog(screens, this.localPath, taskResultsPath, output, grid, this.webCamReader, (int)this.TesterType,
+                TestCalibrationMediaDialog t = new TestCalibrationMediaDialog(screens, this.localPath, taskResultsPath, output, grid, this.webCamReader, (int)this.TesterType,
                     recordVideo, recordAudio, eyeGaze, emotionDetection, screen.Width, screen.Height);
-                testCalibrationDialog.ShowDialog(this);
-                ProgressBarDialog heatMapDialog = new ProgressBarDialog(testCalibrationDialog, taskResultsPath);
+                t.ShowDialog(this);
+                ProgressBarDialog heatMapDialog = new ProgressBarDialog(t, taskResultsPath);
                 heatMapDialog.ShowDialog(this);
                 heatMapDialog.Dispose();
-                errorMessage = testCalibrationDialog.errorMessage;
-                warningMessage = testCalibrationDialog.warningMessage;
-                testCalibrationDialog.logTestCalibration(this.SequenceLogFilePath, output, testCalibrationDialog.start_time,
-                    testCalibrationDialog.image_quality_min, testCalibrationDialog.image_quality_sum, testCalibrationDialog.image_quality_count,
-                    testCalibrationDialog.head_movement_max, testCalibrationDialog.head_movement_sum, testCalibrationDialog.head_movement_count,
-                    testCalibrationDialog.head_size_ratio_max, testCalibrationDialog.head_size_ratio_sum, testCalibrationDialog.head_size_ratio_count,
-                    testCalibrationDialog.calib_max_dist_non_corrected, testCalibrationDialog.calib_max_dist_corrected,
-                    testCalibrationDialog.calib_success_non_corrected, testCalibrationDialog.calib_success_corrected, errorMessage + warningMessage);
-                testCalibrationDialog.Dispose();
+                t.logTestCalibration(this.SequenceLogFilePath, output, t.start_time, t.image_quality_min, t.image_quality_sum, t.image_quality_count, t.head_movement_max, t.head_movement_sum, t.head_movement_count,
+                    t.head_size_ratio_max, t.head_size_ratio_sum, t.head_size_ratio_count, t.calib_max_dist_non_corrected, t.calib_max_dist_corrected, t.calib_success_non_corrected, t.calib_success_corrected, t.errorMessage + t.warningMessage);
+                errorMessage = t.errorMessage;
+                warningMessage = t.warningMessage;
+                t.Dispose();
             }
             else if (taskElement.Name == "videotask")
             {
-                VideoMediaDialog videoDialog = new VideoMediaDialog(screens, this.localPath, taskResultsPath, 0, output, this.webCamReader,
+                VideoMediaDialog v = new VideoMediaDialog(screens, this.localPath, taskResultsPath, 0, output, this.webCamReader,
                     recordVideo, recordAudio, eyeGaze, emotionDetection, faceLandmarks, screen.Width, screen.Height, showCursor);
-                videoDialog.ShowDialog(this);
-                errorMessage = videoDialog.errorMessage;
-                warningMessage = videoDialog.warningMessage;
-                videoDialog.logVideoTask(this.SequenceLogFilePath, output, videoDialog.start_time,
-                    videoDialog.image_quality_min, videoDialog.image_quality_sum, videoDialog.image_quality_count,
-                    videoDialog.head_movement_max, videoDialog.head_movement_sum, videoDialog.head_movement_count,
-                    videoDialog.head_size_ratio_max, videoDialog.head_size_ratio_sum, videoDialog.head_size_ratio_count, errorMessage + warningMessage);
-                videoDialog.Dispose();
+                v.ShowDialog(this);
+                v.logVideoTask(this.SequenceLogFilePath, output, v.start_time, v.image_quality_min, v.image_quality_sum, v.image_quality_count, v.head_movement_max, v.head_movement_sum, v.head_movement_count,
+                    v.head_size_ratio_max, v.head_size_ratio_sum, v.head_size_ratio_count, v.errorMessage + v.warningMessage);
+                errorMessage = v.errorMessage;
+                warningMessage = v.warningMessage;
+                v.Dispose();
             }
             else if (taskElement.Name == "watchtask")
             {
