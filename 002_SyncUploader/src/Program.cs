@@ -110,12 +110,14 @@ namespace SyncUploader
                     }
                 }
 
-                // Events are stopped before changedFiles is walked, so the list is not added to
-                // while it is being enumerated.
+                // Events are stopped and the list is copied under its lock before it is walked: a
+                // callback already queued may still add to it.
                 filewatch.EnableRaisingEvents = false;
+                string[] filesToUpload;
+                lock (changedFiles) filesToUpload = changedFiles.ToArray();
 
                 bool resultOK = false;
-                foreach (string filePath in changedFiles)
+                foreach (string filePath in filesToUpload)
                 {
                     if (File.Exists(filePath))
                     {
@@ -138,6 +140,8 @@ namespace SyncUploader
                             catch (Exception e)
                             {
                                 File.AppendAllText("syncUploader_err.log", Environment.NewLine + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ": ERROR (attempt " + uploadResetAttempts + ")! " + e.Message + " " + e.StackTrace);
+                                // WaitOne gives an abandoned mutex to this thread with the exception.
+                                mutexAquired |= e is AbandonedMutexException;
                                 resultOK = false;
                             }
                             finally
@@ -168,9 +172,9 @@ namespace SyncUploader
                 if (universalTestReader.isTestDone(testId))
                 {
                     // The task folder is the parent of localPath. For example,
-                    // "C:\tasks\17\results" gives "C:\tasks\17". A path with no backslash deletes
-                    // nothing.
-                    int pos = localPath.LastIndexOf("\\");
+                    // "C:\tasks\17\results" or "C:\tasks\17\results\" gives "C:\tasks\17". A path with
+                    // no backslash deletes nothing.
+                    int pos = localPath.TrimEnd('\\').LastIndexOf("\\");
                     if (pos >= 0)
                     {
                         string taskPath = localPath.Remove(pos);
@@ -239,9 +243,12 @@ namespace SyncUploader
             try
             {
                 string filePath = e.FullPath;
-                if (!changedFiles.Contains(filePath))
+                lock (changedFiles)
                 {
-                    changedFiles.Add(filePath);
+                    if (!changedFiles.Contains(filePath))
+                    {
+                        changedFiles.Add(filePath);
+                    }
                 }
             }
             catch (Exception ex)

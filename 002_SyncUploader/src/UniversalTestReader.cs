@@ -254,6 +254,7 @@ namespace SyncUploader
                             else
                             {
                                 string r = "PACKAGE_UPLOAD_FAILED";
+                                fileStream.Dispose();
                                 client.Dispose();
                                 return r;
                             }                          
@@ -267,6 +268,7 @@ namespace SyncUploader
                     else
                     {
                         string r = "NO_PACKAGE_RECEIVED!";
+                        fileStream.Dispose();
                         client.Dispose();
                         return r;
                     }
@@ -274,12 +276,14 @@ namespace SyncUploader
                 catch
                 {
                     string r = "SERVER_UNREACHABLE";
+                    fileStream.Dispose();
                     client.Dispose();
                     return r;
                 }
             }
 
             string res1 = "FILE_UPLOADED";
+            fileStream.Dispose();
             client.Dispose();
             return res1;
         }

@@ -226,6 +226,8 @@ namespace TaskUploader
                             catch (Exception exc)
                             {
                                 File.AppendAllText("taskUploader_err.log", Environment.NewLine + "UPLOAD ERROR(attempt " + curAttempt.ToString() + ")! File: " + zipFName + Environment.NewLine + exc.Message + " " + exc.StackTrace);
+                                // WaitOne gives an abandoned mutex to this thread with the exception.
+                                mutexAquired |= exc is AbandonedMutexException;
                                 sent = false;
                             }
                             finally
@@ -311,6 +313,8 @@ namespace TaskUploader
                                 catch (Exception exc)
                                 {
                                     File.AppendAllText("taskUploader_err.log", Environment.NewLine + "UPLOAD ERROR(attempt " + curAttempt.ToString() + ")! File: " + filePath + Environment.NewLine + exc.Message + " " + exc.StackTrace);
+                                    // WaitOne gives an abandoned mutex to this thread with the exception.
+                                    mutexAquired |= exc is AbandonedMutexException;
                                     sent = false;
                                 }
                                 finally
@@ -401,6 +405,7 @@ namespace TaskUploader
             proc.EnableRaisingEvents = true;
             proc.Start();
             proc.WaitForExit();
+            proc.Dispose();
         }
     }
 }

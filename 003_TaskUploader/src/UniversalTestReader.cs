@@ -130,7 +130,8 @@ namespace TaskUploader
                 {
                     // On an HTTP error status the server body is still read, so its message
                     // reaches the log.
-                    resData = new StreamReader(exc.Response.GetResponseStream(), Encoding.UTF8).ReadToEnd();
+                    using (StreamReader responseReader = new StreamReader(exc.Response.GetResponseStream(), Encoding.UTF8))
+                        resData = responseReader.ReadToEnd();
                 }
                 File.AppendAllText("webEmoV.log", DateTime.Now.ToLongDateString() + " Data NOT sent, error: " + exc.Message + " " + exc.StackTrace + Environment.NewLine + "RESPONSE: " + resData + Environment.NewLine + "----------" + Environment.NewLine);
                 return false;
@@ -321,6 +322,7 @@ namespace TaskUploader
                             else
                             {
                                 string ret = "PACKAGE_UPLOAD_FAILED";
+                                inFile.Dispose();
                                 wc.Dispose();
                                 return ret;
                             }
@@ -335,6 +337,7 @@ namespace TaskUploader
                     else
                     {
                         string resp = "NO_PACKAGE_RECEIVED!";
+                        inFile.Dispose();
                         wc.Dispose();
                         return resp;
                     }
@@ -342,11 +345,13 @@ namespace TaskUploader
                 catch (Exception )
                 {
                     string resp = "SERVER_UNREACHABLE";
+                    inFile.Dispose();
                     wc.Dispose();
                     return resp;
                 }
             }
             string result = "FILE_UPLOADED";
+            inFile.Dispose();
             wc.Dispose();
             return result;           
         }

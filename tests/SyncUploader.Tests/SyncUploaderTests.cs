@@ -92,12 +92,15 @@ namespace Tests
                 Assert.Contains("PACKAGE_RECEIVED", PostUpload(new byte[512000], t.User, hash, "video.avi", dest, lastModified, pkg, 3));
 
             Assert.True(reader.uploadTestFile(TestEnv.ServerAddr, file, dest));
+            // The file is let go after the upload: it opens unshared (Mono checks sharing within the process).
+            File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             byte[] stored = File.ReadAllBytes(Path.Combine(TestEnv.ServerResults, dest, "video.avi"));
             Assert.Equal(new byte[1024000].Concat(data.Skip(1024000)), stored);
 
             Assert.Equal("LOGIN_OK", reader.login(UploadUrl, t.User, hash));
             Assert.Equal("LOGIN_FAILED", reader.login(UploadUrl, t.User, "0"));
             Assert.Equal("NO_PACKAGE_RECEIVED!", Assert.ThrowsAny<Exception>(() => reader.uploadTestFile(TestEnv.ServerAddr, file, "../../")).Message);
+            File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
     }
 }

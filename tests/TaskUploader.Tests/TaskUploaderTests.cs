@@ -102,6 +102,19 @@ namespace Tests
             Assert.Equal("", Call("getStimuliNameFromVideoFile", "_face.mp4", "_face.mp4"));
         }
 
+        [Fact]
+        public void UploadLetsTheFileGoWhetherItSucceedsOrNot()
+        {
+            var reader = new UniversalTestReader(TestEnv.ServerAddr, TestEnv.NewTester("taskfile", 1).User);
+            string file = Path.Combine(TestEnv.NewDir("taskfile"), "a.csv");
+            File.WriteAllText(file, "1;2;3");
+            Assert.True(reader.uploadTestFile(TestEnv.ServerAddr, file, "2026/12/taskfile/"));
+            // Mono checks sharing within the process: the file opens unshared only once the upload let it go.
+            File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+            Assert.Equal("NO_PACKAGE_RECEIVED!", Assert.ThrowsAny<Exception>(() => reader.uploadTestFile(TestEnv.ServerAddr, file, "../../")).Message);
+            File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+        }
+
         static string MakeZip(string dir, string name, string entry)
         {
             string path = Path.Combine(dir, name + ".zip");
