@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
@@ -68,6 +69,58 @@ namespace Tests
                 foreach (Match m in Regex.Matches(html, "src=\"\\.\\./([^\"]+)\""))
                     Assert.True(File.Exists(localPath + m.Groups[1].Value), m.Value);
             }
+        }
+
+        /// <summary>B3 with a task group: XmlNavigator (as MainWindow makes it) filters the group by stimuli (a group task's
+        /// own id among them), writes its pages and walks them.</summary>
+        [Fact]
+        public void TaskGroupPagesAndNavigation()
+        {
+            string dir = TestEnv.NewDir("bxgroup") + "/";
+            string pages = dir + "test_generated_pages/";
+            string Screens(int id, string output, string kind, string screen) => "<" + kind + " id='" + id + "' output='" + output + "' info='stimuli/i.png'>" +
+                "<" + screen + " id='" + (id + 1) + "' output='" + output + "1' src='stimuli/" + output + "1.jpg' timeout='1' />" +
+                "<" + screen + " id='" + (id + 2) + "' output='" + output + "2' src='stimuli/" + output + "2.jpg' timeout='1' /></" + kind + ">";
+            File.WriteAllText(dir + "definition.xml", "<test><info src='stimuli/a.png' /><taskgroup id='60' output='group'>" + Screens(61, "gw", "watchtask", "watchscreen") +
+                Screens(64, "gx", "watchtask", "watchscreen") + Screens(67, "gv", "videotask", "videoscreen") + "</taskgroup><info src='stimuli/b.png' /></test>");
+            Type navigatorType = typeof(DataManager).Assembly.GetType("BelriBex.XmlNavigator");
+            object Call(object o, string name, params object[] args) => navigatorType.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
+                args.Select(a => a == null ? typeof(string) : a.GetType()).ToArray(), null).Invoke(o, args);
+
+            string cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = TestEnv.BinDir;
+            var making = System.Threading.Tasks.Task.Run(() => Activator.CreateInstance(navigatorType, dir + "definition.xml", pages, dir + "results/",
+                new List<int> { 63, 61 }, new List<string>(), "", "user"));
+            Assert.True(making.Wait(30000), "the stimuli filter did not end");
+            Environment.CurrentDirectory = cwd;
+            object navigator = making.Result;
+
+            // The first task keeps its screen 63, the others all theirs; a back link goes to the task before in the group.
+            Assert.Equal(new[] { "001000000CalneLia_taskgroup_watchtask.html" }, Directory.GetFiles(pages, "001000*.html").Select(Path.GetFileName).Where(f => f.Length > 40));
+            foreach (string page in new[] { "001001", "001002" })
+            {
+                string html = File.ReadAllText(Directory.GetFiles(pages, page + "CalneLia_*.html").Single());
+                string back = Regex.Match(html, "href=\"file:///([^\"]+)\"").Groups[1].Value;
+                Assert.True(File.Exists(back), page + " -> " + back);
+            }
+            Assert.True(File.Exists(pages + "001002000CalneLia_taskgroup_videotask.html"));
+
+            // The page of a task in the group comes before its first screen; its screens don't.
+            Call(navigator, "SetCurrentPositionFromUrl", "file:///" + pages + "001000CalneLia_taskgroup_watchtask.html");
+            Assert.True((bool)Call(navigator, "CheckIfFirstScreenInTask", null, null));
+            Call(navigator, "SetCurrentPositionFromUrl", "file:///" + pages + "001000000CalneLia_taskgroup_watchtask.html");
+            Assert.False((bool)Call(navigator, "CheckIfFirstScreenInTask", null, null));
+            // Nothing comes after the closing page.
+            Call(navigator, "SetCurrentPositionFromUrl", "file:///" + pages + "002CalneLia_info.html");
+            Assert.Equal("", Call(navigator, "GetNextPageUrl"));
+        }
+
+        /// <summary>B3: a dummy camera (nowebcam.pt) measures its frame rate without failing.</summary>
+        [Fact]
+        public void DummyCameraMeasuresItsFrameRate()
+        {
+            new WebCam().testRecordSpeed(out int fps);
+            Assert.True(fps > 0);
         }
 
         /// <summary>B3: a watch task's screen recording, its writer initialised in the camera library as

@@ -254,9 +254,7 @@ namespace BelriBex
                 
                 this.IsVideoStarted = true;
                 
-                // Milliseconds since midnight, so a run that crosses midnight gives a negative or
-                // wrong difference.
-                Int32 startTicks = DateTime.Now.Hour * 3600000 + DateTime.Now.Minute * 60000 + DateTime.Now.Second * 1000 + DateTime.Now.Millisecond;
+                System.Diagnostics.Stopwatch elapsed = System.Diagnostics.Stopwatch.StartNew();
                 
                 while (this.IsVideoStarted)
                 {
@@ -298,11 +296,9 @@ namespace BelriBex
                     }
                 }
 
-                Int32 endTicks = DateTime.Now.Hour * 3600000 + DateTime.Now.Minute * 60000 + DateTime.Now.Second * 1000 + DateTime.Now.Millisecond;
-
                 // For example, 300 frames in 10000 ms gives 30 fps; the division is done in
                 // double, so zero elapsed milliseconds does not throw.
-                this.recVideoFps = (Int32)Math.Round(((Double)numIterations * 1000/ (Double)(endTicks - startTicks)));
+                this.recVideoFps = (Int32)Math.Round(((Double)numIterations * 1000/ (Double)elapsed.ElapsedMilliseconds));
                 this.FpsMessage += System.Environment.NewLine + "WebCamCheck FPS = " + this.recVideoFps.ToString();
             }
             catch (ThreadAbortException)

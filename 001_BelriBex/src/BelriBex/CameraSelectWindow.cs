@@ -44,9 +44,9 @@ namespace BelriBex
 
             if (this.comboBoxCamSelect.Items.Count > 0)
             {
-                // The saved id is used directly as a list index; a value of 0 or less falls back
-                // to the first entry.
-                if (Settings.Default.web_cam_id > 0)
+                // The saved id is used directly as a list index; a value of 0 or less, or one past
+                // the listed cameras, falls back to the first entry.
+                if (Settings.Default.web_cam_id > 0 && Settings.Default.web_cam_id < this.comboBoxCamSelect.Items.Count)
                     this.comboBoxCamSelect.SelectedIndex = Settings.Default.web_cam_id;
                 else
                     this.comboBoxCamSelect.SelectedIndex = 0;

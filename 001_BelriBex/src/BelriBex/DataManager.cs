@@ -181,7 +181,7 @@ namespace BelriBex
         /// </param>
         public void SetAttemptCount(int attemptCount)
         {
-            mDbData[0].attemptCount++;
+            mDbData[0].attemptCount = attemptCount;
             mDbConn.SetAttemptCount(mUser,
                 mDbData[0].testId,
                 attemptCount);
@@ -304,7 +304,7 @@ namespace BelriBex
         /// </summary>
         public string SendUserAndTestToCompletedList()
         {
-            HttpClient client = new HttpClient();
+            using (HttpClient client = new HttpClient())
             try
             {
                 string serverUrl = Properties.Settings.Default.server_addr + "track/completed_testers.php";

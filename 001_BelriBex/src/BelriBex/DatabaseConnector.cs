@@ -258,7 +258,7 @@ namespace BelriBex
         public int[] GetGroupStimuliIds(int test_id, string username)
         {
             List<int> ret = new List<int>();
-            foreach (dynamic obj in JArray.Parse(ResponseTo("SELECT stimuli_id FROM `group`, group_has_stimuli, tester_has_test WHERE `group`.id=group_has_stimuli.group_id AND tester_has_test.group_id = group.id AND tester_has_test.test_id = " + test_id.ToString() + " AND tester_username = '" + SqlEscape(username) + "'")).Children<JObject>())
+            foreach (dynamic obj in JArray.Parse(ResponseTo("SELECT stimuli_id FROM `group`, group_has_stimuli, tester_has_test WHERE `group`.id=group_has_stimuli.group_id AND tester_has_test.group_id = `group`.id AND tester_has_test.test_id = " + test_id.ToString() + " AND tester_username = '" + SqlEscape(username) + "'")).Children<JObject>())
             {
                 int stimuliId = obj.stimuli_id;
                 ret.Add(stimuliId);

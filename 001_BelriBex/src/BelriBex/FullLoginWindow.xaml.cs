@@ -78,9 +78,8 @@ namespace BelriBex
             string fileContent = srr.ReadToEnd();
             srr.Close();
             
-            // This is a substring test on the whole file, so a name contained in an existing entry
-            // is not added. For example, with "anna" stored, "ann" is skipped.
-            if (!fileContent.Contains(userNameAutoCompleteBox.Text)) {
+            // Each line is one stored name; the name is added unless a line holds exactly it.
+            if (Array.IndexOf(fileContent.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries), userNameAutoCompleteBox.Text) < 0) {
                 // Opened in append mode, so earlier entries are kept. If the history was cleared
                 // in this session, the file no longer exists and the method returned above without
                 // writing.
@@ -98,12 +97,12 @@ namespace BelriBex
         }
 
         /// <summary>
-        /// Deletes the history file but leaves the current ItemsSource list in place, so old names
-        /// stay suggested until the window is reopened.
+        /// Deletes the history file and empties the suggestion list.
         /// </summary>
         private void clearAutoCompleteList()
         {
             userNameAutoCompleteBox.Text = "";
+            userNameAutoCompleteBox.ItemsSource = new List<string>();
             if(File.Exists("usersHistory.his"))
             {
                 File.Delete("usersHistory.his");
@@ -138,10 +137,10 @@ namespace BelriBex
         private void DoLogin()
         {
 
-            // Both fields are trimmed, so input made only of whitespace counts as empty and is
-            // rejected below.
+            // The user name is trimmed, so a name made only of whitespace counts as empty and is
+            // rejected below. The password is taken as typed.
             user = userNameAutoCompleteBox.Text.Trim();
-            string pass = textBoxPassword.Password.Trim();
+            string pass = textBoxPassword.Password;
 
            
             // Some simple verification to check for correct input:

@@ -77,10 +77,12 @@ namespace BelriBex
                     {
                         // Each frame must hold raw 24-bit RGB rows with a stride of exactly w*3
                         // bytes and at least w*h*3 bytes in all. A shorter array makes the Bitmap
-                        // read past its end. The array is not pinned here, so the address is only
-                        // valid while the GC does not move it.
-                        Bitmap bmp = new Bitmap(w, h, w * 3, PixelFormat.Format24bppRgb, Marshal.UnsafeAddrOfPinnedArrayElement(framePtr, 0));
+                        // read past its end. The array is pinned while the Bitmap points into it.
+                        GCHandle pinnedFrame = GCHandle.Alloc(framePtr, GCHandleType.Pinned);
+                        Bitmap bmp = new Bitmap(w, h, w * 3, PixelFormat.Format24bppRgb, pinnedFrame.AddrOfPinnedObject());
                         vFWriter.WriteVideoFrame(bmp);
+                        bmp.Dispose();
+                        pinnedFrame.Free();
                     }
                     // Closing inside the using block finishes the container before the next
                     // stimulus opens a new writer.
@@ -713,7 +715,7 @@ namespace BelriBex
                 }
             }
 
-            return true;
+            return success;
         }
 
         /// <summary>

@@ -181,7 +181,9 @@ namespace BelriBex
 
                             id = 0;
                             int.TryParse(element.HasAttribute("id") ? element.GetAttribute("id") : "", out id);
-                            if (groupStimuliIds.Contains(id))
+                            // Once elements refers to taskElements it already holds every child, and
+                            // adding to it would grow the list this loop walks.
+                            if (groupStimuliIds.Contains(id) && elements != taskElements)
                             {
                                 // The parent element is put back at index 0 before the first
                                 // matching child, so the rebuilt element keeps its root.
@@ -338,14 +340,14 @@ namespace BelriBex
                 if ((taskElementsChildNodes[i].Name == "videotask"))
                 {
                     // The video's follow-up element is the next sibling in the group. For the last
-                    // child it is taken from the top-level list at the child's index instead.
+                    // child it is the element after the group in the top-level list.
                     if (i + 1 < taskElementsChildNodes.Count)
                     {
                         GenerateVideotaskHTMLs(taskElementsChildNodes[i], taskElementsChildNodes[i + 1], mainIndex, childIndex);
                     }
                     else
                     {
-                        GenerateVideotaskHTMLs(taskElementsChildNodes[i], allElementsInDefinition[i + 1], mainIndex, childIndex);
+                        GenerateVideotaskHTMLs(taskElementsChildNodes[i], allElementsInDefinition[mainIndex + 1], mainIndex, childIndex);
                     }
                 }
 
@@ -490,6 +492,7 @@ namespace BelriBex
 
             string slideTemplate = File.ReadAllText(@"HtmlTemplates\infoSlideTemplate.html");
             slideTemplate = slideTemplate.Replace("[imgName]", info);
+            slideTemplate = slideTemplate.Replace("[backBtnLink]", "");
             slideTemplate = slideTemplate.Replace("[nextBtnLink]", linkForNextElem);
             slideTemplate = slideTemplate.Replace("[hiddenParameters]", hiddenParamTagsCode);
             File.AppendAllText(generatedPagesPath + index + childPageIndex + @"CalneLia_" + elemType + ".html", slideTemplate);
@@ -736,13 +739,18 @@ namespace BelriBex
             {
                 previousInfoCaption = previousElement.Name;
 
-                // The previous link steps the main index back by one. Inside a group the child
-                // index is kept in that name.
-                int decrementIndex = (int.Parse(index));
+                // The previous link steps the main index back by one. Inside a group it steps the
+                // child index back instead, to the sibling's "taskgroup_" page of the same group.
+                int decrementIndex = (int.Parse(childIndex > -1 ? childPageIndex : index));
                 decrementIndex--;
                 string decremetedIndexString = decrementIndex.ToString(Helper.IntToStringFormat(3));
+                if (childIndex > -1)
+                {
+                    decremetedIndexString = index + decremetedIndexString;
+                    previousInfoCaption = "taskgroup_" + previousInfoCaption;
+                }
 
-                linkForPreviousElem = @"file:///" + generatedPagesPath + decremetedIndexString + childPageIndex + @"CalneLia_" + previousInfoCaption + @".html";
+                linkForPreviousElem = @"file:///" + generatedPagesPath + decremetedIndexString + @"CalneLia_" + previousInfoCaption + @".html";
             }
 
             if (File.Exists(generatedPagesPath + index + childPageIndex + @"CalneLia_" + elemType + ".html"))
@@ -976,8 +984,8 @@ namespace BelriBex
 
 
             // The image is loaded only to read its size. It must exist as clickImages/<output>.jpg
-            // under MainWindow.localPath, or the constructor throws. The bitmap is never disposed
-            // here.
+            // under MainWindow.localPath, or the constructor throws. It is disposed once the area
+            // is scaled.
             var img = new System.Drawing.Bitmap(MainWindow.localPath + @"clickImages/" + clickscreenOutput + ".jpg");
 
             var targetX = int.Parse(targetChildElem.GetAttribute("targetX"));
@@ -985,6 +993,7 @@ namespace BelriBex
             var targetWidth = int.Parse(targetChildElem.GetAttribute("targetW"));
             var targetHeight = int.Parse(targetChildElem.GetAttribute("targetH"));
             area = GetScaledAreaCoordinates(img, targetX, targetY, targetWidth, targetHeight,isScrollable); //new area
+            img.Dispose();
             if (isShuffleON)
             {
                 // With shuffle on, a single target, or a target without its own output, uses the

@@ -96,6 +96,7 @@ namespace BelriBex
         private List<int> allStimuliIds;
         private Button closeSurveyButton;
         private object sleeper;
+        private bool isPageLoaded;
         private ProgressBarWindow frameLoadProgressDialog;
 
         #region Input
@@ -158,8 +159,10 @@ namespace BelriBex
                 CefSettings settings = new CefSettings();
                 settings.BrowserSubprocessPath = System.IO.Path.GetFullPath("CefSharp.BrowserSubprocess.exe");
 
-                //Enable Remote Debugging
+                //Enable Remote Debugging (debug builds only: the port lets any local process drive the browser)
+#if DEBUG
                 settings.RemoteDebuggingPort = 8088;
+#endif
                 settings.CachePath = System.IO.Path.GetFullPath(@"cache");
 
                 Cef.EnableHighDPISupport();
@@ -377,6 +380,7 @@ namespace BelriBex
                         {
                             chromiumBrowser.MouseScrollTurnOFF();
                             sleeper = new object();
+                            isPageLoaded = false;
                             Thread frameLoadProgressBarThread = new Thread(LoadPageInNewThread);
                             frameLoadProgressBarThread.SetApartmentState(ApartmentState.STA);
                             frameLoadProgressBarThread.IsBackground = true;
@@ -528,6 +532,7 @@ namespace BelriBex
 
                                 currentElementWithAttributes.StartAnalysis(taskAnalysis, 1, screenStartTime, isFirstScreenInTask, isLastScreenInTask, jsBound);
                                 lock (sleeper) {
+                                    isPageLoaded = true;
                                     Monitor.PulseAll(sleeper);
                                 }
 
@@ -544,7 +549,7 @@ namespace BelriBex
                 }
                 catch (Exception)
                 {
-                    throw new Exception();
+                    throw;
                 }
             }
         }
@@ -1120,6 +1125,12 @@ namespace BelriBex
                         {
                             CameraSelectIfNoCameraDetected();
                         }
+                        if (webCamReader == null) // no camera opened or chosen: the test can't run
+                        {
+                            closingMessage = Properties.Resources.noWebcamError;
+                            Close();
+                            return;
+                        }
                         recorder = new Recorder(Settings.Default.web_cam_id);
                     }
 
@@ -1210,7 +1221,9 @@ namespace BelriBex
         {
             lock (this.sleeper)
             {
-                Monitor.Wait(this.sleeper);
+                // The flag keeps a pulse that came before this wait.
+                while (!isPageLoaded)
+                    Monitor.Wait(this.sleeper);
             }
         }
 

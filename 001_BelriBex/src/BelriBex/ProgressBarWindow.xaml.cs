@@ -17,7 +17,9 @@ namespace BelriBex
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            startTaskFunc().ContinueWith(t => { this.DialogResult = true; this.Close(); },
+            // Only work that ran to its end counts as done; a failed or cancelled task (or a download
+            // that returned false) gives false.
+            startTaskFunc().ContinueWith(t => { this.DialogResult = t.Status == TaskStatus.RanToCompletion && !(t is Task<bool> done && !done.Result); this.Close(); },
                 TaskScheduler.FromCurrentSynchronizationContext());
         }
     }

@@ -409,6 +409,7 @@ namespace BelriBex
                 faceFrame.RotateFlip(RotateFlipType.Rotate180FlipX);
 
                 IntPtr checkConditionsFrameIntPtr = Helper.ByteArrayToIntPtr(Helper.BitmapToBytes(faceFrame), true); //Bitmap has to be rotated if we are reading images from video
+                faceFrame.Dispose();
 
                 TesterAlgo.Initialize(MainWindow.localResultsPath, screenWidth, screenHeight,
                     Properties.Settings.Default.rec_image_width, Properties.Settings.Default.rec_image_height,
@@ -782,6 +783,7 @@ namespace BelriBex
                             {
                                 tempFrame.RotateFlip(RotateFlipType.Rotate180FlipX); 
                                 imagePtr = Helper.ByteArrayToIntPtr(Helper.BitmapToBytes(tempFrame), true);//Rotated because we are reading video
+                                tempFrame.Dispose();
                                 frameCounterForCalibration++;
                                 calibrationTaskFrameCount++;
 
@@ -1122,6 +1124,8 @@ namespace BelriBex
                 // One screenshot is stored per point and one heat map per point.
                 // SaveTestCalibrationImagesAndHeatmaps pairs them by position.
                 testCalibtationScreens.Add(new Bitmap(fromScreen));
+                gfx.Dispose();
+                fromScreen.Dispose();
                 while (AnalysisStartedSync)
                 {
                     webCamReader.nextImage();
@@ -1562,6 +1566,7 @@ namespace BelriBex
                                 {
                                     tempFrame.RotateFlip(RotateFlipType.Rotate180FlipX);
                                     imagePtr = Helper.ByteArrayToIntPtr(Helper.BitmapToBytes(tempFrame), true); //Rotated because we are reading video
+                                    tempFrame.Dispose();
 
                                     if (imagePtr != IntPtr.Zero)
                                     {

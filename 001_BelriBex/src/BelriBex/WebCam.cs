@@ -196,18 +196,16 @@ namespace BelriBex
 
         public void testRecordSpeed(out int recVideoFps)
         {
-            Int32 startTicks = DateTime.Now.Hour * 3600000 + DateTime.Now.Minute * 60000 + DateTime.Now.Second * 1000 + DateTime.Now.Millisecond;
+            System.Diagnostics.Stopwatch elapsed = System.Diagnostics.Stopwatch.StartNew();
 
             for (int i = 0; i < 15; i++)
             {
                 this.nextImage();
             }
 
-            Int32 endTicks = DateTime.Now.Hour * 3600000 + DateTime.Now.Minute * 60000 + DateTime.Now.Second * 1000 + DateTime.Now.Millisecond;
-
-            // Integer milliseconds, for example 15 frames in 500 ms gives 30; an elapsed time of
-            // zero throws DivideByZeroException.
-            recVideoFps = (15000 / (endTicks - startTicks));
+            // Integer milliseconds, at least 1 (a dummy camera takes no time), for example 15 frames
+            // in 500 ms gives 30.
+            recVideoFps = (15000 / Math.Max(1, (int)elapsed.ElapsedMilliseconds));
             if (recVideoFps < Settings.Default.min_rec_video_fps)
             {
                 // Once the rate is too low, later nextImage calls throw cameraDisconnectedError.

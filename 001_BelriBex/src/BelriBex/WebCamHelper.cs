@@ -8,7 +8,7 @@ namespace BelriBex
 {
     public static class WebCamHelper
     {
-        public static void CheckForCameraAndStart(WebCam webCamReader)
+        public static void CheckForCameraAndStart(ref WebCam webCamReader)
         {
             // check for webcam on system
             try
@@ -40,11 +40,11 @@ namespace BelriBex
                     File.AppendAllText(Properties.Settings.Default.errors_log_file_name, Helper.GetUnixTimestamp().ToString() + " " + Properties.Resources.noWebcamError + Environment.NewLine);
                 }
             }
-            catch
+            catch (Exception ex)
             {
                 MessageBox.Show(Properties.Resources.noWebcamError, Properties.Resources.error_caption,
                             MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
-                File.AppendAllText(Properties.Settings.Default.errors_log_file_name, Helper.GetUnixTimestamp().ToString() + " " + Properties.Resources.noWebcamError + Environment.NewLine);
+                File.AppendAllText(Properties.Settings.Default.errors_log_file_name, Helper.GetUnixTimestamp().ToString() + " " + Properties.Resources.noWebcamError + " " + ex.Message + Environment.NewLine);
             }
         }
         public static int GetCodecFourccCode()

@@ -183,7 +183,7 @@ namespace BelriBex
                     url = GetUrlFromIndexes(mainIndex + 1, -1, -1);
                 }
             }
-            else
+            else if (mainIndex < mainCount - 1)
             {
                 url = GetUrlFromIndexes(mainIndex + 1, -1, -1);
             }
@@ -299,7 +299,9 @@ namespace BelriBex
             int childrenCount = GetCurrentChildElementsCount(mainIndex);
             int mainCount = GetCurrentMainElementsCount();
 
-            if (childIndex == -1 && taskGroupChildIndex == -1) return true;
+            // A task's own page comes before its first screen: a main element's page, or inside a
+            // task group the task's page, which has a child index but no screen index.
+            if (taskGroupChildIndex == -1 && (childIndex == -1 || GetCurrentMainElement(mainIndex)?.Name == "taskgroup")) return true;
             return firstScreenInCurrentTask;
         }
 

@@ -112,7 +112,9 @@ namespace PromoTester
                 //Initialize Cef Browser web engine - called only once during application lifetime!
                 CefSettings cefSettings = new CefSettings();
                 cefSettings.BrowserSubprocessPath = "x86\\CefSharp.BrowserSubprocess.exe";
+#if DEBUG
                 cefSettings.RemoteDebuggingPort = 8088;
+#endif
                 cefSettings.CachePath = "cache";
                 CefSharp.Cef.EnableHighDPISupport();
                 // Cef.Initialize may run only once per process, which is why it sits in the

@@ -228,16 +228,14 @@ namespace PromoTester
 
     public void testRecordSpeed(out int recVideoFps)
     {
-      // Milliseconds since midnight, so a run that crosses midnight gives a negative span.
-      int msStart = DateTime.Now.Hour * 3600000 + DateTime.Now.Minute * 60000 + DateTime.Now.Second * 1000 + DateTime.Now.Millisecond;
+      System.Diagnostics.Stopwatch elapsed = System.Diagnostics.Stopwatch.StartNew();
       for (int iter = 0; iter < 15; iter++)
       {
         this.nextImage();
       }
-      int msEnd = DateTime.Now.Hour * 3600000 + DateTime.Now.Minute * 60000 + DateTime.Now.Second * 1000 + DateTime.Now.Millisecond;
-      // Integer division on 15 frames, e.g. 750 ms gives 20 fps. A span of 0 ms throws
-      // DivideByZeroException.
-      recVideoFps = 15000 / (msEnd - msStart);
+      // Integer division on 15 frames, e.g. 750 ms gives 20 fps. The span is at least 1 ms (a
+      // dummy camera takes no time).
+      recVideoFps = 15000 / Math.Max(1, (int)elapsed.ElapsedMilliseconds);
       if (recVideoFps < Settings.Default.min_rec_video_fps)
       {
         // A failed test marks the camera bad, so later nextImage calls throw.
