@@ -99,6 +99,13 @@ namespace Tests
             File.WriteAllText("inSightSettings.ini", "user=" + t.User + "\npassword=bad\n");
             Assert.Equal(DialogResult.Abort, new LoginAutoDialog().ShowDialog());
             Assert.Equal(2, FailedLogins(t.User));
+
+            // The tester's FTP password is stored encrypted and read back as it was set.
+            var db = new DatabaseConnector(TestEnv.ServerAddr);
+            TestEnv.Sql("UPDATE tester SET ftp_user = @0 WHERE username = @0", t.User);
+            Assert.True(db.setFtpPass(t.User, "ftp pass ü"));
+            Assert.NotEqual("ftp pass ü", TestEnv.Sql("SELECT ftp_pass FROM tester WHERE username = @0", t.User));
+            Assert.Equal(new[] { t.User, "ftp pass ü" }, db.getFtpCredentials(t.User));
         });
 
         [Fact]
@@ -111,6 +118,7 @@ namespace Tests
             Settings.GetType().GetProperty("webCamId").SetValue(Settings, -1);
             Settings.GetType().GetMethod("Save").Invoke(Settings, null);
             var shown = new List<string>();
+            bool cameraClosedAfterStop = false;
 
             using (Answer(f =>
             {
@@ -123,6 +131,27 @@ namespace Tests
                 }
                 else if (f is WebCamSelectDialog)
                     Click(f, "okButton_Click");
+                else if (f is WebCamTestDialog)
+                {
+                    // Play, Stop a second later, then a look at the camera before the dialog is closed.
+                    Click(f, "playButton_Click");
+                    var steps = new System.Windows.Forms.Timer { Interval = 1000 };
+                    steps.Tick += (s, e) =>
+                    {
+                        if (steps.Tag == null)
+                        {
+                            steps.Tag = "stopped";
+                            Click(f, "stopButton_Click");
+                            return;
+                        }
+                        steps.Stop();
+                        int rc = 0;
+                        OpenCVCamera.queryFrame(ref rc, 0);
+                        cameraClosedAfterStop = rc != 0;
+                        f.Close();
+                    };
+                    steps.Start();
+                }
                 else if (!(f is Form1))
                     f.Close();
             }))
@@ -142,10 +171,13 @@ namespace Tests
                 Settings.GetType().GetMethod("Reload").Invoke(Settings, null);
                 Assert.Equal(0, Settings.GetType().GetProperty("webCamId").GetValue(Settings));
 
+                Click(form1, "testWebcamToolStripMenuItem_Click");
+                Assert.True(cameraClosedAfterStop);
+
                 Click(form1, "exitToolStripMenuItem_Click");
                 Assert.True(form1.IsDisposed);
             }
-            Assert.Equal(new[] { "LoginDialog", "Form1", "StartupDialog", "WebCamSelectDialog" }, shown);
+            Assert.Equal(new[] { "LoginDialog", "Form1", "StartupDialog", "WebCamSelectDialog", "WebCamTestDialog" }, shown);
         });
 
         [Fact]

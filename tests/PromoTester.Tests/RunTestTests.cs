@@ -92,6 +92,25 @@ namespace Tests
             Assert.Equal("downloaded", row.SubItems[1].Text);
         });
 
+        /// <summary>R1 with a package the server doesn't have: the error is shown, the test stays new and the download lock is free.</summary>
+        [Fact]
+        public void R1DownloadErrorLeavesTheTestNew() => OnOwnThread(() =>
+        {
+            var t = TestEnv.NewTester("ptr1e", 0);
+            TestEnv.Sql("UPDATE test SET test_path = 'packages/none.zip' WHERE id = @0", t.TestId);
+            var messages = new List<string>();
+            var form1 = LogInToMainWindow(t.User, messages, d => true);
+            OpenTest(form1);
+            form1.Close();
+            Assert.Single(messages);
+            Assert.Equal(0, Row("aux_test_status_id", t.User));
+            using (var ftp = System.Threading.Mutex.OpenExisting("FTP_MUTEX"))
+            {
+                Assert.True(ftp.WaitOne(0));
+                ftp.ReleaseMutex();
+            }
+        });
+
         [Fact]
         public void R2RunsEachTaskIntoAFolderOfItsOwn() => OnOwnThread(() =>
         {

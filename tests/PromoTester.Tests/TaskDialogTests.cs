@@ -192,6 +192,45 @@ namespace Tests
         }
 
         [Fact]
+        public void VideoTaskWithNoVideoLeftCloses()
+        {
+            DateTime start = DateTime.Now;
+            bool hung = false;
+            var run = RunTask("ptvideo", "<videotask id='30' output='video' eye_gaze='true' />", forms =>
+            {
+                var dialog = forms.OfType<VideoMediaDialog>().FirstOrDefault();
+                if (dialog == null || DateTime.Now.Subtract(start).TotalSeconds < 20)
+                    return false;
+                hung = true;
+                dialog.Close();
+                return true;
+            });
+            Assert.False(hung);
+            Assert.Equal(DialogResult.OK, run.Result);
+        }
+
+        /// <summary>The free-browsing split gives each visited URL's stimulus the rows of every result file after its visit.</summary>
+        [Fact]
+        public void FreeBrowsingSplitMovesTheRowsOfEveryFile()
+        {
+            var t = TestEnv.NewTester("ptsplit", 1);
+            string dir = TestEnv.NewDir("ptsplit");
+            string[] files = { "web.csv", "web_corrected.csv", "web_emotions.csv", "web_click.csv", "web_faceLandmarks.csv" };
+            foreach (string file in files)
+                File.WriteAllText(Path.Combine(dir, file), "100;1;1\n300;2;2\n");
+            string[] paths = files.Select(f => dir + "\\" + f).ToArray();
+            new ProgressBarDialog(new UniversalTestReader(t.User, "pass"), null, "web", dir, Path.Combine(dir, "errors.log")).splitGazeFilesAndWriteFreeBrowsingStimuli(
+                new List<int> { 200 }, new List<string> { "http://127.0.0.1/a" }, new List<int> { 0 }, dir, paths[0], paths[1], paths[2], paths[3], paths[4], "web", false);
+
+            string stimulus = (string)TestEnv.Sql("SELECT s.name FROM stimuli s JOIN test_has_stimuli t ON t.stimuli_id = s.id WHERE t.test_id = @0 AND s.url = 'http://127.0.0.1/a'", t.TestId);
+            foreach (string file in files)
+            {
+                Assert.Equal(new[] { "100;1;1" }, File.ReadAllLines(Path.Combine(dir, file)));
+                Assert.Equal(new[] { "0;2;2" }, File.ReadAllLines(Path.Combine(dir, file.Replace("web", stimulus))));
+            }
+        }
+
+        [Fact]
         public void WebTaskLogsTheVisitedUrlsAndSplitsTheGazeFilesIntoFreeBrowsingStimuli()
         {
             string shop = TestEnv.ServerAddr + "www/shop.html";

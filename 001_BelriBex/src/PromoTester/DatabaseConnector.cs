@@ -75,13 +75,13 @@ namespace PromoTester
                 }
             }
 
-            // Return the encrypted bytes from the memory stream. 
-            return System.Text.Encoding.UTF8.GetString(encrypted);
+            // Return the encrypted bytes from the memory stream, as Base64 text that keeps every byte. 
+            return Convert.ToBase64String(encrypted);
         }
 
         private string decryptStringWithRijndael(string cipherString, byte[] Key, byte[] IV)
         {
-            byte[] cipherText = System.Text.Encoding.UTF8.GetBytes(cipherString);
+            byte[] cipherText = Convert.FromBase64String(cipherString);
             // Check arguments. 
             if (cipherText == null || cipherText.Length == 0)
                 throw new ArgumentNullException("cipherText");
@@ -181,16 +181,18 @@ namespace PromoTester
 
         public bool setFtpPass(string usr, string pass)
         {
-            Rijndael rijAlg = Rijndael.Create();
-            rijAlg.KeySize = 128;
-            rijAlg.GenerateKey();
-            rijAlg.GenerateIV();
+            using (Rijndael rijAlg = Rijndael.Create())
+            {
+                rijAlg.KeySize = 128;
+                rijAlg.GenerateKey();
+                rijAlg.GenerateIV();
 
-            string realCipherPassword = this.encryptStringWithRijndael(pass, rijAlg.Key, rijAlg.IV);
+                string realCipherPassword = this.encryptStringWithRijndael(pass, rijAlg.Key, rijAlg.IV);
 
-            string ftpCommand = string.Format("UPDATE tester SET ftp_pass = '{0}', ftp_key = '{1}', ftp_salt = '{2}' WHERE archived=0 AND username='{3}'",
-                escapeSql(realCipherPassword), escapeSql(System.Text.Encoding.UTF8.GetString(rijAlg.Key)), escapeSql(System.Text.Encoding.UTF8.GetString(rijAlg.IV)), escapeSql(usr));
-            return Convert.ToInt32(responseTo(ftpCommand)) > 0;
+                string ftpCommand = string.Format("UPDATE tester SET ftp_pass = '{0}', ftp_key = '{1}', ftp_salt = '{2}' WHERE archived=0 AND username='{3}'",
+                    escapeSql(realCipherPassword), escapeSql(Convert.ToBase64String(rijAlg.Key)), escapeSql(Convert.ToBase64String(rijAlg.IV)), escapeSql(usr));
+                return Convert.ToInt32(responseTo(ftpCommand)) > 0;
+            }
         }
 
         public string[] getFtpCredentials(string usr)
@@ -202,7 +204,7 @@ namespace PromoTester
             if (results[0]["ftp_user"] != null && results[0]["ftp_pass"] != null)
             {
                 toReturn[0] = results[0]["ftp_user"];
-                toReturn[1] = results[0]["ftp_pass"];
+                toReturn[1] = this.decryptStringWithRijndael((string)results[0]["ftp_pass"], Convert.FromBase64String((string)results[0]["ftp_key"]), Convert.FromBase64String((string)results[0]["ftp_salt"]));
             }
             else
             {

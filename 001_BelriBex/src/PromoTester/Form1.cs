@@ -367,11 +367,13 @@ namespace PromoTester
         {
             try
             {
-                HttpClient client = new HttpClient();
-                String requestUri = Properties.Settings.Default.server_addr + "track/completed_testers.php";
-                FormUrlEncodedContent content = new FormUrlEncodedContent(new Dictionary<string, string> { { "tester_id", username }, { "test_id", test_id.ToString() }, { "test_completed", "1" } });
-                String resultContent = client.PostAsync(requestUri, content).Result.Content.ReadAsStringAsync().Result;
-                return resultContent;
+                using (HttpClient client = new HttpClient())
+                {
+                    String requestUri = Properties.Settings.Default.server_addr + "track/completed_testers.php";
+                    FormUrlEncodedContent content = new FormUrlEncodedContent(new Dictionary<string, string> { { "tester_id", username }, { "test_id", test_id.ToString() }, { "test_completed", "1" } });
+                    String resultContent = client.PostAsync(requestUri, content).Result.Content.ReadAsStringAsync().Result;
+                    return resultContent;
+                }
 
             }
             catch (Exception exc)

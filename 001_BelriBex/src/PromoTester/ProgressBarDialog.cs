@@ -283,6 +283,7 @@ namespace PromoTester
                     if (pixel.R != 0 || pixel.G != 0 || pixel.B != 0) {
                         SolidBrush sb = new SolidBrush(Color.FromArgb(160, pixel));
                         g.FillRectangle(sb, x, y, 1, 1);
+                        sb.Dispose();
                     }
                 }
             }
@@ -458,7 +459,7 @@ namespace PromoTester
                         faceLandmarksLine = faceLandmarksStreamReader.ReadLine();
                         faceLandmarksLine = writeToNewFiles(isVirtualShopping, faceLandmarksStreamReader, faceLandmarksLine, faceLandmarksFilePath, timestamps[0], normalizedStartTimestamps[0], ref faceLandmarksLastTimestamp);
                     }
-                    string gazeNewFilePath = "", correctedGazeNewFilePath = "", emotionNewFilePath = "", clickNewFilePath = "";
+                    string gazeNewFilePath = "", correctedGazeNewFilePath = "", emotionNewFilePath = "", clickNewFilePath = "", faceLandmarksNewFilePath = "";
                     /* For every task URL starting from second */
                     string stimuliResultsFileName = "";
                     // timestamps[i] closes the segment of urls[i - 1]. The last URL gets
@@ -473,10 +474,12 @@ namespace PromoTester
                             correctedGazeNewFilePath = resultsDir + "\\" + stimuliResultsFileName + "_corrected.csv";
                             emotionNewFilePath = resultsDir + "\\" + stimuliResultsFileName + "_emotions.csv";
                             clickNewFilePath = resultsDir + "\\" + stimuliResultsFileName + "_click.csv";
+                            faceLandmarksNewFilePath = resultsDir + "\\" + stimuliResultsFileName + "_faceLandmarks.csv";
                             gazeLine = writeToNewFiles(isVirtualShopping, gazeStreamReader, gazeLine, gazeNewFilePath, timestamps[i], normalizedStartTimestamps[i], ref gazeLastTimestamp);
                             correctedGazeLine = writeToNewFiles(isVirtualShopping, correctedGazeStreamReader, correctedGazeLine, correctedGazeNewFilePath, timestamps[i], normalizedStartTimestamps[i], ref correctedGazeLastTimestamp);
                             emotionLine = writeToNewFiles(isVirtualShopping, emotionsStreamReader, emotionLine, emotionNewFilePath, timestamps[i], normalizedStartTimestamps[i], ref emotionLastTimestamp);
                             clickLine = writeToNewFiles(isVirtualShopping, clicksStreamReader, clickLine, clickNewFilePath, timestamps[i], normalizedStartTimestamps[i], ref clickLastTimestamp);
+                            faceLandmarksLine = writeToNewFiles(isVirtualShopping, faceLandmarksStreamReader, faceLandmarksLine, faceLandmarksNewFilePath, timestamps[i], normalizedStartTimestamps[i], ref faceLandmarksLastTimestamp);
                         }
                     }
 
@@ -487,10 +490,12 @@ namespace PromoTester
                         correctedGazeNewFilePath = resultsDir + "\\" + stimuliResultsFileName + "_corrected.csv";
                         emotionNewFilePath = resultsDir + "\\" + stimuliResultsFileName + "_emotions.csv";
                         clickNewFilePath = resultsDir + "\\" + stimuliResultsFileName + "_click.csv";
+                        faceLandmarksNewFilePath = resultsDir + "\\" + stimuliResultsFileName + "_faceLandmarks.csv";
                         writeToNewFiles(isVirtualShopping, gazeStreamReader, gazeLine, gazeNewFilePath, Int32.MaxValue, normalizedStartTimestamps[timestamps.Count - 1], ref gazeLastTimestamp);
                         writeToNewFiles(isVirtualShopping, correctedGazeStreamReader, correctedGazeLine, correctedGazeNewFilePath, Int32.MaxValue, normalizedStartTimestamps[timestamps.Count - 1], ref correctedGazeLastTimestamp);
                         writeToNewFiles(isVirtualShopping, emotionsStreamReader, emotionLine, emotionNewFilePath, Int32.MaxValue, normalizedStartTimestamps[timestamps.Count - 1], ref emotionLastTimestamp);
                         writeToNewFiles(isVirtualShopping, clicksStreamReader, clickLine, clickNewFilePath, Int32.MaxValue, normalizedStartTimestamps[timestamps.Count - 1], ref clickLastTimestamp);
+                        writeToNewFiles(isVirtualShopping, faceLandmarksStreamReader, faceLandmarksLine, faceLandmarksNewFilePath, Int32.MaxValue, normalizedStartTimestamps[timestamps.Count - 1], ref faceLandmarksLastTimestamp);
                     }
                 }
             } catch(Exception temp_exception) {
@@ -522,13 +527,20 @@ namespace PromoTester
             try {
                 if (progressBarType == DOWNLOAD_PROGRESS_BAR)
                 {
-                    // Serializes the download with any other holder of the named "FTP_MUTEX". The
-                    // log lines on either side show whether the call returned.
+                    // Serializes the download with any other holder of the named "FTP_MUTEX", which
+                    // is released whether the download ends or throws. The log lines on either side
+                    // show whether the call returned.
                     ftpMutex.WaitOne();
-                    File.AppendAllText(Settings.Default.errorsLogFileName, "DIALOG STARTED" + Environment.NewLine);
-                    universalTestReader.downloadTestFile(selectedTestIndex, localPath);
-                    File.AppendAllText(Settings.Default.errorsLogFileName, "DIALOG FINISHED" + Environment.NewLine);
-                    ftpMutex.ReleaseMutex();
+                    try
+                    {
+                        File.AppendAllText(Settings.Default.errorsLogFileName, "DIALOG STARTED" + Environment.NewLine);
+                        universalTestReader.downloadTestFile(selectedTestIndex, localPath);
+                        File.AppendAllText(Settings.Default.errorsLogFileName, "DIALOG FINISHED" + Environment.NewLine);
+                    }
+                    finally
+                    {
+                        ftpMutex.ReleaseMutex();
+                    }
                 }
                 else if (progressBarType == CALIBRATION_PROGRESS_BAR)
                 {
@@ -556,7 +568,8 @@ namespace PromoTester
                         // by the same index.
                         if (Settings.Default.createHeatMaps)
                         {
-                            createHeatMap(imd.HeatMasks[i], imd.Images[i], -1).Save(activeDir + "\\" + imd.ImageNames[i] + ".jpg", ImageFormat.Jpeg);
+                            using (Bitmap heatMap = createHeatMap(imd.HeatMasks[i], imd.Images[i], -1))
+                                heatMap.Save(activeDir + "\\" + imd.ImageNames[i] + ".jpg", ImageFormat.Jpeg);
                         }
                         else if (Settings.Default.createOnlyHeatMaps)
                         {
@@ -570,7 +583,8 @@ namespace PromoTester
                     {
                         if (Settings.Default.createHeatMaps)
                         {
-                            createHeatMap(cimd.HeatMasks[i], cimd.Images[i], -1).Save(activeDir + "\\" + cimd.ImageNames[i] + ".jpg", ImageFormat.Jpeg);
+                            using (Bitmap heatMap = createHeatMap(cimd.HeatMasks[i], cimd.Images[i], -1))
+                                heatMap.Save(activeDir + "\\" + cimd.ImageNames[i] + ".jpg", ImageFormat.Jpeg);
                         }
                         else if (Settings.Default.createOnlyHeatMaps)
                         {

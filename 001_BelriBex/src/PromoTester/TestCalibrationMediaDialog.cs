@@ -344,10 +344,10 @@ namespace PromoTester {
                                     // In this frame the third probe sits at (d/2, d·1.732/2),
                                     // 0.866·d below the left one, matching screen y growing
                                     // downward. The root kept is the one whose squared distance to
-                                    // it lies closer to distanceC. distIPD / 2 is integer division
-                                    // here.
-                                    if (Math.Abs((distIPD / 2 - triangGazeX) * (distIPD / 2 - triangGazeX) + (distIPD * 1.732 / 2 - s_y1) * (distIPD * 1.732 / 2 - s_y1) - distanceC) <
-                                        Math.Abs((distIPD / 2 - triangGazeX) * (distIPD / 2 - triangGazeX) + (distIPD * 1.732 / 2 - s_y2) * (distIPD * 1.732 / 2 - s_y2) - distanceC))
+                                    // it lies closer to distanceC squared. distIPD / 2 is integer
+                                    // division here.
+                                    if (Math.Abs((distIPD / 2 - triangGazeX) * (distIPD / 2 - triangGazeX) + (distIPD * 1.732 / 2 - s_y1) * (distIPD * 1.732 / 2 - s_y1) - distanceC * distanceC) <
+                                        Math.Abs((distIPD / 2 - triangGazeX) * (distIPD / 2 - triangGazeX) + (distIPD * 1.732 / 2 - s_y2) * (distIPD * 1.732 / 2 - s_y2) - distanceC * distanceC))
                                     {
                                         triangGazeY = s_y1;
                                     }
@@ -361,6 +361,8 @@ namespace PromoTester {
                                     triangGazeY = triangGazeY + Convert.ToInt32(calibPointY - distIPD / 3.464);
                                 }
                                 catch{
+                                    // A NaN root (inconsistent distances) leaves no point, as before the try.
+                                    triangGazeX = 0;
                                 }
                             }
 
@@ -419,11 +421,13 @@ namespace PromoTester {
                                     Brush BrushGreen = new SolidBrush(Color.FromArgb(50, Color.Blue));
                                     calibImgGraphics.FillEllipse(BrushGreen, startGazeX - 15, startGazeY - 15, 30,
                                         30);
+                                    BrushGreen.Dispose();
 
                                     if (flag_success)
                                     {
                                         Brush BrushGreen2 = new SolidBrush(Color.FromArgb(50, Color.Red));
                                         calibImgGraphics.FillEllipse(BrushGreen2, triangGazeX - 15, triangGazeY - 15, 30, 30);
+                                        BrushGreen2.Dispose();
                                     }
                                 }
                                 // The PictureBox is given the very bitmap being drawn on. Send is
@@ -616,6 +620,7 @@ namespace PromoTester {
                 calibTestPanelColor = Color.Red;
                 errorMessage = errorMessage + Environment.NewLine + e.Message;
             } finally {
+                calibImgGraphics.Dispose();
                 // recordVideo makes isOnlineAnalysis true (see constructor), so stopRec runs at
                 // most once in this block: the else branch runs only when no video is recorded.
                 if (isOnlineAnalysis) {
@@ -752,9 +757,9 @@ namespace PromoTester {
                                 int s_y2 = -s_y1;
 
                                 if (Math.Abs((distIPD/2 - startGazeX)*(distIPD/2 - startGazeX) +
-                                             (distIPD*1.732/2 - s_y1)*(distIPD*1.732/2 - s_y1) - distC_temp) <
+                                             (distIPD*1.732/2 - s_y1)*(distIPD*1.732/2 - s_y1) - distC_temp*distC_temp) <
                                     Math.Abs((distIPD/2 - startGazeX)*(distIPD/2 - startGazeX) +
-                                             (distIPD*1.732/2 - s_y2)*(distIPD*1.732/2 - s_y2) - distC_temp))
+                                             (distIPD*1.732/2 - s_y2)*(distIPD*1.732/2 - s_y2) - distC_temp*distC_temp))
                                 {
                                     startGazeY = s_y1;
                                 }
@@ -830,6 +835,7 @@ namespace PromoTester {
 
                                         calibImgGraphics.FillEllipse(BrushGreen, startGazeX - 15, startGazeY - 15, 30,
                                             30);
+                                        BrushGreen.Dispose();
                                     }
 
                                     synchronizationContext.Send(
@@ -1046,6 +1052,7 @@ namespace PromoTester {
             }
             finally
             {
+                calibImgGraphics.Dispose();
                 if (isOnlineAnalysis)
                 {
                     analysisStartedSync = false;

@@ -181,7 +181,7 @@ namespace PromoTester
         }
         public void SetAttemptCount(int key, int attemptCount)
         {
-            m_dbData[key].attempt_count += 1;
+            m_dbData[key].attempt_count = attemptCount;
             m_dbConn.setAttemptCount(m_user, m_dbData[key].test_id, attemptCount);
         }
         public void SetStartTask(int key, string taskName)

@@ -706,9 +706,8 @@ namespace PromoTester
                 timestamp = 0;
                 int res = 0;
                 int frame_rate = 0;
-                // This is set on the analysis thread itself. playVideos reads it only after the
-                // first video ends, by which time it has been set.
-                analysisStartedSync = true;
+                // analysisStartedSync is set before the video thread starts (VideoMediaDialog_Shown):
+                // a video thread that ends first clears it, and this loop then ends at once.
                 int temp_average_x = -1;
                 int temp_average_y = -1;
                 int corrected_average_x = -1;
@@ -885,6 +884,7 @@ namespace PromoTester
                 videoThread.CurrentCulture = ci;
                 videoThread.CurrentUICulture = ci;
             }
+            analysisStartedSync = true;
             videoThread.Start(imageElementList);
             // The video thread gets a 50 ms head start before analysis begins. This pause blocks
             // the UI thread.

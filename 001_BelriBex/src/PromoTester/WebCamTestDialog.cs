@@ -165,12 +165,13 @@ namespace PromoTester
       }
       finally
       {
-        // When the loop ends without Stop, e.g. on close or error, the stream is closed and the
-        // dialog closed here. After Stop the dialog stays open.
+        // The stream is closed whenever the loop ends; Play opens a new one. When the loop ends
+        // without Stop, e.g. on close or error, the dialog is closed here too. After Stop the
+        // dialog stays open.
+        if (webCamReader != null)
+          this.webCamReader.closeWebCamStream();
         if (!this.stopClickedSync)
         {
-          if (webCamReader != null)
-            this.webCamReader.closeWebCamStream();
           this.disposeDialog();
         }
       }
@@ -193,11 +194,12 @@ namespace PromoTester
 
 
 
-      this.webCamVideoThread.Start();
+      // Cleared before the worker starts, which may end at once and read it.
       lock (this)
       {
         this.stopClicked = false;
       }
+      this.webCamVideoThread.Start();
       this.playButton.Enabled = false;
       this.stopButton.Enabled = true;
       this.recButton.Enabled = true;
@@ -266,7 +268,7 @@ namespace PromoTester
           }
         }
       }
-
+      saveFileDialog.Dispose();
     }
 
     private void WebCamTestDialog_FormClosing(object sender, FormClosingEventArgs e)
