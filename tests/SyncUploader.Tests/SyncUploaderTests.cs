@@ -30,10 +30,12 @@ namespace Tests
             TestEnv.WaitForUploaders();
             var done = TestEnv.NewTester("syncdone", 3);
             var open = TestEnv.NewTester("syncopen", 1);
-            // A process Mono names BelriBex stands for the running client.
+            // A process Mono names BelriBex stands for the running client (a copy of bash). It "ends" by becoming sleep,
+            // so no process goes away while the uploaders read the process names (which throws under Mono).
             string clientDir = TestEnv.NewDir("client");
-            File.Copy("/bin/sleep", Path.Combine(clientDir, "BelriBex"));
-            Process client = Process.Start(Path.Combine(clientDir, "BelriBex"), "120");
+            File.Copy("/bin/bash", Path.Combine(clientDir, "BelriBex"));
+            Process.Start("mkfifo", Path.Combine(clientDir, "end")).WaitForExit();
+            Process client = Process.Start(new ProcessStartInfo(Path.Combine(clientDir, "BelriBex"), "-c \"read x < end; exec sleep 120\"") { WorkingDirectory = clientDir, UseShellExecute = false });
             var sessions = new[] { Session(done.User, done.TestId, done.TestName), Session(open.User, open.TestId, open.TestName) };
             var unknown = Session("nobody" + Guid.NewGuid().ToString("N").Substring(0, 8), done.TestId, done.TestName);
 
@@ -49,10 +51,11 @@ namespace Tests
             }
             Thread.Sleep(6000);
             Assert.False(File.Exists(Path.Combine(TestEnv.ServerResults, sessions[0].Dest, "big.bin")));
-            client.Kill();
+            File.WriteAllText(Path.Combine(clientDir, "end"), "end\n");
 
             foreach (var s in sessions.Concat(new[] { unknown }))
                 Assert.True(s.Proc.WaitForExit(120000));
+            client.Kill();
             foreach (var s in sessions)
             {
                 Assert.Equal(big, File.ReadAllBytes(Path.Combine(TestEnv.ServerResults, s.Dest, "big.bin")));
