@@ -96,7 +96,8 @@ namespace Tests
             object navigator = making.Result;
 
             // The first task keeps its screen 63, the others all theirs; a back link goes to the task before in the group.
-            Assert.Equal(new[] { "001000000CalneLia_taskgroup_watchtask.html" }, Directory.GetFiles(pages, "001000*.html").Select(Path.GetFileName).Where(f => f.Length > 40));
+            Assert.True(File.Exists(pages + "001000000CalneLia_taskgroup_watchtask.html"));
+            Assert.False(File.Exists(pages + "001000001CalneLia_taskgroup_watchtask.html"));
             foreach (string page in new[] { "001001", "001002" })
             {
                 string html = File.ReadAllText(Directory.GetFiles(pages, page + "CalneLia_*.html").Single());

@@ -12,7 +12,7 @@ namespace PromoTester
         private const string dllName = "opencvTmp\\PromoTesterAlgo.dll";
 
         [DllImport(dllName, CallingConvention = CallingConvention.Cdecl)]
-        public static extern int analyzeImageEmo(IntPtr image, int eyeGaze, int emotionDetection, int mode,
+        public static extern int analyzeImageEmo(IntPtr image, int eyeGaze, int emotionDetection, int faceLandmarks,
             ref int gazeX, ref int gazeY, ref int correctedGazeX, ref int correctedGazeY, int logErrors,
             ref double imageQuality, ref double scaleRatio, ref double headSizeRatio, ref double emo1, ref double emo2,
             ref double emo3, ref double emo4, ref double emo5, ref double emo6, ref double emo7);
