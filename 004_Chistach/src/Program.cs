@@ -11,12 +11,12 @@ namespace Chistach
         {
             try
             {
-                Thread workerUpl = new Thread(Pochisti);
-                workerUpl.IsBackground = true;
-                workerUpl.Start();
+                Thread cleanupThread = new Thread(Pochisti);
+                cleanupThread.IsBackground = true;
+                cleanupThread.Start();
                 // The thread is a background thread, so without Join it would be killed as soon as
                 // Main returned.
-                workerUpl.Join();
+                cleanupThread.Join();
                 Environment.Exit(0);
             }
             catch (Exception e)
@@ -27,22 +27,22 @@ namespace Chistach
         }
         static void Pochisti()
         {
-            bool ispr = true;
+            bool listedProgramRuns = true;
             try
             {
-                while (ispr)
+                while (listedProgramRuns)
                 {
                     // The sleep comes before the first check, so cleanup never starts sooner than
                     // five seconds after launch.
                     Thread.Sleep(5000);
                     foreach (Process proc in Process.GetProcesses())
                     {
-                        // ispr is overwritten for every process and the loop breaks on the first
-                        // match, so it stays true while any listed program runs. If none match,
-                        // the last process sets it false and the polling ends. An empty process
-                        // list leaves it true and polling continues.
-                        ispr = (proc.ProcessName.CompareTo("SyncUploader.exe") == 0 || proc.ProcessName.CompareTo("SyncUploader") == 0 || proc.ProcessName.CompareTo("TaskUploader.exe") == 0 || proc.ProcessName.CompareTo("TaskUploader") == 0 || proc.ProcessName.CompareTo("BelriBex.exe") == 0 || proc.ProcessName.CompareTo("BelriBex") == 0 || proc.ProcessName.CompareTo("SyncUploader *32") == 0 || proc.ProcessName.CompareTo("TaskUploader *32") == 0 || proc.ProcessName.CompareTo("BelriBex *32") == 0 || proc.ProcessName.CompareTo("SyncUploader.exe *32") == 0 || proc.ProcessName.CompareTo("TaskUploader.exe *32") == 0 || proc.ProcessName.CompareTo("BelriBex.exe *32") == 0);
-                        if (ispr)
+                        // listedProgramRuns is overwritten for every process and the loop breaks
+                        // on the first match, so it stays true while any listed program runs. If
+                        // none match, the last process sets it false and the polling ends. An empty
+                        // process list leaves it true and polling continues.
+                        listedProgramRuns = (proc.ProcessName.CompareTo("SyncUploader.exe") == 0 || proc.ProcessName.CompareTo("SyncUploader") == 0 || proc.ProcessName.CompareTo("TaskUploader.exe") == 0 || proc.ProcessName.CompareTo("TaskUploader") == 0 || proc.ProcessName.CompareTo("BelriBex.exe") == 0 || proc.ProcessName.CompareTo("BelriBex") == 0 || proc.ProcessName.CompareTo("SyncUploader *32") == 0 || proc.ProcessName.CompareTo("TaskUploader *32") == 0 || proc.ProcessName.CompareTo("BelriBex *32") == 0 || proc.ProcessName.CompareTo("SyncUploader.exe *32") == 0 || proc.ProcessName.CompareTo("TaskUploader.exe *32") == 0 || proc.ProcessName.CompareTo("BelriBex.exe *32") == 0);
+                        if (listedProgramRuns)
                         {
                             break;
                         }
