@@ -124,9 +124,9 @@ namespace SyncUploader
                         // Each file gets up to 3 upload attempts, with a 2-second pause after each
                         // failure.
                         resultOK = false;
-                        int uploadResetAttempts = 0;
+                        int uploadAttempts = 0;
                                              
-                        while (!resultOK & uploadResetAttempts < 3)
+                        while (!resultOK & uploadAttempts < 3)
                         {
                             try
                             {
@@ -139,7 +139,7 @@ namespace SyncUploader
                             }
                             catch (Exception e)
                             {
-                                File.AppendAllText("syncUploader_err.log", Environment.NewLine + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ": ERROR (attempt " + uploadResetAttempts + ")! " + e.Message + " " + e.StackTrace);
+                                File.AppendAllText("syncUploader_err.log", Environment.NewLine + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + ": ERROR (attempt " + uploadAttempts + ")! " + e.Message + " " + e.StackTrace);
                                 // WaitOne gives an abandoned mutex to this thread with the exception.
                                 mutexAquired |= e is AbandonedMutexException;
                                 resultOK = false;
@@ -157,7 +157,7 @@ namespace SyncUploader
 
                             if (!resultOK)
                             {
-                                uploadResetAttempts++;
+                                uploadAttempts++;
                                 Thread.Sleep(2000);
                             }
                         }

@@ -66,8 +66,7 @@ namespace SyncUploader
         
         public bool isTestDone(int test_id)
         {
-            // A value of 3 is STATUS_DONE.
-            return (m_dbConn.getStatusForUser(m_user, test_id) == 3);
+            return (m_dbConn.getStatusForUser(m_user, test_id) == STATUS_DONE);
         }
 
         /// <summary>
@@ -78,13 +77,12 @@ namespace SyncUploader
         public bool uploadTestFile(string serverAddr, string localFilePath, string destFolder)
         {          
             string uploadURL = serverAddr + "promoTesterUpDownload/request.php";
-            var usr = m_user;
-            string pass = m_dbConn.getSha512Pass(usr);
+            string pass = m_dbConn.getSha512Pass(m_user);
             try
             {
-                this.login(uploadURL, usr, pass);
+                this.login(uploadURL, m_user, pass);
 
-                var result = httpUpload(uploadURL, usr, pass, localFilePath, destFolder, 512000);
+                var result = httpUpload(uploadURL, m_user, pass, localFilePath, destFolder, 512000);
 
                 if (result.CompareTo("FILE_UPLOADED") == 0)
                 {
@@ -120,15 +118,13 @@ namespace SyncUploader
             WebClient client = new WebClient();
             try
             {
-                string postString = "";
-
-                postString = boundary + "LOGIN_UPLOAD" + boundary + userName + boundary + passWord + boundary;
+                string postString = boundary + "LOGIN_UPLOAD" + boundary + userName + boundary + passWord + boundary;
 
                 response = client.UploadString(serverAddress, postString);
 
                 string[] split = response.Split(new string[1] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                string boundary1 = split[0];
-                boundary = "\r\n" + boundary1 + "\r\n";
+                string serverBoundary = split[0];
+                boundary = "\r\n" + serverBoundary + "\r\n";
                 response = response.Split(new string[1] { boundary }, StringSplitOptions.RemoveEmptyEntries)[0];
 
                 File.AppendAllText("DB_error.log", "HttpManager(login) ->  response = " + response + Environment.NewLine);
@@ -159,15 +155,13 @@ namespace SyncUploader
             WebClient client = new WebClient();            
             try
             {
-                string postString = "";
-
-                postString = boundary + "LOGOUT_UPLOAD" + boundary + userName + boundary + passWord + boundary + destFolder + boundary;
+                string postString = boundary + "LOGOUT_UPLOAD" + boundary + userName + boundary + passWord + boundary + destFolder + boundary;
 
                 response = client.UploadString(serverAddress, postString);
 
                 string[] split = response.Split(new string[1] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                string boundary1 = split[0];
-                boundary = "\r\n" + boundary1 + "\r\n";
+                string serverBoundary = split[0];
+                boundary = "\r\n" + serverBoundary + "\r\n";
                 response = response.Split(new string[1] { boundary }, StringSplitOptions.RemoveEmptyEntries)[0];
             }
             catch(Exception)
@@ -197,7 +191,6 @@ namespace SyncUploader
 
             string[] filePathArray = pathToFile.Split('\\');
             string fileName = filePathArray[filePathArray.Length - 1];
-            string destFolder = destinationFolder;
             string lastModified = File.GetLastWriteTime(pathToFile).ToString();
 
             FileStream fileStream = new FileStream(pathToFile, FileMode.Open, FileAccess.Read);
@@ -216,7 +209,7 @@ namespace SyncUploader
 
                 // Package numbers are 1-based, and the total chunk count travels with every
                 // package. The file bytes are appended after the text header.
-                string postString = boundary + "UPLOAD" + boundary + userName + boundary + password + boundary + fileName + boundary + destFolder + boundary + lastModified + boundary + (currentPackage + 1).ToString() + boundary + fileChunks.ToString() + boundary;
+                string postString = boundary + "UPLOAD" + boundary + userName + boundary + password + boundary + fileName + boundary + destinationFolder + boundary + lastModified + boundary + (currentPackage + 1).ToString() + boundary + fileChunks.ToString() + boundary;
                 byte[] textData = System.Text.Encoding.UTF8.GetBytes(postString);
                 byte[] postData = new byte[readBuffer.Length + textData.Length];
 
@@ -229,10 +222,10 @@ namespace SyncUploader
                     string result = System.Text.Encoding.UTF8.GetString(res);
 
                     string[] split = result.Split(new string[1] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                    string boundary1 = split[0];
+                    string serverBoundary = split[0];
                     // Later requests reuse the boundary the server sent back instead of the
                     // locally generated one.
-                    boundary = "\r\n" + boundary1 + "\r\n";
+                    boundary = "\r\n" + serverBoundary + "\r\n";
                     string[] resultArray = result.Split(new string[1] { boundary }, StringSplitOptions.RemoveEmptyEntries);
 
                     if (resultArray[0] == "PACKAGE_RECEIVED")
@@ -253,10 +246,9 @@ namespace SyncUploader
                             }
                             else
                             {
-                                string r = "PACKAGE_UPLOAD_FAILED";
                                 fileStream.Dispose();
                                 client.Dispose();
-                                return r;
+                                return "PACKAGE_UPLOAD_FAILED";
                             }                          
                         }
                         else
@@ -267,25 +259,22 @@ namespace SyncUploader
                     }
                     else
                     {
-                        string r = "NO_PACKAGE_RECEIVED!";
                         fileStream.Dispose();
                         client.Dispose();
-                        return r;
+                        return "NO_PACKAGE_RECEIVED!";
                     }
                 }
                 catch
                 {
-                    string r = "SERVER_UNREACHABLE";
                     fileStream.Dispose();
                     client.Dispose();
-                    return r;
+                    return "SERVER_UNREACHABLE";
                 }
             }
 
-            string res1 = "FILE_UPLOADED";
             fileStream.Dispose();
             client.Dispose();
-            return res1;
+            return "FILE_UPLOADED";
         }
 
         public int CheckZipFileCount(string zipFilePath)
