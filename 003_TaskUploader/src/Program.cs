@@ -54,13 +54,11 @@ namespace TaskUploader
         {
             try
             {
-                Mutex mutex = Mutex.OpenExisting(mutexName);
-                return mutex;
+                return Mutex.OpenExisting(mutexName);
             }
             catch
             {
-                Mutex mutex = new Mutex(false, mutexName);
-                return mutex;
+                return new Mutex(false, mutexName);
             }
         }
 
@@ -290,18 +288,17 @@ namespace TaskUploader
                                             // The web report is sent only after a successful
                                             // upload, so the reported server path already exists.
                                             // A failed report does not trigger a re-upload.
-                                            bool stimuliViewedVal = sendScreenVideo == 1;                                            
                                             if (sendFaceVideo == 1 && filePath.Trim().ToLower().EndsWith("_face.mp4"))
                                             {
                                                 // The path sent to the service is the server-side
                                                 // location: results folder, then destFolder, then
                                                 // the file name. destFolder has to carry its own
                                                 // trailing slash.
-                                                universalTestReader.sendDataToWebApp(emovUrl, getStimuliNameFromVideoFile(filePath, "_face.mp4"), "/public_ftp/tester/results/" + destFolder + getFileName(filePath), stimuliViewedVal);
+                                                universalTestReader.sendDataToWebApp(emovUrl, getStimuliNameFromVideoFile(filePath, "_face.mp4"), "/public_ftp/tester/results/" + destFolder + getFileName(filePath), sendScreenVideo == 1);
                                             }
                                             else if (sendScreenVideo == 1 && filePath.Trim().ToLower().EndsWith("_screen.mp4"))
                                             {
-                                                universalTestReader.sendDataToWebApp(screenUrl, getStimuliNameFromVideoFile(filePath, "_screen.mp4"), "/public_ftp/tester/results/" + destFolder + getFileName(filePath), stimuliViewedVal);
+                                                universalTestReader.sendDataToWebApp(screenUrl, getStimuliNameFromVideoFile(filePath, "_screen.mp4"), "/public_ftp/tester/results/" + destFolder + getFileName(filePath), sendScreenVideo == 1);
                                             }
                                         }
                                         else

@@ -98,7 +98,7 @@ namespace TaskUploader
         /// The last parameter is inverted: true sends stimuli_viewed "0" and false sends "1". The
         /// call needs at least one DbData row, or element 0 throws outside the try block.
         /// </summary>
-        public bool sendDataToWebApp(string url, string stimuliName, string face_video_full_path, bool sendScreenVideo)
+        public bool sendDataToWebApp(string url, string stimuliName, string video_full_path, bool sendScreenVideo)
         {            
             string server = getServerLocationString(serverAddress);
             string stimuliViewed = sendScreenVideo ? "0" : "1";
@@ -108,9 +108,9 @@ namespace TaskUploader
             formData["test_name"] = m_dbData[0].name;
             formData["stimuli_name"] = stimuliName;
             formData["stimuli_viewed"] = stimuliViewed;
-            formData["video_url_full_path"] = face_video_full_path;
+            formData["video_url_full_path"] = video_full_path;
             formData["server"] = server;
-            File.AppendAllText("webEmoV.log", DateTime.Now.ToString() + "Server location:" + server + " - data before sending: [" + m_user + " ," + m_dbData[0].name + " ," + stimuliName + " ," + stimuliViewed + " ," + face_video_full_path + "]" + Environment.NewLine);
+            File.AppendAllText("webEmoV.log", DateTime.Now.ToString() + "Server location:" + server + " - data before sending: [" + m_user + " ," + m_dbData[0].name + " ," + stimuliName + " ," + stimuliViewed + " ," + video_full_path + "]" + Environment.NewLine);
             byte[] responseBytes;
             try
             {
@@ -151,19 +151,19 @@ namespace TaskUploader
         /// </summary>
         public bool uploadTestFile(string serverAddr, string localFilePath, string destFolder)
         {
-            string method = serverAddr + "promoTesterUpDownload/request.php";
+            string uploadURL = serverAddr + "promoTesterUpDownload/request.php";
             string pass = m_dbConn.getSha512Pass(m_user);
             try
             {                                
-                login(method, m_user, pass);
-                string responseError = httpUpload(method, m_user, pass, localFilePath, destFolder, 512000);
+                login(uploadURL, m_user, pass);
+                string result = httpUpload(uploadURL, m_user, pass, localFilePath, destFolder, 512000);
 
-                if (responseError.CompareTo("FILE_UPLOADED") == 0)
+                if (result.CompareTo("FILE_UPLOADED") == 0)
                 {
                     return true;
                 }
                 else
-                    throw new Exception(responseError);
+                    throw new Exception(result);
             }
             catch (Exception exc)
             {
@@ -171,7 +171,7 @@ namespace TaskUploader
             }
             finally
             {
-                logout(method, m_user, pass, destFolder);
+                logout(uploadURL, m_user, pass, destFolder);
             }
         }
 
@@ -188,8 +188,7 @@ namespace TaskUploader
             WebClient webClient = new WebClient();
             try
             {
-                string requestData = "";
-                requestData = border
+                string requestData = border
                                 + "LOGIN_UPLOAD" + border
                                 + userName + border
                                 + passWord + border;
@@ -226,8 +225,7 @@ namespace TaskUploader
             WebClient webClient = new WebClient();
             try
             {
-                string requestData = "";
-                requestData = border
+                string requestData = border
                                     + "LOGOUT_UPLOAD" + border //logout
                                     + userName + border
                                     + passWord + border
@@ -257,9 +255,8 @@ namespace TaskUploader
 
             // Splits on backslash only, so a path that uses forward slashes keeps its folders in
             // the name sent to the server.
-            string[] test_task_name = pathToFile.Split('\\');
-            string testFileName = test_task_name[test_task_name.Length - 1];
-            string destination_folder = destinationFolder;
+            string[] filePathArray = pathToFile.Split('\\');
+            string testFileName = filePathArray[filePathArray.Length - 1];
 
             string last_write_time = System.IO.File.GetLastWriteTime(pathToFile).ToString();
 
@@ -284,7 +281,7 @@ namespace TaskUploader
                                         + userName + border
                                         + password + border
                                         + testFileName + border
-                                        + destination_folder + border
+                                        + destinationFolder + border
                                         + last_write_time + border
                                         + (current_package + 1) + border
                                         + number_of_packages + border;
@@ -321,10 +318,9 @@ namespace TaskUploader
                             }
                             else
                             {
-                                string ret = "PACKAGE_UPLOAD_FAILED";
                                 inFile.Dispose();
                                 wc.Dispose();
-                                return ret;
+                                return "PACKAGE_UPLOAD_FAILED";
                             }
                             continue;
                         }
@@ -336,24 +332,21 @@ namespace TaskUploader
                     }
                     else
                     {
-                        string resp = "NO_PACKAGE_RECEIVED!";
                         inFile.Dispose();
                         wc.Dispose();
-                        return resp;
+                        return "NO_PACKAGE_RECEIVED!";
                     }
                 }
                 catch (Exception )
                 {
-                    string resp = "SERVER_UNREACHABLE";
                     inFile.Dispose();
                     wc.Dispose();
-                    return resp;
+                    return "SERVER_UNREACHABLE";
                 }
             }
-            string result = "FILE_UPLOADED";
             inFile.Dispose();
             wc.Dispose();
-            return result;           
+            return "FILE_UPLOADED";           
         }
 
 
@@ -434,8 +427,8 @@ namespace TaskUploader
             using (ZipInputStream s = new ZipInputStream(File.OpenRead(zipFilePath)))
             {
                 string curDir = Path.GetDirectoryName(zipFilePath);
-                string filenmwoext = Path.GetFileNameWithoutExtension(zipFilePath);
-                curDir = curDir + "\\" + filenmwoext;
+                string folderName = Path.GetFileNameWithoutExtension(zipFilePath);
+                curDir = curDir + "\\" + folderName;
                 Directory.CreateDirectory(curDir);
                 ZipEntry theEntry;
                 while ((theEntry = s.GetNextEntry()) != null)
@@ -454,17 +447,16 @@ namespace TaskUploader
                         directoryName += "\\";
                     }
                     string fileName = Path.GetFileName(theEntry.Name);
-                    string file_write = curDir + "\\" + directoryName;
-                    string folder_path = file_write + fileName;
+                    string fullFileName = curDir + "\\" + directoryName + fileName;
                     if (fileName != String.Empty)
                     {
-                        if (!isInsideFolder(curDir, folder_path))
+                        if (!isInsideFolder(curDir, fullFileName))
                         {
                             throw new Exception("Zip error!");
                         }
                         if (fileName != "Thumbs.db")
                         {
-                            using (FileStream streamWriter = File.Create(folder_path))
+                            using (FileStream streamWriter = File.Create(fullFileName))
                             {
                                 int size = 2048;
                                 byte[] data = new byte[2048];
