@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>B1 log in and B2 open the test, through DataManager against the server stand-in.</summary>
+    /// <summary>Logging in and opening the test, through DataManager against the server stand-in.</summary>
     public class DataManagerTests
     {
         [Fact]

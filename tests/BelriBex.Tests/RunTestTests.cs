@@ -15,10 +15,10 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>B3 run the test and B4 finish it: the WPF-free parts, against the server stand-in.</summary>
+    /// <summary>Running the test and finishing it: the WPF-free parts, against the server stand-in.</summary>
     public class RunTestTests
     {
-        /// <summary>B3: the pages of the downloaded seeded package, written as XmlNavigator has HtmlGenerator
+        /// <summary>The pages of the downloaded seeded package, written as XmlNavigator has HtmlGenerator
         /// write them (its own constructor reads MainWindow). The click task is left out through a group's
         /// task list (DataManager.GetGroupTasks): its target areas are scaled to WPF's screen size. Info,
         /// calibration, test calibration and survey stay without being listed.</summary>
@@ -71,7 +71,7 @@ namespace Tests
             }
         }
 
-        /// <summary>B3 with a task group: XmlNavigator (as MainWindow makes it) filters the group by stimuli (a group task's
+        /// <summary>A task group: XmlNavigator (as MainWindow makes it) filters the group by stimuli (a group task's
         /// own id among them), writes its pages and walks them.</summary>
         [Fact]
         public void TaskGroupPagesAndNavigation()
@@ -116,7 +116,7 @@ namespace Tests
             Assert.Equal("", Call(navigator, "GetNextPageUrl"));
         }
 
-        /// <summary>B3: a dummy camera (nowebcam.pt) measures its frame rate without failing.</summary>
+        /// <summary>A dummy camera (nowebcam.pt) measures its frame rate without failing.</summary>
         [Fact]
         public void DummyCameraMeasuresItsFrameRate()
         {
@@ -124,7 +124,7 @@ namespace Tests
             Assert.True(fps > 0);
         }
 
-        /// <summary>B3: a watch task's screen recording, its writer initialised in the camera library as
+        /// <summary>A watch task's screen recording, its writer initialised in the camera library as
         /// XmlAttributes.StartRecordings does, then started and stopped through Recorder, leaves a playable video.</summary>
         [Fact]
         public void ScreenRecordedThroughTheCameraLibrary()
@@ -145,7 +145,7 @@ namespace Tests
             }
         }
 
-        /// <summary>B4: what CloseTest(true) writes through DataManager, in its order, and the completed list post.</summary>
+        /// <summary>What CloseTest(true) writes through DataManager, in its order, and the completed list post.</summary>
         [Fact]
         public void FinishTest()
         {

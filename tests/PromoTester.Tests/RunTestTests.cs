@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Downloading, running and finishing a test from Form1's list (jobs R1-R3), run from the install folder.</summary>
+    /// <summary>Downloading, running and finishing a test from Form1's list, run from the install folder.</summary>
     public partial class PromoTesterTests
     {
         /// <summary>Logs the tester in through Form1, answering what comes up while it runs: the welcome and message
@@ -76,9 +76,9 @@ namespace Tests
         static object Row(string column, string user) => TestEnv.Sql("SELECT " + column + " FROM tester_has_test WHERE tester_username = @0", user);
 
         [Fact]
-        public void R1DownloadsANewTestIntoTheRepository() => OnOwnThread(() =>
+        public void DownloadsANewTestIntoTheRepository() => OnOwnThread(() =>
         {
-            var t = TestEnv.NewTester("ptr1", 0);
+            var t = TestEnv.NewTester("ptdownload", 0);
             var messages = new List<string>();
             var form1 = LogInToMainWindow(t.User, messages, d => true);
             OpenTest(form1);
@@ -92,11 +92,11 @@ namespace Tests
             Assert.Equal("downloaded", row.SubItems[1].Text);
         });
 
-        /// <summary>R1 with a package the server doesn't have: the error is shown, the test stays new and the download lock is free.</summary>
+        /// <summary>Downloading a package the server doesn't have: the error is shown, the test stays new and the download lock is free.</summary>
         [Fact]
-        public void R1DownloadErrorLeavesTheTestNew() => OnOwnThread(() =>
+        public void DownloadErrorLeavesTheTestNew() => OnOwnThread(() =>
         {
-            var t = TestEnv.NewTester("ptr1e", 0);
+            var t = TestEnv.NewTester("ptdownloaderr", 0);
             TestEnv.Sql("UPDATE test SET test_path = 'packages/none.zip' WHERE id = @0", t.TestId);
             var messages = new List<string>();
             var form1 = LogInToMainWindow(t.User, messages, d => true);
@@ -112,9 +112,9 @@ namespace Tests
         });
 
         [Fact]
-        public void R2RunsEachTaskIntoAFolderOfItsOwn() => OnOwnThread(() =>
+        public void RunsEachTaskIntoAFolderOfItsOwn() => OnOwnThread(() =>
         {
-            var t = TestEnv.NewTester("ptr2", 1);
+            var t = TestEnv.NewTester("ptrun", 1);
             var messages = new List<string>();
             bool uploaderRan = false;
             // Left at the last info screen, after the tasks: the run is unfinished and resumes at the video task.
@@ -172,9 +172,9 @@ namespace Tests
         });
 
         [Fact]
-        public void R3FinishesTheTestOnceAllTasksRan() => OnOwnThread(() =>
+        public void FinishesTheTestOnceAllTasksRan() => OnOwnThread(() =>
         {
-            var t = TestEnv.NewTester("ptr3", 1);
+            var t = TestEnv.NewTester("ptfinish", 1);
             TestEnv.Sql("UPDATE test SET send_screen_video = 0 WHERE id = @0", t.TestId);
             TestEnv.Sql("UPDATE tester SET panel_link = 'http://127.0.0.1:8765/www/panel.html' WHERE username = @0", t.User);
             TestEnv.Sql("INSERT INTO tester_has_stimuli (tester_username, stimuli_id, ordinal_no) VALUES (@0, 31, 5)", t.User);
