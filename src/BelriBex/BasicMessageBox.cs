@@ -76,13 +76,13 @@ namespace BelriBex
 
         private void buttonTick_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            this.closingStatus = Convert.ToInt16(FINISHED);
+            this.closingStatus = FINISHED;
             this.Close();
         }
 
         private void buttonAbort_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            this.closingStatus = Convert.ToInt16(ABANDONED);
+            this.closingStatus = ABANDONED;
             this.Close();
         }
 
@@ -92,12 +92,12 @@ namespace BelriBex
         /// </summary>
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {        
-            if (this.closingStatus == Convert.ToInt16(FINISHED))
+            if (this.closingStatus == FINISHED)
             {
                 this.LoadNextTask(FINISHED);
                 File.AppendAllText(this.urlsFilePath, ((int)DateTime.Now.Subtract(stimuliStartTime).TotalMilliseconds).ToString() + ";finished");
             }
-            else if (this.closingStatus == Convert.ToInt16(ABANDONED))
+            else if (this.closingStatus == ABANDONED)
             {
                 // Abandon also passes FINISHED to LoadNextTask; only the log line tells the two
                 // apart.

@@ -34,20 +34,20 @@ namespace BelriBex
         /// <summary>
         /// Window conditions errors
         /// </summary>
-        private int error1;
+        private int faceSizeError;
         /// <summary>
-        /// Error flags 1 to 3 together drive the face size and position panel; any of them at 1
-        /// turns it red.
+        /// The face size, position and zoom flags together drive the face size and position panel;
+        /// any of them at 1 turns it red.
         /// </summary>
-        private int error2;
-        private int error3;
+        private int facePositionError;
+        private int faceZoomError;
         /// <summary>
-        /// Error flags 4, 5 and 6 map to face illumination, backlight and camera noise; 1 means bad
-        /// and 0 means good.
+        /// The face illumination, backlight and video quality flags map to face illumination,
+        /// backlight and camera noise; 1 means bad and 0 means good.
         /// </summary>
-        private int error4;
-        private int error5;
-        private int error6;
+        private int faceIlluminationError;
+        private int backlightError;
+        private int videoQualityError;
 
         /// <summary>
         /// Set to true only by the Continue button, so after the window closes it tells Continue
@@ -209,20 +209,20 @@ namespace BelriBex
             // the warnings log.
             string warningLogFilePath = MainWindow.localResultsPath + "\\" + Settings.Default.warnings_log_file_name;
 
-            if (this.error4 == 1)
+            if (this.faceIlluminationError == 1)
             {
                 File.AppendAllText(warningLogFilePath, Helper.GetUnixTimestamp().ToString() + " WebCam Check Dialog bad settings: FACE ILLUMINATION, webcam shot path: " + System.Environment.NewLine);
             }
-            if (this.error5 == 1)
+            if (this.backlightError == 1)
             {
                 File.AppendAllText(warningLogFilePath, Helper.GetUnixTimestamp().ToString() + " WebCam Check Dialog bad settings: BACKLIGHT " + System.Environment.NewLine);
             }
-            if (this.error6 == 1)
+            if (this.videoQualityError == 1)
             {
                 File.AppendAllText(warningLogFilePath, Helper.GetUnixTimestamp().ToString() + " WebCam Check Dialog bad settings: CAMERA NOISE " + System.Environment.NewLine);
             }
             // The three face size and position flags are reported as a single warning line.
-            if (this.error1 == 1 || this.error2 == 1 || this.error3 == 1)
+            if (this.faceSizeError == 1 || this.facePositionError == 1 || this.faceZoomError == 1)
             {
                 File.AppendAllText(warningLogFilePath, Helper.GetUnixTimestamp().ToString() + " WebCam Check Dialog bad settings: FACE SIZE AND POSITION " + System.Environment.NewLine);
             }
@@ -237,7 +237,6 @@ namespace BelriBex
         private void webCamPlay()
         {
             Bitmap webCamBitmap = null;
-            BitmapImage bmpImg = null;
             int numIterations = 0;
 
             try
@@ -264,31 +263,30 @@ namespace BelriBex
                     
                     // The error fields are written by reference on this thread while the UI thread
                     // reads them inside Send.
-                    TesterAlgo.getFaceRectQuality(this.webCamReaderSync.CurrentImagePtr, ref this.error1, ref this.error2, ref this.error3, ref this.error4, ref this.error5, ref this.error6);
+                    TesterAlgo.getFaceRectQuality(this.webCamReaderSync.CurrentImagePtr, ref this.faceSizeError, ref this.facePositionError, ref this.faceZoomError, ref this.faceIlluminationError, ref this.backlightError, ref this.videoQualityError);
                     webCamBitmap = this.webCamReaderSync.getWebCamShot();
-                    this.allGreen = this.error1 == 0 && this.error2 == 0 && this.error3 == 0 &&
-                                   this.error4 == 0 && this.error5 == 0 && this.error6 == 0;
+                    this.allGreen = this.faceSizeError == 0 && this.facePositionError == 0 && this.faceZoomError == 0 &&
+                                   this.faceIlluminationError == 0 && this.backlightError == 0 && this.videoQualityError == 0;
                     if (webCamBitmap != null)
                     {
                         // Send blocks until the UI has shown the frame, so the loop never gets
                         // ahead of the display.
                         this.synchronizationContext.Send(new SendOrPostCallback((a) =>
                         {
-                            bmpImg = Helper.ToBitmapImage(webCamBitmap);
-                            this.webCamPictureBox.Source = bmpImg;
-                            if (this.error4 == 1)
+                            this.webCamPictureBox.Source = Helper.ToBitmapImage(webCamBitmap);
+                            if (this.faceIlluminationError == 1)
                                 this.panelFACE_ILLUMINATION.Background = new SolidColorBrush(Colors.Red);
                             else
                                 this.panelFACE_ILLUMINATION.Background = new SolidColorBrush(Colors.LightGreen);
-                            if (this.error5 == 1)
+                            if (this.backlightError == 1)
                                 this.panelBACKLIGHT.Background = new SolidColorBrush(Colors.Red);
                             else
                                 this.panelBACKLIGHT.Background = new SolidColorBrush(Colors.LightGreen);
-                            if (this.error6 == 1)
+                            if (this.videoQualityError == 1)
                                 this.panelCAMERA_NOISE.Background = new SolidColorBrush(Colors.Red);
                             else
                                 this.panelCAMERA_NOISE.Background = new SolidColorBrush(Colors.LightGreen);
-                            if (this.error1 == 0 && this.error2 == 0 && this.error3 == 0)
+                            if (this.faceSizeError == 0 && this.facePositionError == 0 && this.faceZoomError == 0)
                                 this.panelFACE_SIZE_AND_POSITION.Background = new SolidColorBrush(Colors.LightGreen);
                             else
                                 this.panelFACE_SIZE_AND_POSITION.Background = new SolidColorBrush(Colors.Red);

@@ -319,9 +319,7 @@ namespace BelriBex
                 var content = new FormUrlEncodedContent(values);
 
                 var response = client.PostAsync(serverUrl, content);
-                string responseString = response.Result.Content.ReadAsStringAsync().Result;
-
-                return responseString;
+                return response.Result.Content.ReadAsStringAsync().Result;
             }
             catch (Exception ex)
             {
@@ -375,9 +373,9 @@ namespace BelriBex
                   content);
 
                 string[] resParts = response.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                string delimiter = resParts[0];
+                string responseDelimiter = resParts[0];
 
-                string[] parts = response.Split(new string[] { "\r\n" + delimiter + "\r\n" },
+                string[] parts = response.Split(new string[] { "\r\n" + responseDelimiter + "\r\n" },
                       StringSplitOptions.RemoveEmptyEntries);
                 response = parts[0];
 
@@ -444,9 +442,9 @@ namespace BelriBex
                    content);
 
                 string[] resParts = response.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-                string delimitier = resParts[0];
+                string responseDelimiter = resParts[0];
 
-                string[] parts = response.Split(new string[] { "\r\n" + delimitier + "\r\n" },
+                string[] parts = response.Split(new string[] { "\r\n" + responseDelimiter + "\r\n" },
                       StringSplitOptions.RemoveEmptyEntries);
                 response = parts[0];
             }
@@ -503,9 +501,9 @@ namespace BelriBex
 
                 string[] respParts = response.Split(new string[] { "\r\n" },
                   StringSplitOptions.RemoveEmptyEntries);
-                string delimitier = respParts[0];
+                string responseDelimiter = respParts[0];
 
-                string[] parts = response.Split(new string[] { "\r\n" + delimitier + "\r\n" },
+                string[] parts = response.Split(new string[] { "\r\n" + responseDelimiter + "\r\n" },
                       StringSplitOptions.RemoveEmptyEntries);
                 SetMonthAndYearFromHttp(respParts[0]);
                 response = parts[0];
@@ -539,7 +537,7 @@ namespace BelriBex
             {
                 File.AppendAllText(Properties.Settings.Default.errors_log_file_name, "PRE LOGINA" + Environment.NewLine);
 
-                string loginResponse = Login(serverAddress, mUser, authPass, "DOWNLOAD");
+                Login(serverAddress, mUser, authPass, "DOWNLOAD");
 
                 File.AppendAllText(Properties.Settings.Default.errors_log_file_name, "POSLE LOGINA" + Environment.NewLine);
 
@@ -568,7 +566,7 @@ namespace BelriBex
             }
             finally
             {
-                string logoutResult = Logout(serverAddress, mUser, authPass, testName, "DOWNLOAD");
+                Logout(serverAddress, mUser, authPass, testName, "DOWNLOAD");
             }
         }
     }

@@ -49,13 +49,11 @@ namespace BelriBex
             }
             
             StreamReader sr = new StreamReader(serFile);
-            string currentLine = "";
             List<string> userNames = new List<string>();
             // Each line is one remembered user name. An empty file gives an empty suggestion list.
             while(sr.Peek() >= 0)
             {
-                currentLine = sr.ReadLine();
-                userNames.Add(currentLine);
+                userNames.Add(sr.ReadLine());
             }
             sr.Close();
             userNameAutoCompleteBox.ItemsSource = userNames;
@@ -71,10 +69,10 @@ namespace BelriBex
         }
 
         public void AddUserToAutoCompleteList() {
-            if(!File.Exists("usersHistory.his")) {
+            if(!File.Exists(historySerializationFile)) {
                 return;
             }
-            StreamReader srr = new StreamReader("usersHistory.his", true);
+            StreamReader srr = new StreamReader(historySerializationFile, true);
             string fileContent = srr.ReadToEnd();
             srr.Close();
             
@@ -83,7 +81,7 @@ namespace BelriBex
                 // Opened in append mode, so earlier entries are kept. If the history was cleared
                 // in this session, the file no longer exists and the method returned above without
                 // writing.
-                StreamWriter sw = new StreamWriter("usersHistory.his", true);
+                StreamWriter sw = new StreamWriter(historySerializationFile, true);
                 sw.WriteLine(userNameAutoCompleteBox.Text);
                 sw.Close();
             }
@@ -103,9 +101,9 @@ namespace BelriBex
         {
             userNameAutoCompleteBox.Text = "";
             userNameAutoCompleteBox.ItemsSource = new List<string>();
-            if(File.Exists("usersHistory.his"))
+            if(File.Exists(historySerializationFile))
             {
-                File.Delete("usersHistory.his");
+                File.Delete(historySerializationFile);
             }
             
         }

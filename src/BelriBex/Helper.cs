@@ -317,7 +317,7 @@ namespace BelriBex
             {
                 if (i != 0)
                 {
-                    newNode = xmlElements[i] as XmlElement;
+                    newNode = xmlElements[i];
                     mainNode.AppendChild(newNode);
                 }
             }
@@ -342,7 +342,7 @@ namespace BelriBex
             {
                 if (i != 0)
                 {
-                    newNode = xmlElements[i] as XmlElement;
+                    newNode = xmlElements[i];
                     mainNode.AppendChild(newNode);
                 }
             }

@@ -126,14 +126,14 @@ namespace BelriBex
                     var taskElements = Helper.ReadAllXmlElements(newList[i]);
                     var elements = new List<XmlElement>();
                     var tempList = new List<XmlElement>();
-                    bool check = false;
+                    bool groupTaskMatched = false;
                     bool changedSomething = false;
                     int id = 0;
                     for (int j = 0; j < taskElements.Count; j++)
                     {
                         if (j != 0)
                         {
-                            var element = (XmlElement)taskElements[j];
+                            var element = taskElements[j];
 
                             // For a task group, each task's screens are filtered one level deeper.
                             // The filtered task is put back into taskElements, which elements then
@@ -162,11 +162,11 @@ namespace BelriBex
                                                     }
                                                     tempList.Add(groupTasks[l]);
                                                     changedSomething = true;
-                                                    check = true;
+                                                    groupTaskMatched = true;
                                                 }
                                             }
                                         }
-                                        if (check)
+                                        if (groupTaskMatched)
                                         {
                                             if (tempList.Count > 0)
                                             {
@@ -573,7 +573,7 @@ namespace BelriBex
             // Shuffle counts as on when the attribute contains "true" anywhere, with case
             // respected. This is looser than ShuffleChildElements, which needs an exact "true"
             // after trimming and lowering.
-            var idShuffleOn = ((mainElement.HasAttribute("shuffle") ? mainElement.GetAttribute("shuffle") : "").Contains("true") ? true : false);
+            var idShuffleOn = ((mainElement.HasAttribute("shuffle") ? mainElement.GetAttribute("shuffle") : "").Contains("true"));
 
             //creating elements/slides for clicktask
             for (int j = 0; j < allClickTaskScreenes.Count; j++)
@@ -595,7 +595,7 @@ namespace BelriBex
             List<XmlElement> videoList = Helper.ReadAllXmlElements(mainElement, true);
             // The showCursor value goes verbatim into the template's [bool] placeholder. It is
             // empty when the attribute is missing.
-            string isCursorHidden = mainElement.HasAttribute("showCursor") ? mainElement.GetAttribute("showCursor") : "";
+            string showCursor = mainElement.HasAttribute("showCursor") ? mainElement.GetAttribute("showCursor") : "";
 
             //creating elements/slides for videotask
             for (int j = 0; j < videoList.Count; j++)
@@ -605,12 +605,12 @@ namespace BelriBex
                 {
                     if (nextIndex <= videoList.Count - 1)
                     {
-                        CreateHtmlUsingVideoTemplate(isCursorHidden, videoList[j], nextElement, mainIndex, j, -1, nextIndex);
+                        CreateHtmlUsingVideoTemplate(showCursor, videoList[j], nextElement, mainIndex, j, -1, nextIndex);
                     }
                     else
                     {
                         int nextMainIndex = mainIndex + 1;
-                        CreateHtmlUsingVideoTemplate(isCursorHidden, videoList[j], nextElement, mainIndex, j, nextMainIndex);
+                        CreateHtmlUsingVideoTemplate(showCursor, videoList[j], nextElement, mainIndex, j, nextMainIndex);
                     }
                 }
                 else
@@ -619,12 +619,12 @@ namespace BelriBex
                     {
                         // In a group the argument order shifts: childIndex sits in the child slot
                         // and the video position goes last, as the group index.
-                        CreateHtmlUsingVideoTemplate(isCursorHidden, videoList[j], nextElement, mainIndex, childIndex, -1, nextIndex, j);
+                        CreateHtmlUsingVideoTemplate(showCursor, videoList[j], nextElement, mainIndex, childIndex, -1, nextIndex, j);
                     }
                     else
                     {
                         int nextMainIndex = mainIndex + 1;
-                        CreateHtmlUsingVideoTemplate(isCursorHidden, videoList[j], nextElement, mainIndex, childIndex, nextMainIndex, -1, j);
+                        CreateHtmlUsingVideoTemplate(showCursor, videoList[j], nextElement, mainIndex, childIndex, nextMainIndex, -1, j);
                     }
                 }
             }
@@ -793,7 +793,7 @@ namespace BelriBex
         }
 
         //videotask Html Element/slide/page
-        public void CreateHtmlUsingVideoTemplate(string isCursorHidden, XmlElement mainElement, XmlElement nextElement, int mainIndex, int childindex,
+        public void CreateHtmlUsingVideoTemplate(string showCursor, XmlElement mainElement, XmlElement nextElement, int mainIndex, int childindex,
                                                 int nextMainIndex = -1, int nextChildIndex = -1, int taskGroupIndex = -1)
         {
             string index = mainIndex.ToString(Helper.IntToStringFormat(3));
@@ -818,7 +818,7 @@ namespace BelriBex
             }
 
             string slideTemplate = File.ReadAllText(@"HtmlTemplates\videoTemplate.html");
-            slideTemplate = slideTemplate.Replace("[bool]", isCursorHidden);
+            slideTemplate = slideTemplate.Replace("[bool]", showCursor);
             slideTemplate = slideTemplate.Replace("[videoTemplate]", videoSource);
             File.AppendAllText(generatedPagesPath + index + childPageIndex + groupMissonIndex + @"CalneLia_" + elementType + ".html", slideTemplate);
         }
@@ -859,8 +859,7 @@ namespace BelriBex
             for (int i = 0; i < screenElement.ChildNodes.Count; i++)
             {
                 targetElement = screenElement.ChildNodes[i] as XmlElement;
-                var areaTarget = (MakingHtmlAreaClickScreenTargets(screenElement, isShuffleON, targetElement, mainIndex, outputAndFileName, screenElement.ChildNodes.Count));
-                htmlAreaTagElements.AppendLine(areaTarget);
+                htmlAreaTagElements.AppendLine(MakingHtmlAreaClickScreenTargets(screenElement, isShuffleON, targetElement, mainIndex, outputAndFileName, screenElement.ChildNodes.Count));
             }
 
             var htmlClicktaskTemplate = File.ReadAllText(@"HtmlTemplates\clicktaskTemplate.html");
@@ -880,7 +879,7 @@ namespace BelriBex
         {
             for (int i = 0; i < allElementsInDefinition.Count; i++)
             {
-                XmlElement currentElement = (allElementsInDefinition[i]) as XmlElement;
+                XmlElement currentElement = allElementsInDefinition[i];
 
                 if (currentElement.Name == "taskgroup")
                 {
@@ -912,8 +911,7 @@ namespace BelriBex
                 list.RemoveAt(0);
                 var shuffledList = Helper.ShuffleList(list);
                 shuffledList.Insert(0, firstElem);
-                xmlElement = Helper.XmlElementsToXmlNodesForShuffle(shuffledList);
-                return xmlElement;
+                return Helper.XmlElementsToXmlNodesForShuffle(shuffledList);
             }
             return xmlElement;
         }
@@ -957,8 +955,7 @@ namespace BelriBex
                 newY2 = newY1 + newHeight;
             }
 
-            string newCoords = String.Format("{0},{1},{2},{3}", newX1, newY1, newX2, newY2);
-            return newCoords;
+            return String.Format("{0},{1},{2},{3}", newX1, newY1, newX2, newY2);
         }
 
         //Making area html template

@@ -435,8 +435,8 @@ namespace BelriBex
 
                                     if (!isTimeline)
                                     {
-                                        bool isCleanOnly = false;
-                                        currentElementWithAttributes.StartRecordings(recorder, isCleanOnly, webCamReader);
+                                        bool useFFMpeg = false;
+                                        currentElementWithAttributes.StartRecordings(recorder, useFFMpeg, webCamReader);
                                     }
 
                                     if (currentTaskName == "videotask")
@@ -527,8 +527,8 @@ namespace BelriBex
                             {
                                 screenStartTime = DateTime.Now;
                                
-                                bool isCleanOnly = false;
-                                currentElementWithAttributes.StartRecordings(recorder, isCleanOnly, webCamReader);
+                                bool useFFMpeg = false;
+                                currentElementWithAttributes.StartRecordings(recorder, useFFMpeg, webCamReader);
 
                                 currentElementWithAttributes.StartAnalysis(taskAnalysis, 1, screenStartTime, isFirstScreenInTask, isLastScreenInTask, jsBound);
                                 lock (sleeper) {
@@ -596,8 +596,7 @@ namespace BelriBex
                         }
                         else
                         {
-                            var r = cameraConditionsCheckWindow.IsAllGreen;
-                            if (r == false)
+                            if (cameraConditionsCheckWindow.IsAllGreen == false)
                             {
                                 if (exceptionThrownAtUrl == "")
                                 {
@@ -654,9 +653,9 @@ namespace BelriBex
 
             if (currentElementWithAttributes != null)
             {
-                bool isCleanOnly = false;
+                bool useFFMpeg = false;
                 File.AppendAllText(debugVideoLogPath, Helper.GetUnixTimestamp() + " - " + currentTaskName + " -> StopAllRecordings()" + Environment.NewLine);
-                currentElementWithAttributes.StopAllRecordings(recorder, isCleanOnly);
+                currentElementWithAttributes.StopAllRecordings(recorder, useFFMpeg);
                 if (currentTaskName == "webtask")
                 {
                     webtaskCount++;
@@ -981,7 +980,7 @@ namespace BelriBex
         {
             synchronizationContext.Send(new SendOrPostCallback(_ =>
             {
-                if (chromiumBrowser.Width != (double)browserWidth)
+                if (chromiumBrowser.Width != browserWidth)
                 {
                     chromiumBrowser.Width = browserWidth;
                 }
@@ -994,10 +993,10 @@ namespace BelriBex
             {
                 StringBuilder camList = new StringBuilder(1000);
                 OpenCVCamera.FindVideoInputandList(camList);
-                string[] cameraControls = camList.ToString().Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-                if (cameraControls.Length > 0)
+                string[] webCamNames = camList.ToString().Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+                if (webCamNames.Length > 0)
                 {
-                    CameraSelectWindow dlgWebcam = new CameraSelectWindow(cameraControls);
+                    CameraSelectWindow dlgWebcam = new CameraSelectWindow(webCamNames);
                     var dialogResult = dlgWebcam.ShowDialog();
                     if (dialogResult == true)
                     {
@@ -1019,11 +1018,11 @@ namespace BelriBex
             }
         }
 
-        private bool CheckIfNoWebCam(string nowebCam)
+        private bool CheckIfNoWebCam(string noWebCamFilePath)
         {
-            if (File.Exists(nowebCam))
+            if (File.Exists(noWebCamFilePath))
             {
-                if (File.ReadAllText(nowebCam).Trim().CompareTo("true") == 0)
+                if (File.ReadAllText(noWebCamFilePath).Trim().CompareTo("true") == 0)
                 {
                     this.noWebCam = true;
                 }
@@ -1096,12 +1095,12 @@ namespace BelriBex
                     Thread.Sleep(100);//sync issue , sendername and roamingusername
                     StartSyncUploaderProcess();
 
-                    int[] groupStimuliIdsIds;
-                    groupStimuliIdsIds = dataManager.GetGroupStimuli();
+                    int[] groupStimuliIdArray;
+                    groupStimuliIdArray = dataManager.GetGroupStimuli();
                     List<string> groupTasks = dataManager.GetGroupTasks().ToList();
-                    if (groupStimuliIdsIds != null && groupStimuliIdsIds.Length != 0)
+                    if (groupStimuliIdArray != null && groupStimuliIdArray.Length != 0)
                     {
-                        this.groupStimuliIds = groupStimuliIdsIds.Cast<int>().ToList();
+                        this.groupStimuliIds = groupStimuliIdArray.ToList();
                     }
                     else
                     {
@@ -1159,12 +1158,12 @@ namespace BelriBex
 
         private void StartSystemInfoLogProcess()
         {
-            Process uploaderProcess = new Process();
-            uploaderProcess.StartInfo.FileName = "SystemInfoLogger.exe";
-            uploaderProcess.StartInfo.Arguments = "\"" + localResultsPath;
-            uploaderProcess.StartInfo.CreateNoWindow = true;
-            uploaderProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            uploaderProcess.Start();
+            Process systemInfoLoggerProcess = new Process();
+            systemInfoLoggerProcess.StartInfo.FileName = "SystemInfoLogger.exe";
+            systemInfoLoggerProcess.StartInfo.Arguments = "\"" + localResultsPath;
+            systemInfoLoggerProcess.StartInfo.CreateNoWindow = true;
+            systemInfoLoggerProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+            systemInfoLoggerProcess.Start();
         }
 
         private void StartTaskUploaderProcess(bool zipBeforeUpload, string sourceFolder, bool sendFaceVideo, bool sendScreenVideo)
@@ -1292,7 +1291,6 @@ namespace BelriBex
                 {
                     nextUrl = dataManager.DbData.testerPanelLink;
                 }
-                DataRecord record = dataManager.DbData;
                 if (nextUrl.Trim().Length > 0)
                 {
                     int isDummyUser = dataManager.DbData.attemptCount > Settings.Default.max_attempt_count ? 1 : 0;

@@ -515,20 +515,20 @@ namespace BelriBex
 
         private void DoCalibrateAlgo()
         {
-            int dummy = 0;
-            double dummyDouble = 0;
+            int outliersCount = 0;
+            double reMean = 0;
 
             int logErrors = Properties.Settings.Default.debug_mode ? 1 : 0;
             try
             {
-                int calibRes = TesterAlgo.doCalibrate(1, logErrors, ref dummy, ref dummyDouble);
+                int calibRes = TesterAlgo.doCalibrate(1, logErrors, ref outliersCount, ref reMean);
 
                 Thread.Sleep(1000);
 
                 // The out values from doCalibrate are taken as the reprojection error mean and the
                 // outlier count, and are logged by LogCalibration.
-                calibReMean = dummyDouble;
-                calibReOutliersCount = dummy;
+                calibReMean = reMean;
+                calibReOutliersCount = outliersCount;
                 if (calibRes != 0)
                 {
                     throw new TesterAlgoException(calibRes);
@@ -645,10 +645,7 @@ namespace BelriBex
 
                         for (int i = 0; i < calibFrames.Count; i++)
                         {
-                            string debug1 = "LOG_TEST_DEBUG.txt";
-                            string debug2 = Environment.NewLine;
-                            string debug3 = DateTime.Now.ToString("dd MM yyyy HH:mm:ss:fff");
-                            File.AppendAllText(debug1, debug2 + debug3 + " NAPREDAK[" + i + "/" + calibFrames.Count + "]: " + currCalibVideoFilePath);
+                            File.AppendAllText("LOG_TEST_DEBUG.txt", Environment.NewLine + DateTime.Now.ToString("dd MM yyyy HH:mm:ss:fff") + " NAPREDAK[" + i + "/" + calibFrames.Count + "]: " + currCalibVideoFilePath);
 
                             imagePtr = Helper.ByteArrayToIntPtr(calibFrames[i], false); //Record frames need to be rotated
                             frameCounterForCalibration++;
@@ -905,7 +902,7 @@ namespace BelriBex
                 // This is one third of the stimulus timeout in milliseconds, computed in integer
                 // arithmetic before it is stored as a double. A timeout of 9 gives 3000 and a
                 // timeout of 10 gives 3333.
-                double recordTimout35 = timeout * 1000 / 3;
+                double oneThirdTimeoutMs = timeout * 1000 / 3;
                 while (AnalysisStartedSync)
                 {
                     webCamReader.nextImage();
@@ -923,7 +920,7 @@ namespace BelriBex
                             // inside the middle third of the stimulus. With a 9 s timeout that is
                             // after 3000 ms and before 6000 ms. Frames in the first and last
                             // thirds are still passed in, but with flag 0.
-                            int midPeriodFrameIndex = ((stimuliElapsedTime > recordTimout35 && stimuliElapsedTime < 2 * recordTimout35) ? 1 : 0);
+                            int midPeriodFrameIndex = ((stimuliElapsedTime > oneThirdTimeoutMs && stimuliElapsedTime < 2 * oneThirdTimeoutMs) ? 1 : 0);
                             ret = TesterAlgo.addCalibrationPoint(imagePtr, calibPointX, calibPointY, frameCounter, midPeriodFrameIndex, 1, logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize);
                             SetQualityValues(currImageQ, currHeadMov, currFaceRelSize);
 
@@ -1065,8 +1062,8 @@ namespace BelriBex
             int frameCounter = 0;
             AnalysisStartedSync = true;
             //Log
-            int simEmotion = -1;
-            int emoCounter = -1;
+            int gazeX = -1;
+            int gazeY = -1;
             int headMovementCode = -1;
             int headPoseCode = -1;
             int webCamX = 0;
@@ -1107,7 +1104,7 @@ namespace BelriBex
                     }
                 }
 
-                Bitmap imagesFromTestCalibrationScreen = new Bitmap((int)screenWidth, (int)screenHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                Bitmap imagesFromTestCalibrationScreen = new Bitmap(screenWidth, screenHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
                 // The 500 ms pause comes before the screen capture and before the first webcam
                 // frame of the point.
@@ -1117,7 +1114,7 @@ namespace BelriBex
                 double width = System.Windows.SystemParameters.PrimaryScreenWidth;
                 double height = System.Windows.SystemParameters.PrimaryScreenHeight;
                 Bitmap fromScreen;
-                fromScreen = fromScreen = new Bitmap((int)width, (int)height);
+                fromScreen = new Bitmap((int)width, (int)height);
                 Graphics gfx = Graphics.FromImage(fromScreen);
                 // The capture takes the primary screen size starting at the virtual screen origin.
                 gfx.CopyFromScreen((int)left, (int)top, 0, 0, fromScreen.Size);
@@ -1133,7 +1130,7 @@ namespace BelriBex
                     imagePtr = webCamReader.CurrentImagePtr;
                     if (imagePtr != IntPtr.Zero)
                     {
-                        ret = TesterAlgo.analyzeImageEmo(imagePtr, 1, 0, 1, ref simEmotion, ref emoCounter, ref headMovementCode, ref headPoseCode, logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize, ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
+                        ret = TesterAlgo.analyzeImageEmo(imagePtr, 1, 0, 1, ref gazeX, ref gazeY, ref headMovementCode, ref headPoseCode, logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize, ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
                         SetQualityValues(currImageQ, currHeadMov, currFaceRelSize);
                         if (ret == 0)
                         {
@@ -1141,7 +1138,7 @@ namespace BelriBex
                             {
                                 // Each row holds milliseconds since the stimulus started, then the
                                 // two integer outputs of the algorithm.
-                                File.AppendAllText(csvFilePath, ((int)(DateTime.Now.Subtract(stimuliStartTime).TotalMilliseconds)) + ";" + simEmotion + ";" + headMovementCode + Environment.NewLine);
+                                File.AppendAllText(csvFilePath, ((int)(DateTime.Now.Subtract(stimuliStartTime).TotalMilliseconds)) + ";" + gazeX + ";" + headMovementCode + Environment.NewLine);
                             }
                         }
                         else
@@ -1271,10 +1268,10 @@ namespace BelriBex
             int frameCounter = 0;
             AnalysisStartedSync = true;
 
-            int simulatedEmotion = -1;
-            int emoCounter = -1;
+            int gazeX = -1;
+            int gazeY = -1;
             int headMovement = -1;
-            int headMovementCode = -1;
+            int headPoseCode = -1;
 
             //Log
             double currImageQ = 0;
@@ -1322,10 +1319,7 @@ namespace BelriBex
 
                         for (int i = 0; i < watchFrames.Count; i++)
                         {
-                            string debug01 = "LOG_TEST_DEBUG.txt";
-                            string debug02 = Environment.NewLine;
-                            string debug03 = DateTime.Now.ToString("dd MM yyyy HH:mm:ss:fff");
-                            File.AppendAllText(debug01, debug02 + debug03 + " NAPREDAK[" + i + "/" + watchFrames.Count + "]: " + currWatchVideoFilePath);
+                            File.AppendAllText("LOG_TEST_DEBUG.txt", Environment.NewLine + DateTime.Now.ToString("dd MM yyyy HH:mm:ss:fff") + " NAPREDAK[" + i + "/" + watchFrames.Count + "]: " + currWatchVideoFilePath);
 
                             if (watchFrames[i] != null)
                             {
@@ -1345,23 +1339,23 @@ namespace BelriBex
                                             if (scrollable > 0)
                                             {
                                                 //scrollable is 1 for web task. Notice that we are sending real scrollImgW and scrollImgH                                            
-                                                ret = TesterAlgo.analyzeImageScrollEmo(imagePtr, eyeGaze, emotionDetection, 0, ref simulatedEmotion, ref emoCounter, ref headMovement, ref headMovementCode,
+                                                ret = TesterAlgo.analyzeImageScrollEmo(imagePtr, eyeGaze, emotionDetection, 0, ref gazeX, ref gazeY, ref headMovement, ref headPoseCode,
                                                     scrollImgW, scrollImgH, Math.Abs(scrollImgX), Math.Abs(jsBound.ScrollYSync), logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize,
                                                     ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
                                                 // A gaze on a scrolling page is scaled from the
                                                 // frame size to the full scroll image, not to the
                                                 // screen.
-                                                currGazePoint = Helper.ScaleGaze(new Point(simulatedEmotion, emoCounter), originalFrameWidth, originalFrameHeight, scrollImgW, scrollImgH);
+                                                currGazePoint = Helper.ScaleGaze(new Point(gazeX, gazeY), originalFrameWidth, originalFrameHeight, scrollImgW, scrollImgH);
                                             }
                                             else if (isVideoTask)
                                             {
-                                                ret = TesterAlgo.analyzeImageEmo(imagePtr, eyeGaze, emotionDetection, 0, ref simulatedEmotion, ref emoCounter, ref headMovement, ref headMovementCode, logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize, ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
-                                                currGazePoint = Helper.ScaleGaze(new Point(simulatedEmotion, emoCounter), jsBound.VideoWidth, jsBound.VideoHeight, screenWidth, screenHeight);
+                                                ret = TesterAlgo.analyzeImageEmo(imagePtr, eyeGaze, emotionDetection, 0, ref gazeX, ref gazeY, ref headMovement, ref headPoseCode, logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize, ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
+                                                currGazePoint = Helper.ScaleGaze(new Point(gazeX, gazeY), jsBound.VideoWidth, jsBound.VideoHeight, screenWidth, screenHeight);
                                             }
                                             else
                                             {
-                                                ret = TesterAlgo.analyzeImageEmo(imagePtr, eyeGaze, emotionDetection, 0, ref simulatedEmotion, ref emoCounter, ref headMovement, ref headMovementCode, logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize, ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
-                                                currGazePoint = Helper.ScaleGaze(new Point(simulatedEmotion, emoCounter), originalFrameWidth, originalFrameHeight, screenWidth, screenHeight);
+                                                ret = TesterAlgo.analyzeImageEmo(imagePtr, eyeGaze, emotionDetection, 0, ref gazeX, ref gazeY, ref headMovement, ref headPoseCode, logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize, ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
+                                                currGazePoint = Helper.ScaleGaze(new Point(gazeX, gazeY), originalFrameWidth, originalFrameHeight, screenWidth, screenHeight);
                                             }
                                             SetQualityValues(currImageQ, currHeadMov, currFaceRelSize);
                                             if (ret == 0)
@@ -1495,19 +1489,16 @@ namespace BelriBex
             int scrollImgW, int scrollImgH, int scrollImgX, bool isVideoTask, string taskName, int stimulusId, string stimulusName,
             string taskOutput, bool isFirstScreenInTask, bool isLastScreenInTask, JSBound jsBound = null)
         {
-            string debug1 = "LOG_TEST_DEBUG.txt";
-            string debug2 = Environment.NewLine;
-            string debug3 = DateTime.Now.ToString("dd MM yyyy HH:mm:ss:fff");
-            File.AppendAllText(debug1, debug2 + debug3 + "  Task inside 1!");
+            File.AppendAllText("LOG_TEST_DEBUG.txt", Environment.NewLine + DateTime.Now.ToString("dd MM yyyy HH:mm:ss:fff") + "  Task inside 1!");
 
             int ret = 0;
             int frameCounter = 0;
             AnalysisStartedSync = true;
 
-            int simulatedEmotion = -1;
-            int emoCounter = -1;
+            int gazeX = -1;
+            int gazeY = -1;
             int headMovement = -1;
-            int headMovementCode = -1;
+            int headPoseCode = -1;
 
             //Log
             double currImageQ = 0;
@@ -1573,20 +1564,20 @@ namespace BelriBex
                                         if (scrollable > 0)
                                         {
                                             //scrollable is 1 for web task. Notice that we are sending real scrollImgW and scrollImgH                                            
-                                            ret = TesterAlgo.analyzeImageScrollEmo(imagePtr, eyeGaze, emotionDetection, 0, ref simulatedEmotion, ref emoCounter, ref headMovement, ref headMovementCode,
+                                            ret = TesterAlgo.analyzeImageScrollEmo(imagePtr, eyeGaze, emotionDetection, 0, ref gazeX, ref gazeY, ref headMovement, ref headPoseCode,
                                                 scrollImgW, scrollImgH, Math.Abs(scrollImgX), Math.Abs(jsBound.ScrollYSync), logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize,
                                                 ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
-                                            currGazePoint = Helper.ScaleGaze(new Point(simulatedEmotion, emoCounter), originalFrameWidth, originalFrameHeight, scrollImgW, scrollImgH);
+                                            currGazePoint = Helper.ScaleGaze(new Point(gazeX, gazeY), originalFrameWidth, originalFrameHeight, scrollImgW, scrollImgH);
                                         }
                                         else if (isVideoTask)
                                         {
-                                            ret = TesterAlgo.analyzeImageEmo(imagePtr, eyeGaze, emotionDetection, 0, ref simulatedEmotion, ref emoCounter, ref headMovement, ref headMovementCode, logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize, ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
-                                            currGazePoint = Helper.ScaleGaze(new Point(simulatedEmotion, emoCounter), jsBound.VideoWidth, jsBound.VideoHeight, screenWidth, screenHeight);
+                                            ret = TesterAlgo.analyzeImageEmo(imagePtr, eyeGaze, emotionDetection, 0, ref gazeX, ref gazeY, ref headMovement, ref headPoseCode, logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize, ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
+                                            currGazePoint = Helper.ScaleGaze(new Point(gazeX, gazeY), jsBound.VideoWidth, jsBound.VideoHeight, screenWidth, screenHeight);
                                         }
                                         else
                                         {
-                                            ret = TesterAlgo.analyzeImageEmo(imagePtr, eyeGaze, emotionDetection, 0, ref simulatedEmotion, ref emoCounter, ref headMovement, ref headMovementCode, logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize, ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
-                                            currGazePoint = Helper.ScaleGaze(new Point(simulatedEmotion, emoCounter), originalFrameWidth, originalFrameHeight, screenWidth, screenHeight);
+                                            ret = TesterAlgo.analyzeImageEmo(imagePtr, eyeGaze, emotionDetection, 0, ref gazeX, ref gazeY, ref headMovement, ref headPoseCode, logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize, ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
+                                            currGazePoint = Helper.ScaleGaze(new Point(gazeX, gazeY), originalFrameWidth, originalFrameHeight, screenWidth, screenHeight);
                                         }
                                         SetQualityValues(currImageQ, currHeadMov, currFaceRelSize);
                                         if (ret == 0)
@@ -1704,10 +1695,7 @@ namespace BelriBex
             int scrollImgW, int scrollImgH, int scrollImgX, bool isVideoTask, string taskName, int stimulusId, string stimulusName,
             string taskOutput, bool isFirstScreenInTask, bool isLastScreenInTask, JSBound jsBound = null)
         {
-            string debug1 = "LOG_TEST_DEBUG.txt";
-            string debug2 = Environment.NewLine;
-            string debug3 = DateTime.Now.ToString("dd MM yyyy HH:mm:ss:fff");
-            File.AppendAllText(debug1, debug2 + debug3 + "  Task inside 1!");
+            File.AppendAllText("LOG_TEST_DEBUG.txt", Environment.NewLine + DateTime.Now.ToString("dd MM yyyy HH:mm:ss:fff") + "  Task inside 1!");
 
             List<byte[]> frames = new List<byte[]>();
             // The key is the gaze CSV file name followed by the stimulus size in brackets.
@@ -1720,10 +1708,10 @@ namespace BelriBex
             int frameCounter = 0;
             AnalysisStartedSync = true;
 
-            int simulatedEmotion = -1;
-            int emoCounter = -1;
+            int gazeX = -1;
+            int gazeY = -1;
             int headMovement = -1;
-            int headMovementCode = -1;
+            int headPoseCode = -1;
 
             //Log
             double currImageQ = 0;
@@ -1767,9 +1755,7 @@ namespace BelriBex
                 {
                     webCamReader.nextImage();
                     frameCounter++;
-                    DateTime stimulusCurrentDateTime1 = DateTime.Now;
-                    TimeSpan stimulusElapsedTimeSpan = stimulusCurrentDateTime1.Subtract(stimuliStartTime);
-                    int stimulusCurrent = (int)(stimulusElapsedTimeSpan.TotalMilliseconds);
+                    int stimulusCurrent = (int)(DateTime.Now.Subtract(stimuliStartTime).TotalMilliseconds);
 
                     // The loop keeps running until the flag is cleared even when attempts are
                     // exhausted; it only stops analysing.
@@ -1791,25 +1777,25 @@ namespace BelriBex
                                 if (scrollable > 0)
                                 {
                                     //scrollable is 1 for web task. Notice that we are sending real scrollImgW and scrollImgH                                            
-                                    ret = TesterAlgo.analyzeImageScrollEmo(imagePtr, eyeGaze, emotionDetection, 0, ref simulatedEmotion, ref emoCounter, ref headMovement, ref headMovementCode,
+                                    ret = TesterAlgo.analyzeImageScrollEmo(imagePtr, eyeGaze, emotionDetection, 0, ref gazeX, ref gazeY, ref headMovement, ref headPoseCode,
                                         scrollImgW, scrollImgH, Math.Abs(scrollImgX), Math.Abs(jsBound.ScrollYSync), logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize,
                                         ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
-                                    currGazePoint = Helper.ScaleGaze(new Point(simulatedEmotion, emoCounter), imageWidth, imageHeight, scrollImgW, scrollImgH);
+                                    currGazePoint = Helper.ScaleGaze(new Point(gazeX, gazeY), imageWidth, imageHeight, scrollImgW, scrollImgH);
                                 }
                                 else if (isVideoTask)
                                 {
-                                    ret = TesterAlgo.analyzeImageEmo(imagePtr, eyeGaze, emotionDetection, 0, ref simulatedEmotion, ref emoCounter, ref headMovement, ref headMovementCode,
+                                    ret = TesterAlgo.analyzeImageEmo(imagePtr, eyeGaze, emotionDetection, 0, ref gazeX, ref gazeY, ref headMovement, ref headPoseCode,
                                         logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize, ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
                                     // In a video task the gaze is scaled from the player's video
                                     // size to the screen. In AnalyzeOnline, rows are written only
                                     // when that size is positive.
-                                    currGazePoint = Helper.ScaleGaze(new Point(simulatedEmotion, emoCounter), jsBound.VideoWidth, jsBound.VideoHeight, screenWidth, screenHeight);
+                                    currGazePoint = Helper.ScaleGaze(new Point(gazeX, gazeY), jsBound.VideoWidth, jsBound.VideoHeight, screenWidth, screenHeight);
                                 }
                                 else
                                 {
-                                    ret = TesterAlgo.analyzeImageEmo(imagePtr, eyeGaze, emotionDetection, 0, ref simulatedEmotion, ref emoCounter, ref headMovement, ref headMovementCode,
+                                    ret = TesterAlgo.analyzeImageEmo(imagePtr, eyeGaze, emotionDetection, 0, ref gazeX, ref gazeY, ref headMovement, ref headPoseCode,
                                         logErrors, ref currImageQ, ref currHeadMov, ref currFaceRelSize, ref feat11, ref feat12, ref feat13, ref feat14, ref feat31, ref feat32, ref feat38);
-                                    currGazePoint = Helper.ScaleGaze(new Point(simulatedEmotion, emoCounter), imageWidth, imageHeight, screenWidth, screenHeight);
+                                    currGazePoint = Helper.ScaleGaze(new Point(gazeX, gazeY), imageWidth, imageHeight, screenWidth, screenHeight);
                                 }
                                 SetQualityValues(currImageQ, currHeadMov, currFaceRelSize);
                                 if (ret == 0)
@@ -1839,7 +1825,7 @@ namespace BelriBex
                                                 }
                                                 lock (this)
                                                 {
-                                                    videoTaskEyeGazes.Add(scrollVideoTimestamp, new Point(simulatedEmotion, emoCounter));
+                                                    videoTaskEyeGazes.Add(scrollVideoTimestamp, new Point(gazeX, gazeY));
                                                     // The player timestamp is in seconds and is written
                                                     // in milliseconds, truncated. For example, 12.3456
                                                     // gives 12345.

@@ -240,20 +240,18 @@ namespace BelriBex
         {
             if (isDummyWebCam)
             {
-                Int32 imageWidth = Settings.Default.rec_image_width;
-                Int32 imageHeight = Settings.Default.rec_image_height;                
-                return new Bitmap(imageWidth, imageHeight);
+                return new Bitmap(Settings.Default.rec_image_width, Settings.Default.rec_image_height);
             }
             Bitmap webCamShot;
 
-            Int32 imageWidth2 = Settings.Default.rec_image_width;
-            Int32 imageHeight2 = Settings.Default.rec_image_height;
+            Int32 imageWidth = Settings.Default.rec_image_width;
+            Int32 imageHeight = Settings.Default.rec_image_height;
 
             lock (this)
             {
                 // The Bitmap wraps native memory with a stride of width*3 and copies nothing, so
                 // it is only valid while that frame buffer lives.
-                webCamShot = new Bitmap(imageWidth2, imageHeight2, imageWidth2 * 3, System.Drawing.Imaging.PixelFormat.Format24bppRgb, this.currentImagePtr);
+                webCamShot = new Bitmap(imageWidth, imageHeight, imageWidth * 3, System.Drawing.Imaging.PixelFormat.Format24bppRgb, this.currentImagePtr);
             }
 
             return webCamShot;

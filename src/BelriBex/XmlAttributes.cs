@@ -122,8 +122,8 @@ namespace BelriBex {
 				this.sendUserId = currentMainXmlElement.HasAttribute("sendUserId") && currentMainXmlElement.GetAttribute("sendUserId").Trim().ToLower() == "true";
 				// An explicit loadPageInProgressBar attribute decides isTimeline. Only when it is
 				// missing is the value guessed from the child's src path.
-				bool test = currentMainXmlElement.HasAttribute("loadPageInProgressBar");
-				if(test) {
+				bool hasLoadPageInProgressBar = currentMainXmlElement.HasAttribute("loadPageInProgressBar");
+				if(hasLoadPageInProgressBar) {
 					this.isTimeline = currentMainXmlElement.GetAttribute("loadPageInProgressBar").Trim().ToLower() == "true";
 				}
 
@@ -134,7 +134,7 @@ namespace BelriBex {
 					Int32.TryParse(currentChildXmlElement.HasAttribute("id") ? currentChildXmlElement.GetAttribute("id") : "-1", out this.childId);
 					this.childOutput = currentChildXmlElement.HasAttribute("output") ? currentChildXmlElement.GetAttribute("output") : "";
 					this.src = currentChildXmlElement.HasAttribute("src") ? currentChildXmlElement.GetAttribute("src") : "";
-					if(!test) {
+					if(!hasLoadPageInProgressBar) {
 						this.isTimeline = (src.Contains("/timeline/"));
 					}
 					Int32.TryParse(currentChildXmlElement.HasAttribute("timeout") ? currentChildXmlElement.GetAttribute("timeout") : "0", out this.timeout);
@@ -469,7 +469,7 @@ namespace BelriBex {
 				return null;
 			}
 
-			bool goToTheNextFile = true;
+			bool keepWriting = true;
 			int projection = 0;
 			string testProjectionPath = "";
 			if (File.Exists(newFilePath)) {
@@ -478,7 +478,7 @@ namespace BelriBex {
 				projection = getLastNormalizedTimestampInFile(newFilePath);
 			}
 
-			while (line != null && goToTheNextFile) {
+			while (line != null && keepWriting) {
 				int index = line.IndexOf(";");
 				int timestamp = int.Parse(line.Substring(0, index));
 				if (timestamp <= maxTimestamp) {
@@ -491,7 +491,7 @@ namespace BelriBex {
 					}
 					line = streamReader.ReadLine();
 				} else {
-					goToTheNextFile = false;
+					keepWriting = false;
 					// The first timestamp beyond the limit becomes the base for the next segment,
 					// so that segment starts at 0.
 					lastTimestamp = timestamp;
@@ -600,9 +600,9 @@ namespace BelriBex {
 						newClickFilePath = resultsDir + "\\" + pageFile + "_click.csv";
 						// Int32.MaxValue as the limit drains every remaining line into the last
 						// page.
-						writeToNewFiles(streamReaderGaze, line, newRecFilePath, (int)Int32.MaxValue, ref lastGazeTimestamp);
-						writeToNewFiles(streamReaderEmotion, lineE, newEmotionFilePath, (int)Int32.MaxValue, ref lastEmotionTimestamp);
-						writeToNewFiles(streamReaderClick, lineC, newClickFilePath, (int)Int32.MaxValue, ref lastClickTimestamp);
+						writeToNewFiles(streamReaderGaze, line, newRecFilePath, Int32.MaxValue, ref lastGazeTimestamp);
+						writeToNewFiles(streamReaderEmotion, lineE, newEmotionFilePath, Int32.MaxValue, ref lastEmotionTimestamp);
+						writeToNewFiles(streamReaderClick, lineC, newClickFilePath, Int32.MaxValue, ref lastClickTimestamp);
 					}
 
 				}
@@ -628,12 +628,11 @@ namespace BelriBex {
 		/// lists are read.
 		/// </summary>
 		public Task StartSplitGazeFilesAlgoForProgressBar() {
-			Task resultTask = Task.Factory.StartNew(() => {
+			return Task.Factory.StartNew(() => {
 				
 					SplitGazeFilesAndWriteFreeBrowsingStimuli(dataManager, urlTimestamps, urls, taskRecFolder, csvGazesFilePath, csvEmotionsFilePath, csvClicksFilePath, output);
 				
 			});
-			return resultTask;
 		}
 	}
 
