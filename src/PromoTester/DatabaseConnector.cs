@@ -150,8 +150,7 @@ namespace PromoTester
             try
             {
                 dynamic results = JArray.Parse(response);
-                string sha512pass = results[0]["password"];
-                return sha512pass;
+                return results[0]["password"];
             }
             catch
             {
@@ -168,8 +167,8 @@ namespace PromoTester
                 dynamic results = JArray.Parse(response);
                 string salt = results[0]["salt"];
                 string sha512pass = results[0]["password"];
-                string plainPass = this.CreatePasswordHash(pass, salt);
-                result = plainPass.CompareTo(sha512pass.ToUpper()) == 0;
+                string passwordHash = this.CreatePasswordHash(pass, salt);
+                result = passwordHash.CompareTo(sha512pass.ToUpper()) == 0;
             }
             catch
             {
@@ -240,7 +239,7 @@ namespace PromoTester
         {
             List<DataRecord> dataRecords = new List<DataRecord>();
             var response = responseTo("SELECT test.id, test.name, aux_test_type_id, aux_test_status_id, duration, deadline, test_path, version, description, attempt_count, current_task, use_web_emoviewer, send_screen_video FROM tester_has_test, test WHERE test.archived=0 AND tester_has_test.tester_username = '"
-                + escapeSql(usr) + "' AND tester_has_test.test_id = test.id").ToString();
+                + escapeSql(usr) + "' AND tester_has_test.test_id = test.id");
 
             foreach (dynamic item in JArray.Parse(response).Children<JObject>())
             {
@@ -329,12 +328,10 @@ namespace PromoTester
 
         public DateTime getDeadline(string usr, int test_id)
         {
-            DateTime date_time = DateTime.MinValue;
             var queryToExecute = "SELECT deadline FROM tester_has_test WHERE tester_username = '" + escapeSql(usr) + "' AND test_id = " + test_id.ToString();
             var response = responseTo(queryToExecute);
             dynamic results = JArray.Parse(response);
-            date_time = Convert.ToDateTime(results[0]["deadline"]);
-            return date_time;
+            return Convert.ToDateTime(results[0]["deadline"]);
         }
 
         //Updates

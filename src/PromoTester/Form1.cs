@@ -225,8 +225,7 @@ namespace PromoTester
                         // Subitem order must match the indexes used in refreshListView: 1 status,
                         // 2 type, 3 duration, 4 deadline.
                         lvi.SubItems.Add(this.universalTestReader.GetTestStatusString(dataRecord.status));
-                        int type = dataRecord.type;
-                        lvi.SubItems.Add(this.universalTestReader.GetTestTypeString(type));
+                        lvi.SubItems.Add(this.universalTestReader.GetTestTypeString(dataRecord.type));
 
                         lvi.SubItems.Add(dataRecord.duration);
                         lvi.SubItems.Add(dataRecord.deadline);
@@ -371,8 +370,7 @@ namespace PromoTester
                 {
                     String requestUri = Properties.Settings.Default.server_addr + "track/completed_testers.php";
                     FormUrlEncodedContent content = new FormUrlEncodedContent(new Dictionary<string, string> { { "tester_id", username }, { "test_id", test_id.ToString() }, { "test_completed", "1" } });
-                    String resultContent = client.PostAsync(requestUri, content).Result.Content.ReadAsStringAsync().Result;
-                    return resultContent;
+                    return client.PostAsync(requestUri, content).Result.Content.ReadAsStringAsync().Result;
                 }
 
             }
@@ -410,7 +408,7 @@ namespace PromoTester
                     Directory.CreateDirectory(recVideoDir);
                 }
 
-                string zipFileUrl = Form1.repositoryPath + "\\" + this.universalTestReader.User + "\\" + localQmecTestFile + ".zip";
+                string zipFilePath = Form1.repositoryPath + "\\" + this.universalTestReader.User + "\\" + localQmecTestFile + ".zip";
 
                 // Only files directly in the test folder are counted. The recording subfolder
                 // created above does not make a folder look non-empty.
@@ -421,7 +419,7 @@ namespace PromoTester
                 // Status 0 means the test has not been downloaded yet. Files already in the test
                 // folder are treated as a damaged earlier download and removed first. This branch
                 // only downloads; the test itself runs on the next open, once status is 1.
-                if (status == 0) //preuzmi go testot od the cloud
+                if (status == UniversalTestReader.STATUS_NEW) //preuzmi go testot od the cloud
                 {
                     File.AppendAllText(Properties.Settings.Default.errorsLogFileName, "STATUS_NEW" + Environment.NewLine);
                     if (testFiles.Length != 0)
@@ -429,7 +427,7 @@ namespace PromoTester
                         //ako damage, da se izbrisat prethodnite fajlovi
                         try
                         {
-                            this.universalTestReader.DeleteFile(zipFileUrl);
+                            this.universalTestReader.DeleteFile(zipFilePath);
                             this.universalTestReader.DeleteFile(localPath);
                         }
                         catch (Exception exc)
@@ -437,29 +435,29 @@ namespace PromoTester
                             File.AppendAllText(Properties.Settings.Default.errorsLogFileName, Form1.getUnixTimestamp().ToString() + " Info: " + exc.Message + exc.StackTrace + Environment.NewLine);
                         }
                     }
-                    ProgressBarDialog downloadProgressBarDlg = new ProgressBarDialog(selectedIndex, this.universalTestReader, remotePathURL, zipFileUrl);
+                    ProgressBarDialog downloadProgressBarDlg = new ProgressBarDialog(selectedIndex, this.universalTestReader, remotePathURL, zipFilePath);
                     DialogResult downloadDialogResult = downloadProgressBarDlg.ShowDialog(this);
                     if (downloadDialogResult == DialogResult.OK)
                     {
-                        this.universalTestReader.UnzipFile(zipFileUrl);
-                        this.universalTestReader.SetTestStatus(selectedIndex, 1);
+                        this.universalTestReader.UnzipFile(zipFilePath);
+                        this.universalTestReader.SetTestStatus(selectedIndex, UniversalTestReader.STATUS_READY);
                         this.refreshListView(selectedIndex);
                         this.universalTestReader.SetTestStartDate(selectedIndex); //za real cas stavi go samo pocetniot datum
                     }
                     downloadProgressBarDlg.Dispose();
                 }
-                else if (status == 1)
+                else if (status == UniversalTestReader.STATUS_READY)
                 {
                     File.AppendAllText(Properties.Settings.Default.errorsLogFileName, "STATUS_READY" + Environment.NewLine);
                     if (testFiles.Length == 0)
                     {
                         File.AppendAllText(Properties.Settings.Default.errorsLogFileName, "LOCAL FILES OK" + Environment.NewLine);
-                        ProgressBarDialog downloadProgressBarDlg = new ProgressBarDialog(selectedIndex, this.universalTestReader, remotePathURL, zipFileUrl);
+                        ProgressBarDialog downloadProgressBarDlg = new ProgressBarDialog(selectedIndex, this.universalTestReader, remotePathURL, zipFilePath);
                         DialogResult downloadDialogResult = downloadProgressBarDlg.ShowDialog(this);
                         if (downloadDialogResult == DialogResult.OK)
                         {
                             File.AppendAllText(Properties.Settings.Default.errorsLogFileName, "DIALOG OK" + Environment.NewLine);
-                            this.universalTestReader.UnzipFile(zipFileUrl);
+                            this.universalTestReader.UnzipFile(zipFilePath);
                         }
                         downloadProgressBarDlg.Dispose();
                     }
@@ -578,7 +576,7 @@ namespace PromoTester
                             uploadResultsDialog.ShowDialog(this);
                             this.universalTestReader.IncTotalTestsDone();
                             this.universalTestReader.SetTestEndDate(selectedIndex);
-                            this.universalTestReader.SetTestStatus(selectedIndex, 3);
+                            this.universalTestReader.SetTestStatus(selectedIndex, UniversalTestReader.STATUS_DONE);
                             this.refreshListView(selectedIndex);
                             this.universalTestReader.SetStimuliOrder(allImageStimuliIds);
                             //Delete Stimuli Ids file if exists
@@ -701,8 +699,8 @@ namespace PromoTester
                                     // starting the previous one throws.
                                     if (detectedBrowsers.Count > 0)
                                     {
-                                        int path = detectedBrowsers.Keys.Min();
-                                        this.startBrowserProccess(detectedBrowsers[path], remote_panel_link);
+                                        int firstBrowserKey = detectedBrowsers.Keys.Min();
+                                        this.startBrowserProccess(detectedBrowsers[firstBrowserKey], remote_panel_link);
                                         browserStarted = true;
                                     }
                                     else
@@ -801,7 +799,7 @@ namespace PromoTester
                             //Perform cleanup
                             try
                             {
-                                this.universalTestReader.DeleteFile(zipFileUrl);
+                                this.universalTestReader.DeleteFile(zipFilePath);
                             }
                             catch (Exception exc)
                             {
@@ -844,7 +842,7 @@ namespace PromoTester
                         }
                     }
                 }
-                else if (status == 3)
+                else if (status == UniversalTestReader.STATUS_DONE)
                 {
                     MessageBox.Show(this, Properties.Resources.form1_info1, Properties.Resources.info_caption, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
@@ -1000,7 +998,7 @@ namespace PromoTester
             // In autostart mode a close started by the user while the first test's status is not 3
             // (completed) needs a Yes to go through. Any other close reason, or a completed test,
             // closes without asking.
-            if ((this.autoStart) && (this.universalTestReader != null) && (this.universalTestReader.DbData[0].status.CompareTo(3) != 0) && (e.CloseReason == CloseReason.UserClosing))
+            if ((this.autoStart) && (this.universalTestReader != null) && (this.universalTestReader.DbData[0].status.CompareTo(UniversalTestReader.STATUS_DONE) != 0) && (e.CloseReason == CloseReason.UserClosing))
             {
                 if (MessageBox.Show(Properties.Resources.form1CloseWarning, Properties.Resources.warning_caption, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {

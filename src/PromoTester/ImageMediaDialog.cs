@@ -209,7 +209,7 @@ namespace PromoTester
             int gaze_x = -1, gaze_y = -1, corrected_x = -1, corrected_y = -1;
             double image_quality = 0, scale_ratio = 0, head_size_ratio = 0;
             double eye_comp = 0, focus = 0, interest = 0, valence = 0, joy = 0, anger = 0, sorrow = 0;
-            int image_change_x = 0, image_change_y = 0;
+            int heatPointX = 0, heatPointY = 0;
             Bitmap sb = new Bitmap(this.screenWidth, this.screenHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
             try
@@ -319,7 +319,7 @@ namespace PromoTester
                     // The heat mask is drawn by the algorithm into a blank screen-sized bitmap,
                     // after the BMP header, as TestCalibrationMediaDialog does.
                     byte[] imgS3 = WebCamReader.BitmapToBytes(sb);
-                    TesterAlgo.getHeatMap(ref imgS3[54], ref image_change_x, ref image_change_y);
+                    TesterAlgo.getHeatMap(ref imgS3[54], ref heatPointX, ref heatPointY);
                     this.heatMasks.Add(new Bitmap(new MemoryStream(imgS3)));
                     this.images.Add(image);
                     this.imageNames.Add(stimuli_output);

@@ -545,13 +545,13 @@ namespace PromoTester
                 else if (progressBarType == CALIBRATION_PROGRESS_BAR)
                 {
                     Thread.Sleep(1000);
-                    int showworkProgress = Settings.Default.debug_mode ? 1 : 0;
+                    int logErrors = Settings.Default.debug_mode ? 1 : 0;
                     double mean = 0;
                     int outliers = 0;
                     // Mean and outlier count are stored before the result check, so the caller can
                     // read them after an Abort too. A nonzero result becomes a TesterAlgoException
                     // and is shown as a warning.
-                    int algoResult = TesterAlgo.doCalibrate(1, showworkProgress, ref outliers, ref mean);
+                    int algoResult = TesterAlgo.doCalibrate(1, logErrors, ref outliers, ref mean);
                     calib_RE_mean = mean;
                     calib_RE_outliers_count = outliers;
                     if (algoResult != 0)

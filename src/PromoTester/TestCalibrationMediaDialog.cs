@@ -59,7 +59,7 @@ namespace PromoTester {
         public int _emotionDetection;
         private DateTime stimuliStartTime;
         string csvFilePrefix, csvFilePath;
-        List<Point> PointErrors;
+        List<Point> gazePoints;
         private System.ComponentModel.IContainer components;
 
         protected override CreateParams CreateParams {
@@ -175,7 +175,7 @@ namespace PromoTester {
             this.calib_success_non_corrected = false;
             this.calib_success_corrected = false;
 
-            PointErrors = new List<Point>();
+            gazePoints = new List<Point>();
             stimuliStartTime = DateTime.Now;
         }
         private void CloseForm(object state) {
@@ -196,25 +196,25 @@ namespace PromoTester {
         private void playImages(object xmlList) {
             Bitmap calibImg = new Bitmap(screenWidth, screenHeight);
             Graphics calibImgGraphics = Graphics.FromImage(calibImg);
-            List<XmlElement> xmlList2 = (List<XmlElement>)xmlList;
-            Image heatMapImage = null;
-            int time1 = 0;
+            List<XmlElement> xmlElements = (List<XmlElement>)xmlList;
+            Image targetImage = null;
+            int timeoutMs = 0;
 
             try {
                 int i=0;
                 bool contThread = true;
-                while ((webCamReaderSync.CamOk) && (i < xmlList2.Count) && contThread) {
+                while ((webCamReaderSync.CamOk) && (i < xmlElements.Count) && contThread) {
                     calibImgGraphics.FillRectangle(Brushes.White, new Rectangle(0, 0, screenWidth, screenHeight));
-                    heatMapImage = processWatchscreenElement(xmlList2[i], out time1);
+                    targetImage = processWatchscreenElement(xmlElements[i], out timeoutMs);
                     // processWatchscreenElement must run first because it sets calibPointX/Y. The
                     // image is drawn centred on that point.
-                    calibImgGraphics.DrawImage(heatMapImage, calibPointX - heatMapImage.Width/2, calibPointY - heatMapImage.Height/2);
+                    calibImgGraphics.DrawImage(targetImage, calibPointX - targetImage.Width/2, calibPointY - targetImage.Height/2);
 
                     // Send waits until the UI thread has shown calibImg before the sleep. The same
                     // bitmap is cleared and redrawn in the next pass.
                     synchronizationContext.Send(new SendOrPostCallback(SetImage), calibImg);
 
-                    Thread.Sleep(time1);
+                    Thread.Sleep(timeoutMs);
 
                     i++;
                 }
@@ -234,11 +234,11 @@ namespace PromoTester {
         private void playAndAnalyzeImages(object xmlList) {
             Bitmap calibImg = new Bitmap(screenWidth, screenHeight);
             Graphics calibImgGraphics = Graphics.FromImage(calibImg);
-            List<XmlElement> xmlList2 = (List<XmlElement>)xmlList;
-            Image heatMapImage = null;
-            int time1 = 0;
+            List<XmlElement> xmlElements = (List<XmlElement>)xmlList;
+            Image targetImage = null;
+            int timeoutMs = 0;
             int count_timeout = 0;
-            int startTime = -1;
+            int algoResult = -1;
             int startGazeX = -1;
             int startGazeY = -1;
             int AOX = -1;
@@ -247,8 +247,8 @@ namespace PromoTester {
             int triangGazeY = -1;
             int H_x = 0;
             int H_y = 0;
-            int image_change_x = 0;
-            int image_change_y = 0;
+            int heatPointX = 0;
+            int heatPointY = 0;
 
             double image_quality = 0.0;
             double head_movement = 0.0;
@@ -264,56 +264,53 @@ namespace PromoTester {
             IntPtr currentImage = IntPtr.Zero;
             
             DateTime now;
-            bool flag_success = Settings.Default.debugTCwithTriangulation;
-            bool flag_debug = Settings.Default.draw_gaze;
+            bool debugTriangulation = Settings.Default.debugTCwithTriangulation;
+            bool drawGaze = Settings.Default.draw_gaze;
 
             try {
                 if (_recordVideo==1) {
                     webCamReaderSync.startRec(recPath);
                 }
 
-                Bitmap sb = new Bitmap(screenWidth, screenHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                Bitmap blankMask = new Bitmap(screenWidth, screenHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
-                byte[] imgS3 = new byte[0];
-                string fileName;
+                byte[] heatMapBytes = new byte[0];
                 
                 if (Settings.Default.debug_mode) {
                     // With debug_mode on, Owner must be an InfoMediaDialog or this cast throws.
-                    using (StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
-                        sw1.WriteLine("********************************************");
-                        sw1.WriteLine("New test calibration:");
-                        sw1.WriteLine("-----------------------------");
+                    using (StreamWriter successLog = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
+                        successLog.WriteLine("********************************************");
+                        successLog.WriteLine("New test calibration:");
+                        successLog.WriteLine("-----------------------------");
                     }
                 }
-                for (int i = 0; i < xmlList2.Count; i++) {
+                for (int i = 0; i < xmlElements.Count; i++) {
                     calibImgGraphics.FillRectangle(Brushes.White, new Rectangle(0, 0, screenWidth, screenHeight));
-                    heatMapImage = processWatchscreenElement(xmlList2[i], out time1);
-                    calibImgGraphics.DrawImage(heatMapImage, calibPointX - heatMapImage.Width/2, calibPointY - heatMapImage.Height/2);
+                    targetImage = processWatchscreenElement(xmlElements[i], out timeoutMs);
+                    calibImgGraphics.DrawImage(targetImage, calibPointX - targetImage.Width/2, calibPointY - targetImage.Height/2);
 
                     //Suspend code until we have recorded the data
-                    double time1_ = time1;
                     lock (this) {
                         // One CSV per element index, emptied here. The bitmap reaches the screen
                         // only at the first successful sample below, so CSV times count from this
                         // point, not from display.
-                        fileName = "img_" + i + ".csv";
-                        csvFilePath = csvFilePrefix + fileName;
+                        csvFilePath = csvFilePrefix + "img_" + i + ".csv";
                         File.WriteAllText(csvFilePath, "");
                         now = DateTime.Now;
                         stimuliStartTime = DateTime.Now;
                     }
                     // Samples for the element's timeout, measured from now. A null frame pointer
                     // ends the whole test through the exception below, not just this frame.
-                    while ((webCamReaderSync.CamOk) && ((DateTime.Now.Subtract(now).TotalMilliseconds) < time1_)) {
+                    while ((webCamReaderSync.CamOk) && ((DateTime.Now.Subtract(now).TotalMilliseconds) < timeoutMs)) {
                         webCamReaderSync.nextImage();
                         count_timeout++;
 
                         currentImage = webCamReaderSync.CurrentImagePtr;
                         if (currentImage != IntPtr.Zero) {
                             //test if user is present
-                            startTime = TesterAlgo.analyzeImageEmo(currentImage, 1, 0, 1, ref startGazeX, ref startGazeY, ref AOX, ref AOY, log_errors, ref image_quality, ref head_movement, ref head_size_ration, ref emo_value1, ref emo_value2, ref emo_value3, ref emo_value4, ref emo_value5, ref emo_value6, ref emo_value7);
+                            algoResult = TesterAlgo.analyzeImageEmo(currentImage, 1, 0, 1, ref startGazeX, ref startGazeY, ref AOX, ref AOY, log_errors, ref image_quality, ref head_movement, ref head_size_ration, ref emo_value1, ref emo_value2, ref emo_value3, ref emo_value4, ref emo_value5, ref emo_value6, ref emo_value7);
 
-                            if (flag_success)
+                            if (debugTriangulation)
                             {
                                 int distIPD = Settings.Default.triangulationBaseDist;
 
@@ -322,13 +319,13 @@ namespace PromoTester {
                                 // and √3. With distIPD 200 and point (960,540) the probes are left
                                 // (860,482), right (1060,482) and third (960,655).
                                 double distanceL = 0.0, distanceR = 0.0, distanceC = 0.0;
-                                // Each of these calls overwrites startTime and the image_quality,
+                                // Each of these calls overwrites algoResult and the image_quality,
                                 // head_movement and head_size_ration refs, so the success check
                                 // and the statistics below use the third call's results, not
                                 // analyzeImageEmo's.
-                                startTime = TesterAlgo.testCalibration(currentImage, Convert.ToInt32((calibPointX - distIPD / 2.0)), Convert.ToInt32(calibPointY - distIPD / 3.464), log_errors,ref image_quality, ref head_movement, ref head_size_ration,ref distanceL);
-                                startTime = TesterAlgo.testCalibration(currentImage, Convert.ToInt32((calibPointX + distIPD / 2.0)), Convert.ToInt32(calibPointY - distIPD / 3.464), log_errors, ref image_quality, ref head_movement, ref head_size_ration,ref distanceR);
-                                startTime = TesterAlgo.testCalibration(currentImage, Convert.ToInt32(calibPointX), Convert.ToInt32(calibPointY + distIPD / 1.732), log_errors, ref image_quality, ref head_movement, ref head_size_ration,ref distanceC);
+                                algoResult = TesterAlgo.testCalibration(currentImage, Convert.ToInt32((calibPointX - distIPD / 2.0)), Convert.ToInt32(calibPointY - distIPD / 3.464), log_errors,ref image_quality, ref head_movement, ref head_size_ration,ref distanceL);
+                                algoResult = TesterAlgo.testCalibration(currentImage, Convert.ToInt32((calibPointX + distIPD / 2.0)), Convert.ToInt32(calibPointY - distIPD / 3.464), log_errors, ref image_quality, ref head_movement, ref head_size_ration,ref distanceR);
+                                algoResult = TesterAlgo.testCalibration(currentImage, calibPointX, Convert.ToInt32(calibPointY + distIPD / 1.732), log_errors, ref image_quality, ref head_movement, ref head_size_ration,ref distanceC);
 
                                 triangGazeX = 0;triangGazeY = 0;
                                 try
@@ -395,7 +392,7 @@ namespace PromoTester {
                             
                             // 0 means success. Any other value is a TesterAlgo error code, thrown
                             // and ending the run.
-                            if (startTime == 0)
+                            if (algoResult == 0)
                             {
                                 lock (this)
                                 {
@@ -416,37 +413,37 @@ namespace PromoTester {
                                         File.AppendAllText(filePath, ((int) DateTime.Now.Subtract(StimuliStartTimeSync).TotalMilliseconds) + ";" + triangGazeX + ";" + triangGazeY + Environment.NewLine);
                                     }
                                 }
-                                if (flag_debug)
+                                if (drawGaze)
                                 {
-                                    Brush BrushGreen = new SolidBrush(Color.FromArgb(50, Color.Blue));
-                                    calibImgGraphics.FillEllipse(BrushGreen, startGazeX - 15, startGazeY - 15, 30,
+                                    Brush blueBrush = new SolidBrush(Color.FromArgb(50, Color.Blue));
+                                    calibImgGraphics.FillEllipse(blueBrush, startGazeX - 15, startGazeY - 15, 30,
                                         30);
-                                    BrushGreen.Dispose();
+                                    blueBrush.Dispose();
 
-                                    if (flag_success)
+                                    if (debugTriangulation)
                                     {
-                                        Brush BrushGreen2 = new SolidBrush(Color.FromArgb(50, Color.Red));
-                                        calibImgGraphics.FillEllipse(BrushGreen2, triangGazeX - 15, triangGazeY - 15, 30, 30);
-                                        BrushGreen2.Dispose();
+                                        Brush redBrush = new SolidBrush(Color.FromArgb(50, Color.Red));
+                                        calibImgGraphics.FillEllipse(redBrush, triangGazeX - 15, triangGazeY - 15, 30, 30);
+                                        redBrush.Dispose();
                                     }
                                 }
                                 // The PictureBox is given the very bitmap being drawn on. Send is
                                 // synchronous, so drawing resumes only after the refresh has
                                 // finished.
                                 synchronizationContext.Send(new SendOrPostCallback(delegate (object state) { this.pictureBox1.Image = calibImg; this.pictureBox1.Refresh(); }), null);
-                                if (flag_debug)
+                                if (drawGaze)
                                 {
                                     // With draw_gaze on, the gaze dot is shown once and then
                                     // wiped, so each displayed frame holds only the latest
                                     // sample's dot.
                                     calibImgGraphics.Clear(Color.White);
-                                    calibImgGraphics.DrawImage(heatMapImage,
-                                        calibPointX - heatMapImage.Width / 2, calibPointY - heatMapImage.Height / 2);
+                                    calibImgGraphics.DrawImage(targetImage,
+                                        calibPointX - targetImage.Width / 2, calibPointY - targetImage.Height / 2);
                                 }
                             }
                             else
                             {
-                                throw new TesterAlgoException(startTime);
+                                throw new TesterAlgoException(algoResult);
                             }
                         } else {
                             count_timeout--;
@@ -461,21 +458,21 @@ namespace PromoTester {
                     // Copied because calibImg is redrawn for the next point and the PictureBox
                     // still holds that same instance.
                     images.Add(new Bitmap(calibImg));
-                    // sb is never drawn on, so every point starts from the same blank 24bpp buffer
+                    // blankMask is never drawn on, so every point starts from the same blank 24bpp buffer
                     // rather than from the previous mask.
-                    imgS3 = WebCamReader.BitmapToBytes(sb);
+                    heatMapBytes = WebCamReader.BitmapToBytes(blankMask);
 
-                    // getHeatMap receives a reference into imgS3 at index 54 and returns a point
+                    // getHeatMap receives a reference into heatMapBytes at index 54 and returns a point
                     // that is compared with the calibration point. The same buffer is then decoded
                     // into the stored mask, so it has to stay a decodable image, or new Bitmap
                     // throws and the test ends with an error.
-                    TesterAlgo.getHeatMap(ref imgS3[54],ref image_change_x, ref image_change_y);
+                    TesterAlgo.getHeatMap(ref heatMapBytes[54],ref heatPointX, ref heatPointY);
                     // Adds one measured/expected pair per element, in order.
                     // returnCorrectedHomographyPoints(i) below relies on that same order.
-                    TesterAlgo.addHomographyPoints(image_change_x,image_change_y,calibPointX,calibPointY);
+                    TesterAlgo.addHomographyPoints(heatPointX,heatPointY,calibPointX,calibPointY);
 
-                    double dist = Math.Sqrt(((Convert.ToInt32(image_change_x) - calibPointX) * (Convert.ToInt32(image_change_x) - calibPointX) +
-                                            (Convert.ToInt32(image_change_y) - calibPointY) * (Convert.ToInt32(image_change_y) - calibPointY)));
+                    double dist = Math.Sqrt(((heatPointX - calibPointX) * (heatPointX - calibPointX) +
+                                            (heatPointY - calibPointY) * (heatPointY - calibPointY)));
 
                     if (calib_max_dist_non_corrected < dist)
                         calib_max_dist_non_corrected = dist;
@@ -485,34 +482,34 @@ namespace PromoTester {
                     // passes.
                     if (dist > screenHeight * Settings.Default.testCalibrationScreenHeightPercentTh) {
                         errorRegularPoint = true;
-                        Bitmap sb1 = new Bitmap(new MemoryStream(imgS3));
-                        heatMasks.Add(sb1);
+                        Bitmap heatMask = new Bitmap(new MemoryStream(heatMapBytes));
+                        heatMasks.Add(heatMask);
                         // Resetting after every point makes each mask and each returned point
                         // cover one calibration point. Both branches must keep this call.
                         TesterAlgo.resetHeatMap();
 
                         if (Settings.Default.debug_mode) {
-                            using(StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
-                                sw1.WriteLine("-----------------------------");
-                                sw1.WriteLine(Form1.getUnixTimestamp());
-                                sw1.WriteLine("dist: " + dist);
-                                sw1.WriteLine("CALIBRATION POINT WASN'T SUCCESSFUL");
-                                sw1.WriteLine("-----------------------------");
+                            using(StreamWriter successLog = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
+                                successLog.WriteLine("-----------------------------");
+                                successLog.WriteLine(Form1.getUnixTimestamp());
+                                successLog.WriteLine("dist: " + dist);
+                                successLog.WriteLine("CALIBRATION POINT WASN'T SUCCESSFUL");
+                                successLog.WriteLine("-----------------------------");
                             }
                         }
                     }
                     else {
-                        Bitmap sb1 = new Bitmap(new MemoryStream(imgS3));
-                        heatMasks.Add(sb1);
+                        Bitmap heatMask = new Bitmap(new MemoryStream(heatMapBytes));
+                        heatMasks.Add(heatMask);
                         TesterAlgo.resetHeatMap();
                         
                         if (Settings.Default.debug_mode) {
-                            using(StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
-                                sw1.WriteLine("-----------------------------");
-                                sw1.WriteLine(Form1.getUnixTimestamp());
-                                sw1.WriteLine("dist: " + dist);
-                                sw1.WriteLine("Calibration point was successful");
-                                sw1.WriteLine("-----------------------------");
+                            using(StreamWriter successLog = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
+                                successLog.WriteLine("-----------------------------");
+                                successLog.WriteLine(Form1.getUnixTimestamp());
+                                successLog.WriteLine("dist: " + dist);
+                                successLog.WriteLine("Calibration point was successful");
+                                successLog.WriteLine("-----------------------------");
                             }
                         }
                     }
@@ -540,33 +537,33 @@ namespace PromoTester {
                                 errorCorrectedPoint = true;
 
                                 if (Settings.Default.debug_mode) {
-                                    using(StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)this.Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
-                                        sw1.WriteLine("-----------------------------");
-                                        sw1.WriteLine(Form1.getUnixTimestamp());
-                                        sw1.WriteLine("dist: " + dist);
-                                        sw1.WriteLine("CALIBRATION CORRECTED POINT WASN'T SUCCESSFUL");
-                                        sw1.WriteLine("-----------------------------");
+                                    using(StreamWriter successLog = new StreamWriter(((InfoMediaDialog)this.Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
+                                        successLog.WriteLine("-----------------------------");
+                                        successLog.WriteLine(Form1.getUnixTimestamp());
+                                        successLog.WriteLine("dist: " + dist);
+                                        successLog.WriteLine("CALIBRATION CORRECTED POINT WASN'T SUCCESSFUL");
+                                        successLog.WriteLine("-----------------------------");
                                     }
                                 }
                             }
                             else if (Settings.Default.debug_mode) {
-                                using(StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)this.Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
-                                    sw1.WriteLine("-----------------------------");
-                                    sw1.WriteLine(Form1.getUnixTimestamp());
-                                    sw1.WriteLine("dist: " + dist);
-                                    sw1.WriteLine("Calibration corrected point was successful");
-                                    sw1.WriteLine("-----------------------------");
+                                using(StreamWriter successLog = new StreamWriter(((InfoMediaDialog)this.Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
+                                    successLog.WriteLine("-----------------------------");
+                                    successLog.WriteLine(Form1.getUnixTimestamp());
+                                    successLog.WriteLine("dist: " + dist);
+                                    successLog.WriteLine("Calibration corrected point was successful");
+                                    successLog.WriteLine("-----------------------------");
                                 }
                             }
                         }
                         else {
                             errorCorrectedPoint = true;
                             if (Settings.Default.debug_mode) {
-                                using(StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)this.Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
-                                    sw1.WriteLine("-----------------------------");
-                                    sw1.WriteLine(Form1.getUnixTimestamp());
-                                    sw1.WriteLine("CALIBRATION CORRECTED POINT WASN'T SUCCESSFUL, PROBLEM WITH HOMOGRAPHY");
-                                    sw1.WriteLine("-----------------------------");
+                                using(StreamWriter successLog = new StreamWriter(((InfoMediaDialog)this.Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
+                                    successLog.WriteLine("-----------------------------");
+                                    successLog.WriteLine(Form1.getUnixTimestamp());
+                                    successLog.WriteLine("CALIBRATION CORRECTED POINT WASN'T SUCCESSFUL, PROBLEM WITH HOMOGRAPHY");
+                                    successLog.WriteLine("-----------------------------");
                                 }
                             }
                         }
@@ -576,13 +573,13 @@ namespace PromoTester {
                     // the success flags below stay false.
                     if (errorCorrectedPoint && errorRegularPoint) {
                         if (Settings.Default.debug_mode) {
-                            using(StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)this.Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
-                                sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                                sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                                sw1.WriteLine(Form1.getUnixTimestamp());
-                                sw1.WriteLine("CALIBRATION WASN'T SUCCESSFUL");
-                                sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                                sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                            using(StreamWriter successLog = new StreamWriter(((InfoMediaDialog)this.Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
+                                successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                                successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                                successLog.WriteLine(Form1.getUnixTimestamp());
+                                successLog.WriteLine("CALIBRATION WASN'T SUCCESSFUL");
+                                successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                                successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
                             }
                         }
                         throw new TesterAlgoException(17);
@@ -596,13 +593,13 @@ namespace PromoTester {
                         calib_success_non_corrected = true;
                     }
                     if (Settings.Default.debug_mode) {
-                        using(StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)this.Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
-                            sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                            sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                            sw1.WriteLine(Form1.getUnixTimestamp());
-                            sw1.WriteLine("calibration was successful");
-                            sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                            sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                        using(StreamWriter successLog = new StreamWriter(((InfoMediaDialog)this.Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
+                            successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                            successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                            successLog.WriteLine(Form1.getUnixTimestamp());
+                            successLog.WriteLine("calibration was successful");
+                            successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                            successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
                         }
                     }
                 } else {
@@ -611,9 +608,9 @@ namespace PromoTester {
                 }
             } catch (TesterAlgoException taex) {
                 calibTestPanelColor = Color.Red;
-                // For testerType 1, bad-calibration warnings are left out of the message, but the
+                // For live users, bad-calibration warnings are left out of the message, but the
                 // panel still turns red.
-                if (testerType != 1 || (testerType == 1 && !taex.isBadCalibrationWarning())) {
+                if (testerType != UniversalTestReader.LIVE_USER || (testerType == UniversalTestReader.LIVE_USER && !taex.isBadCalibrationWarning())) {
                     warningMessage = warningMessage + Environment.NewLine + taex.Message;
                 }
             } catch (Exception e) {
@@ -650,17 +647,17 @@ namespace PromoTester {
         private void playAndAnalyzeImagesTriangulation(object xmlList) {
             Bitmap calibImg = new Bitmap(screenWidth, screenHeight);
             Graphics calibImgGraphics = Graphics.FromImage(calibImg);
-            List<XmlElement> xmlList2 = (List<XmlElement>)xmlList;
-            Image heatMapImage = null;
-            int time1 = 0;
+            List<XmlElement> xmlElements = (List<XmlElement>)xmlList;
+            Image targetImage = null;
+            int timeoutMs = 0;
             int count_timeout = 0;
-            int startTime = -1;
+            int algoResult = -1;
             int startGazeX = 0;
             int startGazeY = 0;
             int H_x = 0;
             int H_y = 0;
-            int image_change_x = 0;
-            int image_change_y = 0;
+            int heatPointX = 0;
+            int heatPointY = 0;
 
             double image_quality = 0.0;
             double head_movement = 0.0;
@@ -679,48 +676,45 @@ namespace PromoTester {
                     webCamReaderSync.startRec(recPath);
                 }
 
-                Bitmap sb = new Bitmap(screenWidth, screenHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                Bitmap blankMask = new Bitmap(screenWidth, screenHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
-                byte[] imgS3 = new byte[0];
-                string fileName;
+                byte[] heatMapBytes = new byte[0];
 
                 if (Settings.Default.debug_mode)
                 {
-                    using (StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true))
+                    using (StreamWriter successLog = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true))
                     {
-                        sw1.WriteLine("********************************************");
-                        sw1.WriteLine("New test calibration:");
-                        sw1.WriteLine("-----------------------------");
+                        successLog.WriteLine("********************************************");
+                        successLog.WriteLine("New test calibration:");
+                        successLog.WriteLine("-----------------------------");
                     }
                 }
                 // The setting is in seconds and time is compared in milliseconds, so 0.5 becomes
                 // 500.
-                double seconds_to_ignore = Settings.Default.testCalibrationIgnorePeriod*1000.0;
+                double ignorePeriodMs = Settings.Default.testCalibrationIgnorePeriod*1000.0;
 
-                for (int i = 0; i < xmlList2.Count; i++)
+                for (int i = 0; i < xmlElements.Count; i++)
                 {
                     calibImgGraphics.FillRectangle(Brushes.White, new Rectangle(0, 0, screenWidth, screenHeight));
-                    heatMapImage = processWatchscreenElement(xmlList2[i], out time1);
-                    calibImgGraphics.DrawImage(heatMapImage, calibPointX - heatMapImage.Width/2,
-                        calibPointY - heatMapImage.Height/2);
+                    targetImage = processWatchscreenElement(xmlElements[i], out timeoutMs);
+                    calibImgGraphics.DrawImage(targetImage, calibPointX - targetImage.Width/2,
+                        calibPointY - targetImage.Height/2);
 
                     //Suspend code until we have recorded the data
-                    double time1_ = time1;
                     lock (this)
                     {
-                        fileName = "img_" + i + ".csv";
-                        csvFilePath = csvFilePrefix + fileName;
+                        csvFilePath = csvFilePrefix + "img_" + i + ".csv";
                         File.WriteAllText(csvFilePath, "");
                         // Cleared per image so the heat map receives only this image's gaze
                         // points.
-                        if (PointErrors.Count > 0)
+                        if (gazePoints.Count > 0)
                         {
-                            PointErrors.Clear();
+                            gazePoints.Clear();
                         }
                         now = DateTime.Now;
                         stimuliStartTime = DateTime.Now;
                     }
-                    while ((webCamReaderSync.CamOk) && ((DateTime.Now.Subtract(now).TotalMilliseconds) < time1_))
+                    while ((webCamReaderSync.CamOk) && ((DateTime.Now.Subtract(now).TotalMilliseconds) < timeoutMs))
                     {
                         webCamReaderSync.nextImage();
                         count_timeout++;
@@ -730,15 +724,15 @@ namespace PromoTester {
                         {
                             //test if user is present
 
-                            startTime = TesterAlgo.testCalibration(currentImage,
+                            algoResult = TesterAlgo.testCalibration(currentImage,
                                 Convert.ToInt32(calibPointX - distIPD/2.0),
                                 Convert.ToInt32(calibPointY - distIPD/3.464), log_errors, ref image_quality,
                                 ref head_movement, ref head_size_ration, ref distL_temp);
-                            startTime = TesterAlgo.testCalibration(currentImage,
+                            algoResult = TesterAlgo.testCalibration(currentImage,
                                 Convert.ToInt32(calibPointX + distIPD/2.0),
                                 Convert.ToInt32(calibPointY - distIPD/3.464), log_errors, ref image_quality,
                                 ref head_movement, ref head_size_ration, ref distR_temp);
-                            startTime = TesterAlgo.testCalibration(currentImage, Convert.ToInt32(calibPointX),
+                            algoResult = TesterAlgo.testCalibration(currentImage, calibPointX,
                                 Convert.ToInt32(calibPointY + distIPD/1.732), log_errors, ref image_quality,
                                 ref head_movement, ref head_size_ration, ref distC_temp);
 
@@ -771,14 +765,11 @@ namespace PromoTester {
                                 startGazeX = startGazeX + Convert.ToInt32((calibPointX - distIPD/2.0));
                                 startGazeY = startGazeY + Convert.ToInt32(calibPointY - distIPD/3.464);
 
-                                DateTime currT = DateTime.Now;
-                                TimeSpan timeD = currT.Subtract(now);
-                                double time = timeD.TotalMilliseconds;
 
                                 // Samples inside the ignore period after sampling began are
                                 // dropped from the CSV and the heat map. The statistics and the
-                                // startTime error check still apply to them.
-                                if (time > seconds_to_ignore)
+                                // algoResult error check still apply to them.
+                                if (DateTime.Now.Subtract(now).TotalMilliseconds > ignorePeriodMs)
                                 {
                                     secondsPass = true;
                                 }
@@ -814,7 +805,7 @@ namespace PromoTester {
                                 head_size_ratio_max = Math.Abs(1 - head_size_ration);
                             }
 
-                            if (startTime == 0)
+                            if (algoResult == 0)
                             {
                                 if (secondsPass)
                                 {
@@ -827,15 +818,15 @@ namespace PromoTester {
                                         File.AppendAllText(csvFilePath, DateTime.Now.Subtract(stimuliStartTime).TotalSeconds + ";" + startGazeX + ";" + startGazeY + Environment.NewLine);
                                     }
 
-                                    PointErrors.Add(new Point(startGazeX, startGazeY));
+                                    gazePoints.Add(new Point(startGazeX, startGazeY));
 
                                     if (Settings.Default.draw_gaze)
                                     {
-                                        Brush BrushGreen = new SolidBrush(Color.FromArgb(50, Color.Blue));
+                                        Brush blueBrush = new SolidBrush(Color.FromArgb(50, Color.Blue));
 
-                                        calibImgGraphics.FillEllipse(BrushGreen, startGazeX - 15, startGazeY - 15, 30,
+                                        calibImgGraphics.FillEllipse(blueBrush, startGazeX - 15, startGazeY - 15, 30,
                                             30);
-                                        BrushGreen.Dispose();
+                                        blueBrush.Dispose();
                                     }
 
                                     synchronizationContext.Send(
@@ -849,14 +840,14 @@ namespace PromoTester {
                                     if (Settings.Default.draw_gaze)
                                     {
                                         calibImgGraphics.Clear(Color.White);
-                                        calibImgGraphics.DrawImage(heatMapImage,
-                                            calibPointX - heatMapImage.Width/2, calibPointY - heatMapImage.Height/2);
+                                        calibImgGraphics.DrawImage(targetImage,
+                                            calibPointX - targetImage.Width/2, calibPointY - targetImage.Height/2);
                                     }
                                 }
                             }
                             else
                             {
-                                throw new TesterAlgoException(startTime);
+                                throw new TesterAlgoException(algoResult);
                             }
                         }
                         else
@@ -875,21 +866,21 @@ namespace PromoTester {
 
                     // Gaze points enter the heat map only after the sampling period, just before
                     // getHeatMap reads it.
-                    for (int j = 0; j < PointErrors.Count; j++)
+                    for (int j = 0; j < gazePoints.Count; j++)
                     {
-                        TesterAlgo.addPointToHeatMap(PointErrors[j].X, PointErrors[j].Y);
+                        TesterAlgo.addPointToHeatMap(gazePoints[j].X, gazePoints[j].Y);
                     }
 
                     images.Add(new Bitmap(calibImg));
-                    imgS3 = WebCamReader.BitmapToBytes(sb);
+                    heatMapBytes = WebCamReader.BitmapToBytes(blankMask);
 
-                    TesterAlgo.getHeatMap(ref imgS3[54], ref image_change_x, ref image_change_y);
-                    TesterAlgo.addHomographyPoints(image_change_x, image_change_y, calibPointX, calibPointY);
+                    TesterAlgo.getHeatMap(ref heatMapBytes[54], ref heatPointX, ref heatPointY);
+                    TesterAlgo.addHomographyPoints(heatPointX, heatPointY, calibPointX, calibPointY);
 
-                    double dist = Math.Sqrt(((Convert.ToInt32(image_change_x) - calibPointX)*
-                                                 (Convert.ToInt32(image_change_x) - calibPointX) +
-                                                 (Convert.ToInt32(image_change_y) - calibPointY)*
-                                                 (Convert.ToInt32(image_change_y) - calibPointY)));
+                    double dist = Math.Sqrt(((heatPointX - calibPointX)*
+                                                 (heatPointX - calibPointX) +
+                                                 (heatPointY - calibPointY)*
+                                                 (heatPointY - calibPointY)));
 
                     if (calib_max_dist_non_corrected < dist)
                         calib_max_dist_non_corrected = dist;
@@ -898,35 +889,35 @@ namespace PromoTester {
                     {
                         errorRegularPoint = true;
 
-                        Bitmap sb1 = new Bitmap(new MemoryStream(imgS3));
-                        heatMasks.Add(sb1);
+                        Bitmap heatMask = new Bitmap(new MemoryStream(heatMapBytes));
+                        heatMasks.Add(heatMask);
                         TesterAlgo.resetHeatMap();
 
                         if (Settings.Default.debug_mode)
                         {
-                            using(StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
-                                sw1.WriteLine("-----------------------------");
-                                sw1.WriteLine(Form1.getUnixTimestamp());
-                                sw1.WriteLine("dist: " + dist);
-                                sw1.WriteLine("CALIBRATION POINT WASN'T SUCCESSFUL");
-                                sw1.WriteLine("-----------------------------");
+                            using(StreamWriter successLog = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
+                                successLog.WriteLine("-----------------------------");
+                                successLog.WriteLine(Form1.getUnixTimestamp());
+                                successLog.WriteLine("dist: " + dist);
+                                successLog.WriteLine("CALIBRATION POINT WASN'T SUCCESSFUL");
+                                successLog.WriteLine("-----------------------------");
                             }
                         }
                     }
                     else
                     {
-                        Bitmap sb1 = new Bitmap(new MemoryStream(imgS3));
-                        heatMasks.Add(sb1);
+                        Bitmap heatMask = new Bitmap(new MemoryStream(heatMapBytes));
+                        heatMasks.Add(heatMask);
                         TesterAlgo.resetHeatMap();
 
                         if (Settings.Default.debug_mode)
                         {
-                            using(StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
-                                sw1.WriteLine("-----------------------------");
-                                sw1.WriteLine(Form1.getUnixTimestamp());
-                                sw1.WriteLine("dist: " + dist);
-                                sw1.WriteLine("Calibration point was successful");
-                                sw1.WriteLine("-----------------------------");
+                            using(StreamWriter successLog = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
+                                successLog.WriteLine("-----------------------------");
+                                successLog.WriteLine(Form1.getUnixTimestamp());
+                                successLog.WriteLine("dist: " + dist);
+                                successLog.WriteLine("Calibration point was successful");
+                                successLog.WriteLine("-----------------------------");
                             }
                         }
                     }
@@ -956,23 +947,23 @@ namespace PromoTester {
 
                                 if (Settings.Default.debug_mode)
                                 {
-                                    using(StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
-                                        sw1.WriteLine("-----------------------------");
-                                        sw1.WriteLine(Form1.getUnixTimestamp());
-                                        sw1.WriteLine("dist: " + dist);
-                                        sw1.WriteLine("CALIBRATION CORRECTED POINT WASN'T SUCCESSFUL");
-                                        sw1.WriteLine("-----------------------------");
+                                    using(StreamWriter successLog = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
+                                        successLog.WriteLine("-----------------------------");
+                                        successLog.WriteLine(Form1.getUnixTimestamp());
+                                        successLog.WriteLine("dist: " + dist);
+                                        successLog.WriteLine("CALIBRATION CORRECTED POINT WASN'T SUCCESSFUL");
+                                        successLog.WriteLine("-----------------------------");
                                     }
                                 }
                             }
                             else if (Settings.Default.debug_mode)
                             {
-                                using(StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
-                                    sw1.WriteLine("-----------------------------");
-                                    sw1.WriteLine(Form1.getUnixTimestamp());
-                                    sw1.WriteLine("dist: " + dist);
-                                    sw1.WriteLine("Calibration corrected point was successful");
-                                    sw1.WriteLine("-----------------------------");
+                                using(StreamWriter successLog = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
+                                    successLog.WriteLine("-----------------------------");
+                                    successLog.WriteLine(Form1.getUnixTimestamp());
+                                    successLog.WriteLine("dist: " + dist);
+                                    successLog.WriteLine("Calibration corrected point was successful");
+                                    successLog.WriteLine("-----------------------------");
                                 }
                             }
                         }
@@ -982,11 +973,11 @@ namespace PromoTester {
 
                             if (Settings.Default.debug_mode)
                             {
-                                using(StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
-                                    sw1.WriteLine("-----------------------------");
-                                    sw1.WriteLine(Form1.getUnixTimestamp());
-                                    sw1.WriteLine("CALIBRATION CORRECTED POINT WASN'T SUCCESSFUL, PROBLEM WITH HOMOGRAPHY");
-                                    sw1.WriteLine("-----------------------------");
+                                using(StreamWriter successLog = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true)) {
+                                    successLog.WriteLine("-----------------------------");
+                                    successLog.WriteLine(Form1.getUnixTimestamp());
+                                    successLog.WriteLine("CALIBRATION CORRECTED POINT WASN'T SUCCESSFUL, PROBLEM WITH HOMOGRAPHY");
+                                    successLog.WriteLine("-----------------------------");
                                 }
                             }
                         }
@@ -1005,14 +996,14 @@ namespace PromoTester {
                     {
                         if (Settings.Default.debug_mode)
                         {
-                            using(StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true))
+                            using(StreamWriter successLog = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true))
                             {
-                                sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                                sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                                sw1.WriteLine(Form1.getUnixTimestamp());
-                                sw1.WriteLine("CALIBRATION WASN'T SUCCESSFUL");
-                                sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                                sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                                successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                                successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                                successLog.WriteLine(Form1.getUnixTimestamp());
+                                successLog.WriteLine("CALIBRATION WASN'T SUCCESSFUL");
+                                successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                                successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
                             }
                         }
                         throw new TesterAlgoException(17);
@@ -1020,14 +1011,14 @@ namespace PromoTester {
 
                     if (Settings.Default.debug_mode)
                     {
-                        using(StreamWriter sw1 = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true))
+                        using(StreamWriter successLog = new StreamWriter(((InfoMediaDialog)Owner).LocalResultsPath + "\\TestCalibration_Success.log", true))
                         {
-                            sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                            sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                            sw1.WriteLine(Form1.getUnixTimestamp());
-                            sw1.WriteLine("calibration was successful");
-                            sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                            sw1.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                            successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                            successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                            successLog.WriteLine(Form1.getUnixTimestamp());
+                            successLog.WriteLine("calibration was successful");
+                            successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                            successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
                         }
                     }
                 }
@@ -1040,7 +1031,7 @@ namespace PromoTester {
             catch (TesterAlgoException taex)
             {
                 calibTestPanelColor = Color.Red;
-                if (testerType != 1 || (testerType == 1 && !taex.isBadCalibrationWarning()))
+                if (testerType != UniversalTestReader.LIVE_USER || (testerType == UniversalTestReader.LIVE_USER && !taex.isBadCalibrationWarning()))
                 {
                     warningMessage = warningMessage + Environment.NewLine + taex.Message;
                 }
@@ -1085,18 +1076,16 @@ namespace PromoTester {
         /// </summary>
         private Point calculateCalibrationPoint(int x, int y) {
 
-            int x_centar = this.pictureBox1.Width / this.calibGridDimension.X;
-            int y_centar = this.pictureBox1.Height / this.calibGridDimension.Y;
+            int cellWidth = this.pictureBox1.Width / this.calibGridDimension.X;
+            int cellHeight = this.pictureBox1.Height / this.calibGridDimension.Y;
 
-            int X_center = x_centar / 2;
-            int Y_center = y_centar / 2;
+            int halfCellWidth = cellWidth / 2;
+            int halfCellHeight = cellHeight / 2;
 
-            int X_width = x_centar * x + X_center;
-            int Y_heigth = y_centar * y + Y_center;
+            int pointX = cellWidth * x + halfCellWidth;
+            int pointY = cellHeight * y + halfCellHeight;
 
-            Point point = new Point(X_width, Y_heigth);
-
-            return point;
+            return new Point(pointX, pointY);
         }
         /// <summary>
         /// Reads one element: its name must be testcalibrationImage, and its timeout is given in
@@ -1170,12 +1159,12 @@ namespace PromoTester {
             // which affects resource messages and number formatting in the CSVs.
             if (lang.CompareTo("default") != 0)
             {
-                CultureInfo ci10 = new CultureInfo(lang);
-                this.imagesAlgoThread.CurrentCulture = ci10;
-                this.imagesAlgoThread.CurrentUICulture = ci10;
+                CultureInfo culture = new CultureInfo(lang);
+                this.imagesAlgoThread.CurrentCulture = culture;
+                this.imagesAlgoThread.CurrentUICulture = culture;
             }
 
-            this.imagesAlgoThread.Start((object) this.imageElementList);
+            this.imagesAlgoThread.Start(this.imageElementList);
         }
 
         /// <summary>
@@ -1186,14 +1175,14 @@ namespace PromoTester {
         {
             double _image_quality_avg;
             if (_image_quality_count > 0){
-                _image_quality_avg = (double)_image_quality_sum / (double)_image_quality_count;
+                _image_quality_avg = _image_quality_sum / _image_quality_count;
             } else {
                 _image_quality_avg = 0.0;
             }
 
             double _head_movement_avg;
             if(_head_movement_count > 0){
-                _head_movement_avg = (double)_head_movement_sum / (double)_head_movement_count;
+                _head_movement_avg = _head_movement_sum / _head_movement_count;
             }else{
                 _head_movement_avg = 0.0;
             }
@@ -1201,7 +1190,7 @@ namespace PromoTester {
             double _head_size_ratio_avg;
             if(_head_size_ratio_count > 0)
             {
-                _head_size_ratio_avg = (double)_head_size_ratio_sum / (double)_head_size_ratio_count;
+                _head_size_ratio_avg = _head_size_ratio_sum / _head_size_ratio_count;
             }else{
                 _head_size_ratio_avg = 0.0;
             }

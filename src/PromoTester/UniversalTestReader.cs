@@ -233,10 +233,8 @@ namespace PromoTester
             bool success = false;
             while (count < fileList.Length && success == false)
             {
-                bool currResult;
                 string currFileName = Path.GetFileNameWithoutExtension(fileList[count]);
-                currResult = currFileName.CompareTo(stimuli) == 0 || currFileName.CompareTo(stimuli + "_corrected") == 0;
-                success = currResult;              
+                success = currFileName.CompareTo(stimuli) == 0 || currFileName.CompareTo(stimuli + "_corrected") == 0;
                 count++;
             }
 

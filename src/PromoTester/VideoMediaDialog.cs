@@ -408,28 +408,28 @@ namespace PromoTester
         {
             // Gaze arrives in screen coordinates, with the video letterboxed to fit the screen,
             // and is mapped back to video pixels. For a 1280x720 video on a 1920x1200 screen,
-            // viewRatio is 1.667 and viewRatio2 is 1.5. The video fills the width with 60-pixel
+            // heightRatio is 1.667 and widthRatio is 1.5. The video fills the width with 60-pixel
             // bars top and bottom, so (960, 660) maps to (640, 400).
             Point ret_point = Point.Empty;
 
-            double viewRatio = (double)picBoxH / imageH;
-            double viewRatio2 = (double)picBoxW / imageW;
+            double heightRatio = (double)picBoxH / imageH;
+            double widthRatio = (double)picBoxW / imageW;
 
-            int space_height = (int)((picBoxH - imageH * (viewRatio2)) / 2);
-            int space_width = (int)((picBoxW - imageW * (viewRatio)) / 2);
+            int space_height = (int)((picBoxH - imageH * (widthRatio)) / 2);
+            int space_width = (int)((picBoxW - imageW * (heightRatio)) / 2);
 
             // The smaller ratio is the axis the video fills completely. Only the other axis has
             // bars whose offset must be subtracted. Points inside a bar map outside 0..image size,
             // and nothing here clamps them.
-            if (viewRatio2 < viewRatio)
+            if (widthRatio < heightRatio)
             {
-                ret_point.X = (int)(inPoint.X / (viewRatio2));
-                ret_point.Y = (int)((inPoint.Y - space_height) / (viewRatio2));
+                ret_point.X = (int)(inPoint.X / (widthRatio));
+                ret_point.Y = (int)((inPoint.Y - space_height) / (widthRatio));
             }
             else
             {
-                ret_point.X = (int)((inPoint.X - space_width) / (viewRatio));
-                ret_point.Y = (int)(inPoint.Y / (viewRatio));
+                ret_point.X = (int)((inPoint.X - space_width) / (heightRatio));
+                ret_point.Y = (int)(inPoint.Y / (heightRatio));
             }
             return ret_point;
         }
@@ -480,7 +480,7 @@ namespace PromoTester
         /// <returns>Local video absolute path</returns>
         private string processVideoscreenElement(XmlElement videotaskImageElement, out string output, out int stimuli_id)
         {
-            string videoURL, vidURL;
+            string videoURL, videoPath;
 
             // The element name must be exactly "videoscreen" after trimming. Anything else is
             // rejected as an XmlException.
@@ -489,14 +489,14 @@ namespace PromoTester
                 try
                 {
                     videoURL = videotaskImageElement.GetAttribute("src"); // URL path to video
-                    string vidUrl = localPath + "\\" + videoURL;
+                    string localVideoPath = localPath + "\\" + videoURL;
                     output = videotaskImageElement.GetAttribute("output"); // video name prefix in results'
                     // A missing or non-numeric id makes Int32.Parse throw. That error is rethrown
                     // as an XmlException, with the resource text appended to the original message.
                     stimuli_id = Int32.Parse(videotaskImageElement.GetAttribute("id")); // checking ID for identical stimuli
                     // src is relative to the task root. For "clips/a.mp4" under "C:\t", this
                     // yields "C:\t\clips\a.mp4".
-                    vidURL = vidUrl.Replace('/', '\\');
+                    videoPath = localVideoPath.Replace('/', '\\');
                 }
                 catch (Exception ex)
                 {
@@ -508,7 +508,7 @@ namespace PromoTester
                 throw new XmlException(Properties.Resources.xmlException_video_elem);
             }
 
-            return vidURL;
+            return videoPath;
         }
 
         /// <summary>

@@ -316,12 +316,12 @@ namespace PromoTester
     {
       string path = filePath;
       FileInfo fileInfo = new FileInfo(filePath);
-      int length = filePath.LastIndexOf(".");
+      int lastDotIndex = filePath.LastIndexOf(".");
       // Inserts a counter before the last dot of the original name, e.g. a.avi, a1.avi, a2.avi. A
       // name with no dot makes Insert throw.
       for (int counter = 1; fileInfo.Exists; ++counter)
       {
-        path = filePath.Insert(length, counter.ToString());
+        path = filePath.Insert(lastDotIndex, counter.ToString());
         fileInfo = new FileInfo(path);
       }
       return path;

@@ -63,8 +63,8 @@ namespace PromoTester
     private void setImage(PictureBox picBox, Image image)
     {
       if (picBox.InvokeRequired)
-        this.Invoke((Delegate) new WebCamTestDialog.SetImageDelegate(
-            this.setImage), (object) picBox, (object) image);
+        this.Invoke(new WebCamTestDialog.SetImageDelegate(
+            this.setImage), picBox, image);
       else
       {
         picBox.Image = image;
@@ -78,18 +78,18 @@ namespace PromoTester
     private void recButtonBlink(object o)
     {
       if (this.recButton.InvokeRequired)
-        this.Invoke((Delegate) new WebCamTestDialog.recButtonBlinkDelegate(
+        this.Invoke(new WebCamTestDialog.recButtonBlinkDelegate(
             this.recButtonBlink), o);
       else
       {
         if (this.blink)
         {
-          this.recButton.Image = (Image) Resources.rec;
+          this.recButton.Image = Resources.rec;
           this.blink = false;
         }
         else
         {
-          this.recButton.Image = (Image) Resources.rec_1;
+          this.recButton.Image = Resources.rec_1;
           this.blink = true;
         }
         this.recButton.Refresh();
@@ -102,7 +102,7 @@ namespace PromoTester
     private void disposeDialog()
     {
       if (this.InvokeRequired)
-        this.Invoke((Delegate) new WebCamTestDialog.DisposeDialogDelegate(
+        this.Invoke(new WebCamTestDialog.DisposeDialogDelegate(
             this.disposeDialog));
       else
         this.Close();
@@ -118,7 +118,7 @@ namespace PromoTester
         this.webCamReader = new WebCamReader(Settings.Default.webCamId);
         // 20 overrides the configured minimum set by the constructor.
         this.webCamReader.TestedRecFps = 20;
-        Bitmap wcImage = (Bitmap)null;
+        Bitmap wcImage = null;
         bool isWwebCamStreaming = webCamReader.WebCamStarted;
         lock (this)
         {
@@ -148,7 +148,7 @@ namespace PromoTester
       }
       catch (WebCamReaderException ex)
       {
-        if (ex.MessageType == 0)
+        if (ex.MessageType == WebCamReaderException.WARNING_MESSAGE)
         {
           MessageBox.Show(ex.Message, Resources.warning_caption, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
         }
@@ -217,7 +217,7 @@ namespace PromoTester
           {
             this.recBlinkTimer.Dispose();
           }
-          this.recButton.Image = (Image)Resources.rec_0;
+          this.recButton.Image = Resources.rec_0;
           this.recButton.Refresh();
         }
         if (this.isWebCameraStreamingSync)
@@ -247,7 +247,7 @@ namespace PromoTester
         {
           this.webCamReader.stopRec();
           this.recBlinkTimer.Dispose();
-          this.recButton.Image = (Image)Resources.rec_0;
+          this.recButton.Image = Resources.rec_0;
           this.recButton.Refresh();
         }
         else
@@ -257,11 +257,10 @@ namespace PromoTester
           saveFileDialog.OverwritePrompt = true;
           saveFileDialog.Filter = "AVI files (*.avi)|*.avi|All files (*.*)|*.*";
 
-          DialogResult dResult = saveFileDialog.ShowDialog();
-          if (dResult == DialogResult.OK)
+          if (saveFileDialog.ShowDialog() == DialogResult.OK)
           {
             this.webCamReader.startRec(saveFileDialog.FileName);
-            this.recButton.Image = (Image)Resources.rec;
+            this.recButton.Image = Resources.rec;
             // Due time 0 makes the first blink immediate.
             this.recBlinkTimer = new System.Threading.Timer(
                                 new TimerCallback(recButtonBlink), null, 0, 500);
