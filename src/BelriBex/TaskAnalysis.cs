@@ -1032,14 +1032,14 @@ namespace BelriBex
                 {
                     str = "Test calibration was successful!";
                 }
-                using (StreamWriter sw7 = new StreamWriter(MainWindow.localResultsPath + "\\TestCalibration_Success.log", true))
+                using (StreamWriter successLog = new StreamWriter(MainWindow.localResultsPath + "\\TestCalibration_Success.log", true))
                 {
-                    sw7.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                    sw7.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                    sw7.WriteLine(Helper.GetUnixTimestamp());
-                    sw7.WriteLine(str);
-                    sw7.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
-                    sw7.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                    successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                    successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                    successLog.WriteLine(Helper.GetUnixTimestamp());
+                    successLog.WriteLine(str);
+                    successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
+                    successLog.WriteLine("-*-*-*-*-*-*-*-*-*-*-*-*-*-*-*-");
                 }
                 if (isTaskOk() == false)
                 {
@@ -1192,13 +1192,13 @@ namespace BelriBex
 
                     if (Properties.Settings.Default.debug_mode)
                     {
-                        using (StreamWriter sw7 = new StreamWriter(MainWindow.localResultsPath + "\\TestCalibration_Success.log", true))
+                        using (StreamWriter successLog = new StreamWriter(MainWindow.localResultsPath + "\\TestCalibration_Success.log", true))
                         {
-                            sw7.WriteLine("-----------------------------");
-                            sw7.WriteLine(Helper.GetUnixTimestamp());
-                            sw7.WriteLine("dist: " + dist);
-                            sw7.WriteLine(heatMapDistMessage);
-                            sw7.WriteLine("-----------------------------");
+                            successLog.WriteLine("-----------------------------");
+                            successLog.WriteLine(Helper.GetUnixTimestamp());
+                            successLog.WriteLine("dist: " + dist);
+                            successLog.WriteLine(heatMapDistMessage);
+                            successLog.WriteLine("-----------------------------");
                         }
                     }
                 }

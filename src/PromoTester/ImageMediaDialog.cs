@@ -210,7 +210,7 @@ namespace PromoTester
             double image_quality = 0, scale_ratio = 0, head_size_ratio = 0;
             double eye_comp = 0, focus = 0, interest = 0, valence = 0, joy = 0, anger = 0, sorrow = 0;
             int heatPointX = 0, heatPointY = 0;
-            Bitmap sb = new Bitmap(this.screenWidth, this.screenHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+            Bitmap blankMask = new Bitmap(this.screenWidth, this.screenHeight, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 
             try
             {
@@ -318,9 +318,9 @@ namespace PromoTester
 
                     // The heat mask is drawn by the algorithm into a blank screen-sized bitmap,
                     // after the BMP header, as TestCalibrationMediaDialog does.
-                    byte[] imgS3 = WebCamReader.BitmapToBytes(sb);
-                    TesterAlgo.getHeatMap(ref imgS3[54], ref heatPointX, ref heatPointY);
-                    this.heatMasks.Add(new Bitmap(new MemoryStream(imgS3)));
+                    byte[] heatMapBytes = WebCamReader.BitmapToBytes(blankMask);
+                    TesterAlgo.getHeatMap(ref heatMapBytes[54], ref heatPointX, ref heatPointY);
+                    this.heatMasks.Add(new Bitmap(new MemoryStream(heatMapBytes)));
                     this.images.Add(image);
                     this.imageNames.Add(stimuli_output);
 
